@@ -1,0 +1,26 @@
+/*
+ * Constructs the licence upgrade page by loading its markup layout; this file adds no state,
+ * events or overrides.
+ */
+using CanisterUI.State;
+using CanisterUI.ViewModels;
+using FenleNex.UIComponents.Helpers;
+using System.Windows;
+using CanisterUI.Configuration;
+
+namespace CanisterUI.Pages
+{
+    /// <summary>
+    /// Interaction logic for UpgradeLicensePage.xaml
+    /// </summary>
+    public partial class UpgradeLicensePage : BasePage
+    {
+        #region Constructors
+        public UpgradeLicensePage()
+        {
+            // Each new instance loads its own copy of the layout.
+            this.InitializeComponent();
+        }
+        #endregion
+    }
+}

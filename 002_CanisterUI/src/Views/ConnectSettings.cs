@@ -1,0 +1,13 @@
+namespace CanisterUI.Views
+{
+    /// <summary>
+    /// ConnectSettings.xaml
+    /// </summary>
+    public partial class ConnectSettings
+    {
+        public ConnectSettings()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace CanisterUI.Views
+{
+    /// <summary>
+    /// DiskNode.xaml
+    /// </summary>
+    public partial class DiskNode
+    {
+        public DiskNode()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace CanisterUI.Views
+{
+    /// <summary>
+    /// DiskPane.xaml
+    /// </summary>
+    public partial class DiskPane
+    {
+        public DiskPane()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CanisterUI.Views
+{
+    public partial class DropZone
+    {
+        public DropZone()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CanisterUI.Views
+{
+    public partial class ExtendOrRollback
+    {
+        public ExtendOrRollback()
+        {
+            InitializeComponent();
+        }
+    }
+}

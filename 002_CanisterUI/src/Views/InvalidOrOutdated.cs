@@ -1,0 +1,13 @@
+namespace CanisterUI.Views
+{
+    /// <summary>
+    /// InvalidOrOutdated.xaml
+    /// </summary>
+    public partial class InvalidOrOutdated
+    {
+        public InvalidOrOutdated()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

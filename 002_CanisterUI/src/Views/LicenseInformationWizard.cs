@@ -1,0 +1,13 @@
+namespace CanisterUI.Views
+{
+    /// <summary>
+    /// LicenseInformationWizard.xaml
+    /// </summary>
+    public partial class LicenseInformationWizard
+    {
+        public LicenseInformationWizard()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

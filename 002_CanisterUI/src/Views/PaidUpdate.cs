@@ -1,0 +1,13 @@
+namespace CanisterUI.Views
+{
+    /// <summary>
+    /// PaidUpdate.xaml
+    /// </summary>
+    public partial class PaidUpdate
+    {
+        public PaidUpdate()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace CanisterUI.Views
+{
+    /// <summary>
+    /// PreflightChecks.xaml
+    /// </summary>
+    public partial class PreflightChecks
+    {
+        public PreflightChecks()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace CanisterUI.Views
+{
+    /// <summary>
+    /// ProFeatureDialog.xaml
+    /// </summary>
+    public partial class ProFeatureDialog
+    {
+        public ProFeatureDialog()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace FenleNex.Win.Canister.CanisterEngine.Entities
+{
+    public class TransferCompletionEventArgs : TransferExecutionEventArgs
+    {
+    }
+}

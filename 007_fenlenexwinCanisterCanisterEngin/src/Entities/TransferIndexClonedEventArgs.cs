@@ -1,0 +1,6 @@
+namespace FenleNex.Win.Canister.CanisterEngine.Entities
+{
+    internal class TransferIndexClonedEventArgs : TransferExecutionEventArgs
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace FenleNex.Win.Canister.CanisterEngine.Enums
+{
+  public enum NodeTransferStatus
+  {
+    IDLE,
+    ARCHIVING,
+    RETRIEVING,
+    WAITING,
+    MIGRATING
+  }
+}

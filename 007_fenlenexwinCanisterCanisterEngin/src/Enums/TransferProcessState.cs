@@ -1,0 +1,11 @@
+using System.ComponentModel;
+
+namespace FenleNex.Win.Canister.CanisterEngine.Enums;
+
+public enum TransferProcessState
+{
+  [Description("Transfer")]
+  TRANSFER,
+  [Description("Verification")]
+  VERIFICATION
+}

@@ -1,0 +1,8 @@
+using System.ComponentModel;
+
+namespace FenleNex.Win.Canister.CanisterEngine.Interfaces;
+
+public interface ICopyEngine : INotifyPropertyChanged
+{
+  Task ExecuteAsync();
+}

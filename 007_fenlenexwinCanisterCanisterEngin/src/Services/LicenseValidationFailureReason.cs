@@ -1,0 +1,10 @@
+namespace FenleNex.Win.Canister.CanisterEngine.Services;
+
+public enum LicenseValidationFailureReason
+{
+  None,
+  LicenseExpired,
+  ProLicenseRequired,
+  LicenseNotActive,
+  NotValidForWindows
+}
