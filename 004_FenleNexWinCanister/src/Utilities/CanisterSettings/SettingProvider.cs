@@ -4,7 +4,7 @@
  * from the user's roaming application data folder. The catalog and transfer-log folders can be
  * redirected by registry values, but only when those values point at an existing directory. The
  * fixed release type picks development, staging or production addresses. LicenseController state
- * decides AllowPro, which sets AppName and can force CanisterMode back to simple mode. Hardware
+ * decides AllowPro, which sets AppName and can force CanisterMode back to Archive. Hardware
  * ID, OS version and application version are cached on first read, and only the CanisterMode
  * setter raises PropertyChanged.
  */
@@ -13,7 +13,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
-using FenleNex.Win.Canister.Pro;
 using FenleNex.Win.Canister.Utilities.Resources.Types;
 using FenleNex.Win.SharedDependencies.LicenseController.License;
 using FenleNex.Win.SharedDependencies.UpdateController.Types;
@@ -356,12 +355,12 @@ namespace FenleNex.Win.Canister.Utilities.CanisterSettings
             {
                 var mode = RegistrySettings.Instance.GetValue<CanisterMode>(RegistryKeys.CanisterMode);
 
-                // A stored Pro mode is downgraded once the license no longer allows Pro. The
-                // downgrade is written back, so later reads see SimpleMode even if Pro is allowed
+                // A stored Migrate mode is downgraded once the license no longer allows Pro. The
+                // downgrade is written back, so later reads see Archive even if Pro is allowed
                 // again.
-                if (mode == CanisterMode.ProMode && !AllowPro)
+                if (mode == CanisterMode.Migrate && !AllowPro)
                 {
-                    mode = CanisterMode.SimpleMode;
+                    mode = CanisterMode.Archive;
                     RegistrySettings.Instance.SetValue(RegistryKeys.CanisterMode, mode);
                 }
 

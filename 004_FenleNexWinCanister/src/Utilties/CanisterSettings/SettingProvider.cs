@@ -7,7 +7,7 @@
  * fetched once and cached. Changing the operating mode writes it to the registry and raises
  * PropertyChanged so bound views refresh.
  */
-using FenleNex.Win.Canister.Utilties.Resources.Types;
+using FenleNex.Win.Canister.Utilities.Resources.Types;
 using FenleNex.Win.SharedDependencies.UpdateController.Types;
 using FenleNex.Win.SharedDependencies.Utilities.Formatting;
 using FenleNex.Win.SharedDependencies.Utilities.Hardware;
