@@ -1,20 +1,45 @@
+using System;
 using System.Windows;
 using CanisterUI.Helpers;
+using CanisterUI.Helpers.CanisterManifest;
+using FenleNex.Win.SharedDependencies.Utilities.Settings;
+using Sentry;
 
 namespace CanisterUI
 {
     /// <summary>
-    /// Starts Canister: logging first, then the main window.
+    /// Starts Canister: logging, Sentry with the session log attached, the dependency manifest
+    /// that the preflight checks read, then the main window, which starts at the preflight checks.
     /// </summary>
     public partial class App : Application
     {
-        protected override void OnStartup(StartupEventArgs e)
+        private IDisposable _sentry;
+
+        protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
             LogHelper.SetupLoggers();
 
+            // The maker's DSN is not part of the source: an empty DSN keeps Sentry disabled, so
+            // nothing is sent.
+            _sentry = SentrySdk.Init(options =>
+            {
+                options.Dsn = string.Empty;
+                options.Release = ApplicationInfo.ApplicationVersion.ToString();
+            });
+            SentrySdk.ConfigureScope(scope => scope.AddAttachment(
+                new Sentry.SentryAttachment(AttachmentType.Default, new SentryAttachment(), "Session.log", "text/plain")));
+
+            await ManifestProvider.Instance.InitializeManifestAsync();
+
             MainWindow = new MainWindow();
             MainWindow.Show();
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            _sentry?.Dispose();
+            base.OnExit(e);
         }
     }
 }

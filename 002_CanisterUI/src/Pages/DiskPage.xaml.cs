@@ -3,10 +3,6 @@
  */
 using CanisterUI.ViewModels;
 using System.Windows;
-using FenleNex.StorageBrowserDialog;
-using FenleNex.StorageBrowserComponent;
-using FenleNex.StorageBrowserDialog.Components;
-using CanisterUI.Configuration;
 
 namespace CanisterUI.Pages
 {

@@ -2,11 +2,8 @@
  * Code-behind for the preflight checks page, which only loads its markup layout when it is
  * constructed.
  */
-using CanisterUI.State;
 using CanisterUI.ViewModels;
-using FenleNex.UIComponents.Helpers;
 using System.Windows;
-using CanisterUI.Configuration;
 
 namespace CanisterUI.Pages
 {

@@ -3,12 +3,7 @@
  * markup and BasePage.
  */
 using CanisterUI.ViewModels;
-using FenleNex.UIComponents.Helpers;
 using System.Windows;
-using CanisterUI.Controls;
-using CanisterUI.Extensions;
-using CanisterUI.State;
-using CanisterUI.Configuration;
 
 namespace CanisterUI.Pages
 {

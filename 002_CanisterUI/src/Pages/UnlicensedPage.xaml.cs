@@ -3,10 +3,8 @@
  * BasePage.
  */
 using System.Windows;
-using CanisterUI.Controls;
 using CanisterUI.Helpers;
 using CanisterUI.ViewModels;
-using FenleNex.UIComponents.Helpers;
 
 namespace CanisterUI.Pages
 {

@@ -2,11 +2,8 @@
  * Constructs the licence upgrade page by loading its markup layout; this file adds no state,
  * events or overrides.
  */
-using CanisterUI.State;
 using CanisterUI.ViewModels;
-using FenleNex.UIComponents.Helpers;
 using System.Windows;
-using CanisterUI.Configuration;
 
 namespace CanisterUI.Pages
 {

@@ -13,7 +13,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using log4net;
-using CanisterUI.Models.Json;
 using FenleNex.Win.Canister.Utilities.Resources;
 using System.Reflection;
 using CanisterUI.Helpers.CanisterManifest;

@@ -17,5 +17,9 @@ public class LicenseInformation
 {
     public LicenseState LicenseState => LicenseState.Deactivated;
 
+    public bool LicenseActive => false;
+
+    public string ProductKey => null;
+
     public bool Pro => false;
 }

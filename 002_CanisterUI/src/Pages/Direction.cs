@@ -1,0 +1,8 @@
+namespace CanisterUI.Pages
+{
+    public enum Direction
+    {
+        Forward,
+        Back,
+    }
+}
