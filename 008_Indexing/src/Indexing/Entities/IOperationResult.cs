@@ -3,6 +3,13 @@ using System;
 
 namespace Indexing.Entities;
 
+/// <summary>
+/// The outcome of a transfer for one file or folder of the index.
+/// </summary>
+public interface IOperationResult
+{
+}
+
 public class FileOperationSuccess : IOperationResult
 {
     public FileOperationSuccess()

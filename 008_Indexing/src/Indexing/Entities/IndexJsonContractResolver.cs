@@ -97,6 +97,10 @@ public class SimplifiedTypeBinder : ISerializationBinder
         {
             return typeof(FileInformation);
         }
+        else if (typeName.Contains("DiskIndexDirectory"))
+        {
+            return typeof(DiskIndexDirectory);
+        }
         else if (typeName.Contains("IndexDirectory"))
         {
             return typeof(IndexDirectory);

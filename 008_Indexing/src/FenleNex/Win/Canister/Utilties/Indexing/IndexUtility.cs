@@ -4,15 +4,14 @@ using System.Web;
 using Indexing.Entities;
 using Indexing.Entities.Blacklist;
 using Newtonsoft.Json;
-using FenleNex.Win.Canister.Controls.DTO;
-using FenleNex.Win.Canister.Utilties.ApplicationData;
-using FenleNex.Win.Canister.Utilties.CanisterSettings;
-using FenleNex.Win.Canister.Utilties.Indexing.Entities;
-using FenleNex.Win.Canister.Utilties.Resources.Types;
+using FenleNex.Win.Canister.Utilities.ApplicationData;
+using FenleNex.Win.Canister.Utilities.CanisterSettings;
+using FenleNex.Win.Canister.Utilities.Indexing.Entities;
+using FenleNex.Win.Canister.Utilities.Resources.Types;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Entities;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 
-namespace FenleNex.Win.Canister.Utilties.Indexing
+namespace FenleNex.Win.Canister.Utilities.Indexing
 {
     public static class IndexUtility
     {
@@ -261,7 +260,7 @@ namespace FenleNex.Win.Canister.Utilties.Indexing
         {
             TapeIndex tapeIndex = new TapeIndex(root);
             tapeIndex.JsonFolderPath = Path.Combine(SettingProvider.Instance.CanisterCatalogsFolder, new DriveInfo(tapeIndex.FullPath).VolumeLabel);
-            Logger.Info($"Indexing {(SettingProvider.Instance.CanisterMode == CanisterMode.Source ? "Source" : "Destination")} - Start...");
+            Logger.Info($"Indexing {(SettingProvider.Instance.CanisterMode == CanisterMode.Archive ? "Source" : "Destination")} - Start...");
 
             int count = 0;
             long size = 0;
@@ -274,7 +273,7 @@ namespace FenleNex.Win.Canister.Utilties.Indexing
             tapeIndex.Items = count;
             tapeIndex.Size = size;
 
-            Logger.Info($"Indexing {(SettingProvider.Instance.CanisterMode == CanisterMode.Source ? "Source" : "Destination")} - Finished...");
+            Logger.Info($"Indexing {(SettingProvider.Instance.CanisterMode == CanisterMode.Archive ? "Source" : "Destination")} - Finished...");
 
             return Serializer.Serialize(tapeIndex);
         }

@@ -1,9 +1,9 @@
 using System.Security.AccessControl;
 using Indexing.Entities;
-using FenleNex.Win.Canister.Utilties.Encoding;
+using FenleNex.Win.Canister.Utilities.Encoding;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 
-namespace FenleNex.Win.Canister.Utilties.Indexing.Entities
+namespace FenleNex.Win.Canister.Utilities.Indexing.Entities
 {
     [Serializable]
     public class DiskIndexDirectory : IndexDirectory,

@@ -1,19 +1,17 @@
 using Indexing.Entities;
 using log4net;
 using Newtonsoft.Json;
-using FenleNex.Win.Canister.Utilties.Encoding;
-using FenleNex.Win.SharedDependencies.StorageBrowser;
+using FenleNex.Win.Canister.Utilities.Encoding;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Entities;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Indexing;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
-using FenleNex.Win.SharedDependencies.Utilities.Json;
 using System.ComponentModel;
 using System.Reflection;
 using System.Security.AccessControl;
-using FenleNex.Win.Canister.Utilties.CanisterSettings;
+using FenleNex.Win.Canister.Utilities.CanisterSettings;
 using FileSystemInfo = FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
 
-namespace FenleNex.Win.Canister.Utilties.Indexing.Entities;
+namespace FenleNex.Win.Canister.Utilities.Indexing.Entities;
 
 [Serializable]
 public class IndexDirectory : IndexDirectoryBase, INotifyPropertyChanged
@@ -89,7 +87,7 @@ public class IndexDirectory : IndexDirectoryBase, INotifyPropertyChanged
     {
         var directoryInfo = new FileInfo(directory);
         var directoryInfo2 = new DirectoryInfo(directory);
-        Name = Percent.Decode(directoryInfo.Name, Percent.EncodeType.Path).TrimStart('\\');
+        Name = Percent.Decode(directoryInfo.Name, Percent.EncodeType.LTFS).TrimStart('\\');
         Parent = parent;
         Size = -1;
         DirectorySecurity accessControl = null;
@@ -350,10 +348,7 @@ public class IndexDirectory : IndexDirectoryBase, INotifyPropertyChanged
         _directories = new List<IIndexDirectory>();
         try
         {
-            var root = Path.GetPathRoot(FullPath);
-            var percent = Percent
-                .Encode(Path.GetRelativePath(root, FullPath), Percent.EncodeType.Path).TrimStart('\\');
-            var path = Path.Join(root, percent);
+            var path = ContentPath();
             if (FileFolderHelper.GetFilesFromDirectory(path, out var files, out _, out var errors))
             {
                 foreach (var file in files)
@@ -397,6 +392,14 @@ public class IndexDirectory : IndexDirectoryBase, INotifyPropertyChanged
         }
     }
 
+    /// <summary>The folder on disk: the path below its root, percent-encoded for LTFS.</summary>
+    protected virtual string ContentPath()
+    {
+        var root = Path.GetPathRoot(FullPath);
+        var percent = Percent
+            .Encode(Path.GetRelativePath(root, FullPath), Percent.EncodeType.LTFS).TrimStart('\\');
+        return Path.Join(root, percent);
+    }
 
     public void ChildSizeChanged()
     {

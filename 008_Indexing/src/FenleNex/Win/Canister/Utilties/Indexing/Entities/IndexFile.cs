@@ -14,11 +14,11 @@ using System.Security.AccessControl;
 using Indexing.Entities;
 using log4net;
 using Newtonsoft.Json;
-using FenleNex.Win.Canister.Utilties.Encoding;
+using FenleNex.Win.Canister.Utilities.Encoding;
 using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Indexing;
 
-namespace FenleNex.Win.Canister.Utilties.Indexing.Entities;
+namespace FenleNex.Win.Canister.Utilities.Indexing.Entities;
 
 /// <summary>
 /// Represents an index file row entry
@@ -160,7 +160,7 @@ public class IndexFile : IndexFileBase, IIndexFile
 
         var fileInfo = new FileInfo(file);
         // The name is percent-decoded and leading backslashes are removed before it is stored.
-        Name = Percent.Decode(fileInfo.Name, Percent.EncodeType.Default).TrimStart('\\');
+        Name = Percent.Decode(fileInfo.Name, Percent.EncodeType.LTFS).TrimStart('\\');
 
         FileSecurity ntSecurity = null;
         // If the access rules cannot be read, ntSecurity stays null and FileInformation is still
