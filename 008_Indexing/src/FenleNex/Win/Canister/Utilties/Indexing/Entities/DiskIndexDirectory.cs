@@ -161,7 +161,7 @@ namespace FenleNex.Win.Canister.Utilities.Indexing.Entities
                             }
                         }
                     }
-                    else // no subdirectories: update info and selection
+                    if (_directories.Count == 0) // no subdirectories (or only blacklisted ones): update info and selection
                     {
                         ChildSizeChanged();
                     }

@@ -377,7 +377,7 @@ public class IndexDirectory : IndexDirectoryBase, INotifyPropertyChanged
                         if (IndexUtility.PassesBlackListFilter(directory))
                             _directories.Add(new IndexDirectory(directory, this));
                 }
-                else
+                if (_directories.Count == 0)
                     ChildSizeChanged();
 
                 if (!string.IsNullOrEmpty(directoryErrors))
