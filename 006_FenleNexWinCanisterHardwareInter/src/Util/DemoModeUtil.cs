@@ -284,7 +284,7 @@ public static class DemoModeUtil
     {
         // Returns a wrapper built from fixed strings, not from a queried device, so demo mode
         // lists one IBM ULTRIUM-HH8 drive.
-        return new fenlenex.win.Canister.HardwareInterface.Entities.PnPWrapper(
+        return new FenleNex.Win.Canister.HardwareInterface.Entities.PnPWrapper(
             "IBM ULTRIUM-HH8 SCSI Sequential Device",
             "LTO Tape Drive",
 [    "SCSI\\SequentialIBM_____ULTRIUM-HH8_____P381"]);
