@@ -311,7 +311,7 @@ namespace FenleNex.Win.Canister.HardwareInterface
         {
             if (LtfsInstalled)
             {
-                var latestLtoDrivesList = CmdRunner.Drives(CliTool, includeFileIndex: false, DemoModeActive);
+                var latestLtoDrivesList = CmdRunner.Drives(CliTool, suppressLogging: false, DemoModeActive);
 
                 LtoDrives.RemoveWhere(ltoDrive => !latestLtoDrivesList.Contains(ltoDrive));
 
@@ -428,12 +428,12 @@ namespace FenleNex.Win.Canister.HardwareInterface
         {
             try
             {
-                TapeIndex fileIndex = IndexUtility.CreateFileIndex(driveInfo.Name.TrimEnd('\\'),
-                    ltoDrive.Serial, incrementalIndexes: true);
+                string fileIndex = IndexUtility.CreateFileIndex(driveInfo.Name.TrimEnd('\\'),
+                    ltoDrive.Serial);
                 return IndexUtility.SaveFileIndexJson(
                     fileIndex,
                     ltoDrive.GetIdentifier(),
-                    indexingPath: null);
+                    basePath: null);
             }
             catch (Exception e)
             {
