@@ -2,6 +2,7 @@
 // A change made away from the synchronization context (the UI thread) that created the collection
 // is handed to that context, so the change events come where the UI listens; changes and
 // enumeration take a lock, and enumeration walks a copy.
+using System.Collections;
 using System.Collections.ObjectModel;
 
 namespace FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
@@ -23,6 +24,8 @@ public class AsyncObservableCollection<T> : ObservableCollection<T>, IEnumerable
     {
         lock (_lock) return new List<T>(Items).GetEnumerator();
     }
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
     protected override void InsertItem(int index, T item) => OnContext(() => base.InsertItem(index, item));
 
