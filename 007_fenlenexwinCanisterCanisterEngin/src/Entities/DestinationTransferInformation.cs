@@ -1,7 +1,7 @@
 using System;
 using FenleNex.Win.Canister.CanisterEngine.Entities;
 
-namespace fenlenex.win.Canister.CanisterEngine.Entities;
+namespace FenleNex.Win.Canister.CanisterEngine.Entities;
 
 public class DestinationTransferInformation(
   long totalBytesToProcess,

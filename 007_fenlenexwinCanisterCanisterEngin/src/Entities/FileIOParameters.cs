@@ -1,6 +1,6 @@
 using Indexing.Entities;
 
-namespace fenlenex.win.Canister.CanisterEngine.Entities
+namespace FenleNex.Win.Canister.CanisterEngine.Entities
 {
   public class FileIOParameters
   {

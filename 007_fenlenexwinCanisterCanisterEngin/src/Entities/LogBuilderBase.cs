@@ -13,7 +13,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 
-namespace fenlenex.win.Canister.CanisterEngine.Entities;
+namespace FenleNex.Win.Canister.CanisterEngine.Entities;
 
 public abstract class LogBuilderBase
 {

@@ -4,7 +4,6 @@ using FenleNex.Win.Canister.HardwareInterface.Enums;
 using FenleNex.Win.Canister.HardwareInterface.Interfaces;
 using FenleNex.Win.Canister.Utilities;
 using FenleNex.Win.Canister.Utilities.CanisterSettings;
-using FenleNex.Win.Canister.Utilities.ComponentParameters;
 using FenleNex.Win.Canister.Utilities.Indexing;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Indexing;
 using FenleNex.Win.SharedDependencies.Utilities.Formatting;
@@ -17,7 +16,6 @@ using System.Threading;
 using System.Security.Principal;
 using System.Runtime.CompilerServices;
 using FenleNex.Win.Canister.Utilities.Resources.Types;
-using FenleNex.Win.SharedDependencies.Resources.Styles;
 using Indexing.Entities;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Entities;
 using FenleNex.Win.SharedDependencies.Utilities.Collection;
@@ -214,8 +212,8 @@ public class LtoNode : Node
     
     public bool IsQueueable => SettingProvider.Instance.CanisterMode switch
     {
-        CanisterMode.DeviceBackup => NodeStatus.In(NodeStatus.READY, NodeStatus.ARCHIVING) && !Preparing,
-        CanisterMode.DeviceRestore => NodeStatus.In(NodeStatus.READY, NodeStatus.READONLY, NodeStatus.RETRIEVING) && !Preparing,
+        CanisterMode.Archive => NodeStatus.In(NodeStatus.READY, NodeStatus.ARCHIVING) && !Preparing,
+        CanisterMode.Retrieve => NodeStatus.In(NodeStatus.READY, NodeStatus.READONLY, NodeStatus.RETRIEVING) && !Preparing,
         _ when NodeSelectionState == NodeSelectionState.SOURCE => false,
         _ => NodeStatus.In(NodeStatus.READY) && !Preparing
     };
@@ -474,15 +472,15 @@ public class LtoNode : Node
         }
         else if (!DriveInfo.IsReady)
         {
-            if (LtoDriveStatus.In(LtoDriveStatus.NOTFORMATTED))
+            if (LtoDriveStatus.In(LtoDriveStatus.LTFS_UNFORMATTED))
             {
                 nodeStatus = NodeStatus.UNFORMATTED;
             }
-            else if (LtoDriveStatus.In(LtoDriveStatus.NOTLOGICALMEDIA))
+            else if (LtoDriveStatus.In(LtoDriveStatus.NO_LTFS_MEDIA))
             {
                 nodeStatus = NodeStatus.NO_LTFS_MEDIA;
             }
-            else if (LtoDriveStatus.In(LtoDriveStatus.INCONSISTENTLOGICALMEDIA))
+            else if (LtoDriveStatus.In(LtoDriveStatus.LTFS_INCONSISTENT))
             {
                 nodeStatus = NodeStatus.INCONSISTENT;
             }
@@ -494,7 +492,7 @@ public class LtoNode : Node
         else if (IndexRoot is not null)
         {
             LtoDrive.Lto = new Lto(string.Empty, VolumeLabel, DriveInfo);
-            if (LtoDriveStatus.In(LtoDriveStatus.READONINCOMPATIBLE, LtoDriveStatus.READONLYCLEANINGMEDIA))
+            if (LtoDriveStatus.In(LtoDriveStatus.LTFS_READ_ONLY, LtoDriveStatus.LTFS_WRITE_PROTECTED))
             {
                 nodeStatus = NodeStatus.READONLY;
             }

@@ -6,7 +6,7 @@ using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 using System;
 using System.IO;
 
-namespace fenlenex.win.Canister.CanisterEngine.Entities;
+namespace FenleNex.Win.Canister.CanisterEngine.Entities;
 
 public class ManifestLogBuilder : LogBuilderBase
 {

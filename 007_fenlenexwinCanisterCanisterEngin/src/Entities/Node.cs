@@ -1,14 +1,14 @@
 using Indexing.Entities;
 using log4net;
 using FenleNex.Win.Canister.CanisterEngine.Enums;
-using fenlenex.win.Canister.CanisterEngine.Interfaces;
+using FenleNex.Win.Canister.CanisterEngine.Interfaces;
 using System;
 using System.ComponentModel;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
-namespace fenlenex.win.Canister.CanisterEngine.Entities;
+namespace FenleNex.Win.Canister.CanisterEngine.Entities;
 public abstract class Node : INode, INotifyPropertyChanged
 {
     protected static readonly ILog Logger =

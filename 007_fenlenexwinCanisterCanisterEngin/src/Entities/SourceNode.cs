@@ -1,7 +1,7 @@
 using FenleNex.Win.Canister.CanisterEngine.Enums;
 using FenleNex.Win.Canister.CanisterEngine.Interfaces;
 using FenleNex.Win.Canister.Utilities.CanisterSettings;
-using FenleNex.Win.Canister.Indexing.Entities;
+using Indexing.Entities;
 using FenleNex.Win.Canister.Utilities.Indexing.Entities;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 using System.IO;

@@ -96,7 +96,7 @@ public class TapeDriveInfo
             var heightRegex = Regex.Match(Generation, @"(HH|FH|TD)");
             if (heightRegex.Success)
             {
-                DriveHeight = heightRegex.Value == "HH" ? DriveHeightType.HalfHeight : DriveHeightType.FullHeight;
+                DriveHeight = heightRegex.Value == "HH" ? DriveHeightType.HALF : DriveHeightType.FULL;
             }
 
             // With a height marker, the digits directly after it are used. Otherwise the first run

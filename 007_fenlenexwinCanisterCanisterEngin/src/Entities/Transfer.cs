@@ -6,8 +6,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Canister.HardwareInterface;
-using Canister.HardwareInterface.Enums;
+using FenleNex.Win.Canister.HardwareInterface.Enums;
 using Indexing.Entities;
 using Newtonsoft.Json;
 using FenleNex.Win.Canister.CanisterEngine.Entities.Filter;
@@ -16,7 +15,6 @@ using FenleNex.Win.Canister.CanisterEngine.Interfaces;
 using FenleNex.Win.Canister.HardwareInterface;
 using FenleNex.Win.Canister.Utilities.CanisterSettings;
 using FenleNex.Win.Canister.Utilities.Indexing.Entities;
-using FenleNex.Win.Resources;
 using FenleNex.Win.SharedDependencies.Connect;
 using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Indexing;
@@ -767,20 +765,20 @@ namespace FenleNex.Win.Canister.CanisterEngine.Entities
                 if (ltoNode != null)
                 {
                     ltoNode.UpdateNodeFromHardwareLayer();
-                    if (ltoNode.LtoDriveStatus == LtoDriveStatus.Mounting)
+                    if (ltoNode.LtoDriveStatus == LtoDriveStatus.MEDIA_NOT_READY)
                     {
                         CanisterTransferStatus = CanisterTransferStatus.SPANNING_LOADING_NEW_TAPE;
                     }
                     else if (ltoNode.DriveInfo.IsReady)
                     {
-                        if (ltoNode.LtoDriveStatus == LtoDriveStatus.Mounted)
+                        if (ltoNode.LtoDriveStatus == LtoDriveStatus.LTFS_MEDIA)
                         {
                             // Set new Tape as destination
                             await IndexNewTapeAndSetAsDestination(ltoNode);
                             break;
                         }
                     }
-                    else if (ltoNode.LtoDriveStatus == LtoDriveStatus.IncompatibleMedia)
+                    else if (ltoNode.LtoDriveStatus == LtoDriveStatus.NO_LTFS_MEDIA)
                     {
                         // Update status
                         CanisterTransferStatus = CanisterTransferStatus.SPANNING_TAPE_NEEDS_FORMATTING;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 
 using Indexing.Entities;
-using Indexing.Enums;
 
 using FenleNex.Win.Canister.CanisterEngine.Entities;
 using FenleNex.Win.Canister.CanisterEngine.Enums;
@@ -15,7 +14,7 @@ using FenleNex.Win.SharedDependencies.Utilities.Settings;
 using FenleNex.Win.SharedDependencies.Utilities;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
 
-namespace fenlenex.win.Canister.CanisterEngine.Entities;
+namespace FenleNex.Win.Canister.CanisterEngine.Entities;
 
 internal class TransferLogBuilder(FenleNex.Win.SharedDependencies.LicenseController.License.Types.LicenseState licenseState, ITransfer transfer,
     SourceNode source, DestinationNode destination)
@@ -35,7 +34,7 @@ internal class TransferLogBuilder(FenleNex.Win.SharedDependencies.LicenseControl
 
     private Indexing.Entities.ICanisterIndexRoot? _indexRoot;
     private int _writeCounter;
-    private bool _reportHashes = transfer.TransferSettings.HashType != HashType.NONE;
+    private bool _reportHashes = transfer.TransferSettings.HashType != HashTypeEnum.NONE;
     private bool _verifyDuplicates = transfer.TransferSettings.VerifyDuplicates;
 
     public override string WriteReport(Indexing.Entities.ICanisterIndexRoot indexRoot)
@@ -135,9 +134,9 @@ internal class TransferLogBuilder(FenleNex.Win.SharedDependencies.LicenseControl
 
             if (_reportHashes)
             {
-                fileStreamWriter.WriteLine(FormatString("Checkpoint hash:", file.Hashes.TryGetValue(HashOrigin.CHECKPOINT, out HashValue cvalue) ? GetFormattedHash(cvalue.Hash) : string.Empty));
-                fileStreamWriter.WriteLine(FormatString("Source hash:", file.Hashes.TryGetValue(HashOrigin.SOURCE, out HashValue svalue) ? GetFormattedHash(svalue.Hash) : string.Empty));
-                fileStreamWriter.WriteLine(FormatString("Destination hash:", file.Hashes.TryGetValue(HashOrigin.DESTINATION, out HashValue dvalue) ? GetFormattedHash(dvalue.Hash) : string.Empty));
+                fileStreamWriter.WriteLine(FormatString("Checkpoint hash:", file.Hashes.TryGetValue(HashOrigin.CopyReadHash, out HashValue cvalue) ? GetFormattedHash(cvalue.Hash) : string.Empty));
+                fileStreamWriter.WriteLine(FormatString("Source hash:", file.Hashes.TryGetValue(HashOrigin.VerificationSourceHash, out HashValue svalue) ? GetFormattedHash(svalue.Hash) : string.Empty));
+                fileStreamWriter.WriteLine(FormatString("Destination hash:", file.Hashes.TryGetValue(HashOrigin.VerificationDestinationHash, out HashValue dvalue) ? GetFormattedHash(dvalue.Hash) : string.Empty));
             }
 
             fileStreamWriter.WriteLine();  // write a whitespace between items
@@ -181,8 +180,8 @@ internal class TransferLogBuilder(FenleNex.Win.SharedDependencies.LicenseControl
 
             if (_reportHashes && _verifyDuplicates)
             {
-                fileStreamWriter.WriteLine(FormatString("Source hash:", file.Hashes.TryGetValue(HashOrigin.SOURCE, out HashValue svalue) ? GetFormattedHash(svalue.Hash) : string.Empty));
-                fileStreamWriter.WriteLine(FormatString("Destination hash:", file.Hashes.TryGetValue(HashOrigin.DESTINATION, out HashValue dvalue) ? GetFormattedHash(dvalue.Hash) : string.Empty));
+                fileStreamWriter.WriteLine(FormatString("Source hash:", file.Hashes.TryGetValue(HashOrigin.VerificationSourceHash, out HashValue svalue) ? GetFormattedHash(svalue.Hash) : string.Empty));
+                fileStreamWriter.WriteLine(FormatString("Destination hash:", file.Hashes.TryGetValue(HashOrigin.VerificationDestinationHash, out HashValue dvalue) ? GetFormattedHash(dvalue.Hash) : string.Empty));
             }
 
             fileStreamWriter.WriteLine();  // write a whitespace between items

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace fenlenex.win.Canister.CanisterEngine.Enums
+namespace FenleNex.Win.Canister.CanisterEngine.Enums
 {
   public enum EngineStatus
   {

@@ -2,7 +2,7 @@ using System.ComponentModel;
 using Indexing.Entities;
 using FenleNex.Win.Canister.CanisterEngine.Enums;
 
-namespace fenlenex.win.Canister.CanisterEngine.Interfaces
+namespace FenleNex.Win.Canister.CanisterEngine.Interfaces
 {
   /// <summary>
   /// Defines the contract for a node within the Canister engine, encapsulating properties for

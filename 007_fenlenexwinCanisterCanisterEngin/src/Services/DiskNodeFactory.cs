@@ -106,7 +106,7 @@ namespace FenleNex.Win.Canister.CanisterEngine.Services
             try
             {
                 var driveInfo = new DriveInfo(firstPath[..2]);
-                var node = new DiskNode(driveInfo, paths, mapped: false);
+                var node = new DiskNode(driveInfo, paths, mappedByCanister: false);
                 
                 Logger.Debug($"Created DiskNode from local path(s): {string.Join(", ", paths)}");
                 return DiskNodeCreationResult.Succeeded(node, networkDriveMapped: false);
@@ -147,7 +147,7 @@ namespace FenleNex.Win.Canister.CanisterEngine.Services
                 var mappedPaths = paths.Select(p => ConvertUncToMappedPath(p, uncRoot, driveLetter)).ToArray();
                 var driveInfo = new DriveInfo(driveLetter);
 
-                var node = new DiskNode(driveInfo, mappedPaths, mapped: true);
+                var node = new DiskNode(driveInfo, mappedPaths, mappedByCanister: true);
                 
                 Logger.Debug($"Created DiskNode from UNC path(s), mapped to {driveLetter}: {string.Join(", ", paths)}");
                 return DiskNodeCreationResult.Succeeded(node, networkDriveMapped: true, mappedDriveLetter: driveLetter);

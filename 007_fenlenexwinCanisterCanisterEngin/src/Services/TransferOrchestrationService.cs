@@ -3,7 +3,7 @@ using FenleNex.Win.Canister.CanisterEngine.Entities;
 using FenleNex.Win.Canister.CanisterEngine.Enums;
 using FenleNex.Win.Canister.Utilities.CanisterSettings;
 using System.Text.Json;
-using fenlenex.win.Canister.CanisterEngine.Interfaces;
+using FenleNex.Win.Canister.CanisterEngine.Interfaces;
 using File = System.IO.File;
 
 namespace FenleNex.Win.Canister.CanisterEngine.Services;
@@ -117,7 +117,7 @@ public class TransferOrchestrationService : ITransferOrchestrationService
          }
 
          // Create disk node from sources (multiple paths supported)
-         DiskNodeCreationResult diskResult = DiskNodeFactory.CreateFromPaths(sources, integrityCheck: true);
+         DiskNodeCreationResult diskResult = DiskNodeFactory.CreateFromPaths(sources, mapNetworkDrives: true);
          
          if (!diskResult.Success)
          {
@@ -288,7 +288,7 @@ public class TransferOrchestrationService : ITransferOrchestrationService
          CanEngineProvider.Instance.SetSource(sourceLtoNode);
 
          // Create disk node for destination
-         DiskNodeCreationResult diskResult = DiskNodeFactory.CreateFromPaths([normalizedDestinationPath], integrityCheck: true);
+         DiskNodeCreationResult diskResult = DiskNodeFactory.CreateFromPaths([normalizedDestinationPath], mapNetworkDrives: true);
          
          if (!diskResult.Success)
          {

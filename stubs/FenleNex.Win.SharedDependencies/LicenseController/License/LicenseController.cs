@@ -22,4 +22,12 @@ public class LicenseInformation
     public string ProductKey => null;
 
     public bool Pro => false;
+
+    public bool LicenseActive => false;
+
+    public string LicenseTypeDescription => "Canister (no licence)";
+
+    public string FirstName => string.Empty;
+
+    public string LastName => string.Empty;
 }

@@ -5,7 +5,7 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Enums;
 
 public static class EnumHelper
 {
-    public static string GetEnumDescription(Enum value)
+    public static string GetEnumDescription(this Enum value)
     {
         var field = value.GetType().GetField(value.ToString());
         var attribute = field == null ? null : (DescriptionAttribute)Attribute.GetCustomAttribute(field, typeof(DescriptionAttribute));

@@ -3,6 +3,6 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Formatting;
 
 public static class VersionFormatting
 {
-    public static string ToFriendlyString(this Version version, bool includeRevision) =>
+    public static string ToFriendlyString(this Version version, bool includeRevision = false) =>
         includeRevision ? version.ToString(4) : version.ToString(3);
 }
