@@ -1,0 +1,287 @@
+using System.IO.Hashing;
+using System.Text;
+using FenleNex.Win.Canister.CanisterEngine;
+using FenleNex.Win.Canister.CanisterEngine.Entities;
+using FenleNex.Win.Canister.CanisterEngine.Entities.Filter;
+using FenleNex.Win.Canister.CanisterEngine.Enums;
+using FenleNex.Win.Canister.CanisterEngine.Interfaces;
+using FenleNex.Win.Canister.CanisterEngine.Services;
+using FenleNex.Win.Canister.HardwareInterface;
+using FenleNex.Win.Canister.HardwareInterface.Entities;
+using FenleNex.Win.Canister.HardwareInterface.Enums;
+using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
+using FenleNex.Win.SharedDependencies.Utilities.Settings;
+using Xunit;
+
+namespace Canister.Tests;
+
+public class EngineTests
+{
+    private static readonly FakeCliTool Cli = new();
+
+    static EngineTests()
+    {
+        // LTFS counts as installed and answers through the fake tool; no drive is listed.
+        RegistrySettings.Instance.SetValue("LtfsPath", TestAppData.NewFolder());
+        DeviceCommunicationProvider.Instance.DemoModeActive = false;
+        DeviceCommunicationProvider.Instance.CliTool = Cli;
+    }
+
+    [Fact]
+    public async Task ArchiveCopiesAndVerifiesLogsHashesFiltersAndSkipsDuplicatesOnTheNextRun()
+    {
+        var source = MakeFolder(("a.txt", "alpha"), ("b.txt", "bravo"), ("c.tmp", "scratch"));
+        var destination = TestAppData.NewFolder();
+        RegistrySettings.Instance.SetValue("Verification", "XXHash");
+        RegistrySettings.Instance.SetValue("FilterRules", ".tmp".ToFilterRules(FileFilterType.EXCLUDE).FilterRulesToJson());
+        try
+        {
+            var first = await ArchiveThroughEngineAsync(source, destination);
+            Assert.Equal(CanisterTransferStatus.SUCCEEDED, first.CanisterTransferStatus);
+            var copied = Path.Combine(destination, Path.GetFileName(source));
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(copied, "a.txt")));
+            Assert.False(File.Exists(Path.Combine(copied, "c.tmp")));
+            var log = File.ReadAllText(first.TransferLogFile);
+            Assert.Contains(XxHash("alpha"), log);
+            Assert.Contains(XxHash("bravo"), log);
+            Assert.Contains("-- Filtered out items (due to settings) --", log);
+            Assert.Contains(StatusLine("Success"), log);
+
+            File.WriteAllText(Path.Combine(source, "d.txt"), "delta");
+            var second = await ArchiveThroughEngineAsync(source, destination);
+            Assert.Equal((1, 2, 1), (second.CopyCounter, second.DuplicateCounter, second.FilteredCounter));
+            Assert.Equal("delta", File.ReadAllText(Path.Combine(copied, "d.txt")));
+            Assert.Contains("-- Skipped items (already on destination) --", File.ReadAllText(second.TransferLogFile));
+        }
+        finally
+        {
+            RegistrySettings.Instance.SetValue<string>("Verification", null);
+            RegistrySettings.Instance.SetValue<string>("FilterRules", null);
+        }
+    }
+
+    [Fact]
+    public async Task FileChangedBetweenCopyAndVerificationFailsAndEndsWithWarnings()
+    {
+        var source = MakeFolder(("a.txt", "alpha"));
+        var transfer = await NewTransferAsync(source, TestAppData.NewFolder(), TransferType.ARCHIVE);
+        transfer.WriteProgress = new Hook(_ => File.WriteAllText(Path.Combine(source, "a.txt"), "ALPHA"));
+
+        await transfer.ExecuteAsync();
+
+        Assert.Equal(CanisterTransferStatus.COMPLETED_WITH_WARNINGS, transfer.CanisterTransferStatus);
+        Assert.Equal(0, transfer.CopyCounter);
+        var log = File.ReadAllText(transfer.TransferLogFile);
+        Assert.Contains("-- Failed items --", log);
+        Assert.Contains("The source file changed after it was copied.", log);
+        Assert.Contains(StatusLine("Warnings"), log);
+    }
+
+    [Fact]
+    public async Task RetrieveOfASelectionBringsOnlyTheSelectedFiles()
+    {
+        var source = MakeFolder(("a.txt", "alpha"), ("b.txt", "bravo"), ("c.txt", "charlie"));
+        var destination = TestAppData.NewFolder();
+        var transfer = await NewTransferAsync(source, destination, TransferType.RETRIEVE,
+            Path.Combine(source, "a.txt"), Path.Combine(source, "c.txt"));
+
+        await transfer.ExecuteAsync();
+
+        Assert.Equal(CanisterTransferStatus.SUCCEEDED, transfer.CanisterTransferStatus);
+        var arrived = Directory.GetFiles(destination, "*", SearchOption.AllDirectories).Select(Path.GetFileName);
+        Assert.Equal(new[] { "a.txt", "c.txt" }, arrived.Order());
+    }
+
+    [Fact]
+    public async Task CancelDuringATransferEndsItCanceled()
+    {
+        var source = MakeFolder(("a.txt", "alpha"));
+        var destination = TestAppData.NewFolder();
+        var transfer = await NewTransferAsync(source, destination, TransferType.ARCHIVE);
+        transfer.WriteProgress = new Hook(_ => transfer.Cancel());
+
+        await transfer.ExecuteAsync();
+
+        Assert.Equal(CanisterTransferStatus.CANCELED, transfer.CanisterTransferStatus);
+        Assert.True(transfer.Canceled);
+        Assert.Empty(Directory.GetFiles(destination, "*", SearchOption.AllDirectories));
+        Assert.Contains(StatusLine("Canceled"), File.ReadAllText(transfer.TransferLogFile));
+    }
+
+    [Fact]
+    public async Task OrchestrationListsNoTapesAndRefusesArchiveAndRetrieveWithoutALicence()
+    {
+        var service = TransferOrchestrationService.Instance;
+
+        var tapes = await service.GetTapesAsync();
+        Assert.True(tapes.Success);
+        Assert.Equal(0, tapes.TapeCount);
+        Assert.Equal("[]", File.ReadAllText(tapes.OutputFilePath));
+
+        // The licence is checked first, so missing sources, tapes and paths meet the same refusal.
+        var folder = MakeFolder(("a.txt", "alpha"));
+        var results = new[]
+        {
+            await service.AddArchiveAsync(new[] { folder }, null, null),
+            await service.AddArchiveAsync(null, null, null),
+            await service.AddRetrieveAsync(new[] { "a.txt" }, "TAPE01", folder),
+            await service.AddRetrieveAsync(null, "", ""),
+        };
+        Assert.All(results, result =>
+        {
+            Assert.False(result.Success);
+            Assert.Equal("Pro license required for transfer operations", result.ErrorMessage);
+        });
+    }
+
+    [Fact]
+    public async Task TapeOperationsReachLtfsAndEraseSucceedsOnlyOnTheFormattedAnswer()
+    {
+        DeviceCommunicationProvider.Instance.CliTool = Cli;
+        var node = new LtoNode(new LtoDrive("E", "0.0.24.0", "ABC123", LtoDriveStatus.LTFS_MEDIA));
+
+        await node.EjectAsync();
+        await node.RepairAsync();
+        Assert.Contains(Cli.Calls, call => call.EndsWith("LtfsCmdEject E"));
+        Assert.Contains(Cli.Calls, call => call.EndsWith("LtfsCmdCheck E"));
+
+        Cli.FormatAnswer = "The medium has been formatted as a LTFS medium.\r\nLTFS15024I Medium formatted successfully.";
+        Assert.True(await node.EraseAsync("Archive01", "ABC123"));
+        Assert.Contains(Cli.Calls, call => call.Contains("LtfsCmdFormat E /S:ABC123 /N:Archive01"));
+
+        Cli.FormatAnswer = "LTFS15047E Medium format failed.";
+        Assert.False(await node.EraseAsync("Archive01", "ABC123"));
+    }
+
+    [Fact]
+    public void TapeCapacityHonoursTheForcedMaximumAndTheReservedIndexPercentage()
+    {
+        try
+        {
+            Assert.Equal(5, TapeCapacity.GetReservedIndexPercentage());
+            RegistrySettings.Instance.SetValue("ReservedTapeIndexPercentage", "2.5");
+            Assert.Equal(2.5, TapeCapacity.GetReservedIndexPercentage());
+            RegistrySettings.Instance.SetValue("ReservedTapeIndexPercentage", "many");
+            Assert.Equal(5, TapeCapacity.GetReservedIndexPercentage());
+
+            // A maximum below what is already written leaves no room, never less than none.
+            RegistrySettings.Instance.SetValue("ForcedSpanningMaximumTapeSize", "1");
+            Assert.Equal(0, TapeCapacity.GetUsableFreeSpace(new DriveInfo(Path.GetPathRoot(TestAppData.Root)!)));
+        }
+        finally
+        {
+            RegistrySettings.Instance.SetValue<string>("ReservedTapeIndexPercentage", null);
+            RegistrySettings.Instance.SetValue<string>("ForcedSpanningMaximumTapeSize", null);
+        }
+    }
+
+    [Fact]
+    public void SpeedUsesTheLastFiveSecondsAndEstimatesTheRest()
+    {
+        var speed = new Speed(200_000);
+        Assert.Equal(-1, speed.ExpectedTimeRemaining.TotalSeconds);
+
+        speed.UpdateSpeed(new ByteProgress("a", 0, 0));
+        speed.UpdateSpeed(new ByteProgress("a", 1_000, 1_000));
+        speed.UpdateSpeed(new ByteProgress("a", 100_000, 10_000));
+
+        Assert.Equal(11_000, speed.Currentspeed);
+        Assert.Equal(10_000, speed.AverageSpeed);
+        Assert.Equal(TimeSpan.FromSeconds(9), speed.ExpectedTimeRemaining);
+    }
+
+    [Fact]
+    public void FilterRulesExcludeOrIncludeByExtensionAndSurviveTheirJson()
+    {
+        var folder = MakeFolder(("a.jpg", "1"), ("b.tmp", "2"));
+        IFileSystemInformation jpg = new FileInformation(Path.Combine(folder, "a.jpg"));
+        IFileSystemInformation tmp = new FileInformation(Path.Combine(folder, "b.tmp"));
+
+        var exclude = "tmp; .BAK".ToFilterRules(FileFilterType.EXCLUDE).FilterRulesToJson().JsonToFilterRules();
+        Assert.Equal(".tmp; .bak", exclude.ToExtensionsString());
+        Assert.True(exclude.Pass(jpg));
+        Assert.False(exclude.Pass(tmp));
+
+        var include = ".jpg".ToFilterRules(FileFilterType.INCLUDE);
+        Assert.Equal(FileFilterType.INCLUDE, include.ToFileFilterType());
+        Assert.True(include.Pass(jpg));
+        Assert.False(include.Pass(tmp));
+        Assert.True(Array.Empty<IFilterRule>().Pass(tmp));
+    }
+
+    private static string MakeFolder(params (string Name, string Content)[] files)
+    {
+        var folder = Path.Combine(TestAppData.NewFolder(), "src");
+        Directory.CreateDirectory(folder);
+        foreach (var (name, content) in files)
+        {
+            File.WriteAllText(Path.Combine(folder, name), content);
+        }
+
+        return folder;
+    }
+
+    private static string StatusLine(string status) => "Status:".PadRight(25) + status;
+
+    private static string XxHash(string content) =>
+        Convert.ToHexString(XxHash64.Hash(Encoding.UTF8.GetBytes(content))).ToLowerInvariant();
+
+    private static async Task<DiskNode> IndexedDiskNodeAsync(params string[] paths)
+    {
+        var node = new DiskNode(new DriveInfo(Path.GetPathRoot(paths[0])!), paths);
+        await node.CreateIndexRootAsync();
+        return node;
+    }
+
+    private static async Task<Transfer> NewTransferAsync(string source, string destination, TransferType type,
+        params string[] selection)
+    {
+        var sourceNode = new SourceNode(await IndexedDiskNodeAsync(selection.Length > 0 ? selection : new[] { source }));
+        var destinationNode = new DestinationNode(await IndexedDiskNodeAsync(destination));
+        await sourceNode.CopyIndexRootAsync();
+        await destinationNode.CopyIndexRootAsync();
+        return new Transfer(Guid.NewGuid(), sourceNode, destinationNode, type, new TransferSettings(type));
+    }
+
+    private static async Task<Transfer> ArchiveThroughEngineAsync(string source, string destination)
+    {
+        var engine = CanEngineProvider.Instance;
+        engine.SetSource(await IndexedDiskNodeAsync(source));
+        engine.SetDestinationNodes(new INode[] { await IndexedDiskNodeAsync(destination) });
+        await engine.CreateTransfers(TransferType.ARCHIVE);
+
+        var transfer = (Transfer)engine.Transfers.Last();
+        for (var waited = 0; transfer.IsRunning() || transfer.CanisterTransferStatus == CanisterTransferStatus.QUEUED; waited += 50)
+        {
+            Assert.True(waited < 30_000, "The transfer did not finish");
+            await Task.Delay(50);
+        }
+
+        return transfer;
+    }
+
+    /// <summary>Runs its action on every progress report, at once and on the reporting thread.</summary>
+    private class Hook(Action<ByteProgress> action) : IProgress<ByteProgress>
+    {
+        public void Report(ByteProgress value) => action(value);
+    }
+
+    /// <summary>Answers LTFS's commands: no drives, the format answer set, nothing for the rest.</summary>
+    private class FakeCliTool : ICliTool
+    {
+        public List<string> Calls { get; } = new();
+        public string FormatAnswer { get; set; } = string.Empty;
+
+        public string Run(string executable) => Run(executable, string.Empty);
+
+        public string Run(string executable, string args)
+        {
+            lock (Calls)
+            {
+                Calls.Add($"{executable} {args}".TrimEnd());
+            }
+
+            return executable.EndsWith("LtfsCmdFormat") ? FormatAnswer : string.Empty;
+        }
+    }
+}
