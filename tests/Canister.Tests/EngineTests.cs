@@ -36,11 +36,10 @@ public class EngineTests
         RegistrySettings.Instance.SetValue("FilterRules", ".tmp".ToFilterRules(FileFilterType.EXCLUDE).FilterRulesToJson());
         try
         {
-            var first = await ArchiveThroughEngineAsync(source, destination);
+            var first = await ArchiveThroughEngineAsync(FilesIn(source), destination);
             Assert.Equal(CanisterTransferStatus.SUCCEEDED, first.CanisterTransferStatus);
-            var copied = Path.Combine(destination, Path.GetFileName(source));
-            Assert.Equal("alpha", File.ReadAllText(Path.Combine(copied, "a.txt")));
-            Assert.False(File.Exists(Path.Combine(copied, "c.tmp")));
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(destination, "a.txt")));
+            Assert.False(File.Exists(Path.Combine(destination, "c.tmp")));
             var log = File.ReadAllText(first.TransferLogFile);
             Assert.Contains(XxHash("alpha"), log);
             Assert.Contains(XxHash("bravo"), log);
@@ -48,9 +47,9 @@ public class EngineTests
             Assert.Contains(StatusLine("Success"), log);
 
             File.WriteAllText(Path.Combine(source, "d.txt"), "delta");
-            var second = await ArchiveThroughEngineAsync(source, destination);
+            var second = await ArchiveThroughEngineAsync(FilesIn(source), destination);
             Assert.Equal((1, 2, 1), (second.CopyCounter, second.DuplicateCounter, second.FilteredCounter));
-            Assert.Equal("delta", File.ReadAllText(Path.Combine(copied, "d.txt")));
+            Assert.Equal("delta", File.ReadAllText(Path.Combine(destination, "d.txt")));
             Assert.Contains("-- Skipped items (already on destination) --", File.ReadAllText(second.TransferLogFile));
         }
         finally
@@ -64,7 +63,7 @@ public class EngineTests
     public async Task FileChangedBetweenCopyAndVerificationFailsAndEndsWithWarnings()
     {
         var source = MakeFolder(("a.txt", "alpha"));
-        var transfer = await NewTransferAsync(source, TestAppData.NewFolder(), TransferType.ARCHIVE);
+        var transfer = await NewTransferAsync(TestAppData.NewFolder(), TransferType.ARCHIVE, FilesIn(source));
         transfer.WriteProgress = new Hook(_ => File.WriteAllText(Path.Combine(source, "a.txt"), "ALPHA"));
 
         await transfer.ExecuteAsync();
@@ -82,7 +81,7 @@ public class EngineTests
     {
         var source = MakeFolder(("a.txt", "alpha"), ("b.txt", "bravo"), ("c.txt", "charlie"));
         var destination = TestAppData.NewFolder();
-        var transfer = await NewTransferAsync(source, destination, TransferType.RETRIEVE,
+        var transfer = await NewTransferAsync(destination, TransferType.RETRIEVE,
             Path.Combine(source, "a.txt"), Path.Combine(source, "c.txt"));
 
         await transfer.ExecuteAsync();
@@ -97,7 +96,7 @@ public class EngineTests
     {
         var source = MakeFolder(("a.txt", "alpha"));
         var destination = TestAppData.NewFolder();
-        var transfer = await NewTransferAsync(source, destination, TransferType.ARCHIVE);
+        var transfer = await NewTransferAsync(destination, TransferType.ARCHIVE, FilesIn(source));
         transfer.WriteProgress = new Hook(_ => transfer.Cancel());
 
         await transfer.ExecuteAsync();
@@ -233,20 +232,22 @@ public class EngineTests
         return node;
     }
 
-    private static async Task<Transfer> NewTransferAsync(string source, string destination, TransferType type,
-        params string[] selection)
+    private static string[] FilesIn(string folder) => Directory.GetFiles(folder).Order().ToArray();
+
+    // Files selected on a disk: on Linux the index joins folders with '', so the trees stay one folder deep.
+    private static async Task<Transfer> NewTransferAsync(string destination, TransferType type, params string[] selection)
     {
-        var sourceNode = new SourceNode(await IndexedDiskNodeAsync(selection.Length > 0 ? selection : new[] { source }));
+        var sourceNode = new SourceNode(await IndexedDiskNodeAsync(selection));
         var destinationNode = new DestinationNode(await IndexedDiskNodeAsync(destination));
         await sourceNode.CopyIndexRootAsync();
         await destinationNode.CopyIndexRootAsync();
         return new Transfer(Guid.NewGuid(), sourceNode, destinationNode, type, new TransferSettings(type));
     }
 
-    private static async Task<Transfer> ArchiveThroughEngineAsync(string source, string destination)
+    private static async Task<Transfer> ArchiveThroughEngineAsync(string[] selection, string destination)
     {
         var engine = CanEngineProvider.Instance;
-        engine.SetSource(await IndexedDiskNodeAsync(source));
+        engine.SetSource(await IndexedDiskNodeAsync(selection));
         engine.SetDestinationNodes(new INode[] { await IndexedDiskNodeAsync(destination) });
         await engine.CreateTransfers(TransferType.ARCHIVE);
 

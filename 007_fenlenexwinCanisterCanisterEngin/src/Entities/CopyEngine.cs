@@ -115,7 +115,7 @@ public class CopyEngine : ICopyEngine
         foreach (var file in FilesToTransfer())
         {
             token.ThrowIfCancellationRequested();
-            HandleFile(file, file.FullPath, GetDestinationPath(file), token);
+            HandleFile(file, GetSourcePath(file), GetDestinationPath(file), token);
         }
     }
 
@@ -138,6 +138,9 @@ public class CopyEngine : ICopyEngine
             }
         }
     }
+
+    /// <summary>Where the file is read: its FullPath, joined with the platform's separator.</summary>
+    protected string GetSourcePath(IndexFile file) => Path.Join(_indexRoot.GetPath(), file.RelativePath);
 
     protected string GetDestinationPath(IndexFile file) => Path.Join(_transfer.FinalDestinationRoot, file.RelativePath);
 

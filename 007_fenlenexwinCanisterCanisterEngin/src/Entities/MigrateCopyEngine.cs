@@ -46,7 +46,7 @@ public class MigrateCopyEngine : CopyEngine
                 yield return new MigrateFolderData(Path.GetDirectoryName(destinationPath), (IndexDirectory)folder);
             }
 
-            yield return new MigrateFileData(file.FullPath, destinationPath, file);
+            yield return new MigrateFileData(GetSourcePath(file), destinationPath, file);
         }
     }
 }

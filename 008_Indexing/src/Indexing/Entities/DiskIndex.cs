@@ -21,7 +21,8 @@ public class DiskIndex : DiskIndexDirectory, ICanisterIndexRoot
     public DiskIndex(string commonPath, string[] paths)
     {
         Name = commonPath;
-        _paths = paths;
+        // A selection of just the common path (a single folder) is the whole common path.
+        _paths = paths?.Length == 1 && Path.TrimEndingDirectorySeparator(paths[0]) == commonPath ? null : paths;
         Size = -1;
         SelectionState = SelectionState.Checked;
     }

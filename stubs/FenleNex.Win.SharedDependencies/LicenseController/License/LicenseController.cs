@@ -23,8 +23,6 @@ public class LicenseInformation
 
     public bool Pro => false;
 
-    public bool LicenseActive => false;
-
     public string LicenseTypeDescription => "Canister (no licence)";
 
     public string FirstName => string.Empty;
