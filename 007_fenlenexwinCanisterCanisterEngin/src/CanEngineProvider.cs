@@ -9,6 +9,7 @@ using FenleNex.Win.Canister.HardwareInterface;
 using FenleNex.Win.Canister.HardwareInterface.Enums;
 using FenleNex.Win.Canister.HardwareInterface.Interfaces;
 using FenleNex.Win.SharedDependencies.Connect;
+using FenleNex.Win.SharedDependencies.Utilities.Collection;
 using FenleNex.Win.SharedDependencies.Utilities.Enums;
 using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
 using log4net;
@@ -25,7 +26,7 @@ public class CanEngineProvider : ICanEngineProvider
 
     // How long WaitForTapeLoadEvent waits for LTFS to finish loading a tape, and how often it looks.
     private static readonly TimeSpan TapeLoadTimeout = TimeSpan.FromMinutes(5);
-    private static readonly TimeSpan TapeLoadPollInterval = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan TapeLoadPollInterval = TimeSpan.FromSeconds(2);
 
     private static CanEngineProvider s_instance;
 
@@ -168,8 +169,8 @@ public class CanEngineProvider : ICanEngineProvider
     }
 
     /// <summary>
-    /// Blocks until LTFS has loaded the tape at the drive letter: until the drive is ready, or until the
-    /// drive reports a state in which no load goes on, or for <see cref="TapeLoadTimeout"/> at most.
+    /// Blocks until LTFS has loaded the tape at the drive letter: until the drive is ready, until its drive
+    /// reports that no tape is being loaded (no tape, or one LTFS cannot use), or for <see cref="TapeLoadTimeout"/> at most.
     /// </summary>
     public void WaitForTapeLoadEvent(DriveInfo driveInfo)
     {
@@ -182,16 +183,15 @@ public class CanEngineProvider : ICanEngineProvider
         var deadline = DateTime.UtcNow + TapeLoadTimeout;
         while (!driveInfo.IsReady && DateTime.UtcNow < deadline)
         {
-            var ltoDrive = DeviceCommunicationApi.LtoDrives.ToList()
-                .FirstOrDefault(drive => string.Equals(drive.AssignedDriveLetter, driveLetter, StringComparison.OrdinalIgnoreCase));
-            if (ltoDrive != null && !ltoDrive.LtoDriveStatus.Equals(LtoDriveStatus.MEDIA_NOT_READY) &&
-                !ltoDrive.LtoDriveStatus.Equals(LtoDriveStatus.LTFS_MEDIA))
+            Thread.Sleep(TapeLoadPollInterval);
+            var ltoDrive = DeviceCommunicationApi.GetLtoDrives().ToList().FirstOrDefault(drive =>
+                string.Equals(drive.AssignedDriveLetter, driveLetter, StringComparison.OrdinalIgnoreCase));
+            if (ltoDrive != null && ltoDrive.LtoDriveStatus.In(LtoDriveStatus.NO_MEDIA, LtoDriveStatus.NO_LTFS_MEDIA,
+                    LtoDriveStatus.LTFS_UNFORMATTED, LtoDriveStatus.LTFS_INCONSISTENT))
             {
                 Logger.Debug($"No tape load at {driveLetter}: {ltoDrive.LtoDriveStatus.GetEnumDescription()}");
                 return;
             }
-
-            Thread.Sleep(TapeLoadPollInterval);
         }
     }
 

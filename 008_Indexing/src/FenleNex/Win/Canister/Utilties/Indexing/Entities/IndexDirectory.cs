@@ -177,6 +177,7 @@ public class IndexDirectory : IndexDirectoryBase, INotifyPropertyChanged
 
     public IndexFile Find(string path)
     {
+        IndexIterator.Load(this);
         var lastSection = Path.GetFileName(path);
 
         if (lastSection == path)
