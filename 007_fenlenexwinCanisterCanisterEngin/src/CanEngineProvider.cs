@@ -101,6 +101,11 @@ public class CanEngineProvider : ICanEngineProvider
     {
         DeviceCommunicationApi.PnPWrappers.CollectionChanged += PnPWrappers_CollectionChanged;
         DeviceCommunicationApi.LtoDrives.CollectionChanged += LtoDrives_CollectionChanged;
+        foreach (var ltoDrive in DeviceCommunicationApi.LtoDrives.ToList())
+        {
+            AddLtoNode(ltoDrive);
+        }
+
         DeviceCommunicationApi.GetPnPWrappers();
         DeviceCommunicationApi.StartLtoDriveWatcher();
         // Fills LtoDrives; the handler above adds a node per drive.
@@ -128,9 +133,11 @@ public class CanEngineProvider : ICanEngineProvider
 
     private void LtoDrives_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
     {
-        if (e.Action == NotifyCollectionChangedAction.Add)
+        if (e.Action == NotifyCollectionChangedAction.Reset)
         {
-            foreach (ILtoDrive ltoDrive in e.NewItems)
+            var drives = DeviceCommunicationApi.LtoDrives.ToList();
+            RemoveLtoNodes(LtoNodes.Where(node => !drives.Contains(node.LtoDrive)).ToList());
+            foreach (var ltoDrive in drives.Where(drive => LtoNodes.All(node => !node.LtoDrive.Equals(drive))))
             {
                 AddLtoNode(ltoDrive);
             }
@@ -138,24 +145,37 @@ public class CanEngineProvider : ICanEngineProvider
             return;
         }
 
-        var drives = DeviceCommunicationApi.LtoDrives.ToList();
-        foreach (var ltoNode in LtoNodes.Where(node => !drives.Contains(node.LtoDrive)).ToList())
+        if (e.OldItems != null)
         {
-            Logger.Info($"LTO drive removed: {ltoNode.LtoDrive}");
-            ltoNode.CancelIndexing();
-            LtoNodes.Remove(ltoNode);
+            RemoveLtoNodes(LtoNodes.Where(node => e.OldItems.Contains(node.LtoDrive)).ToList());
         }
 
-        foreach (var ltoDrive in drives.Where(drive => LtoNodes.All(node => !node.LtoDrive.Equals(drive))))
+        foreach (ILtoDrive ltoDrive in e.NewItems ?? Array.Empty<ILtoDrive>())
         {
             AddLtoNode(ltoDrive);
         }
     }
 
+    private void RemoveLtoNodes(List<LtoNode> ltoNodes)
+    {
+        foreach (var ltoNode in ltoNodes)
+        {
+            Logger.Info($"LTO drive removed: {ltoNode.LtoDrive}");
+            ltoNode.CancelIndexing();
+            LtoNodes.Remove(ltoNode);
+        }
+    }
+
+    /// <summary>Adds a node for the drive, unless the drive is gone when its node has read it; mounts a drive without a letter.</summary>
     private void AddLtoNode(ILtoDrive ltoDrive)
     {
-        Logger.Info($"LTO drive added: {ltoDrive}");
         var ltoNode = new LtoNode(ltoDrive);
+        if (!DeviceCommunicationApi.LtoDrives.Contains(ltoDrive))
+        {
+            return;
+        }
+
+        Logger.Info($"LTO drive added: {ltoDrive}");
         LtoNodes.Add(ltoNode);
         if (string.IsNullOrEmpty(ltoDrive.AssignedDriveLetter))
         {

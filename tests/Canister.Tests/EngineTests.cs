@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.IO.Hashing;
 using System.Text;
 using FenleNex.Win.Canister.CanisterEngine;
@@ -25,7 +26,16 @@ public class EngineTests
         RegistrySettings.Instance.SetValue("LtfsPath", TestAppData.NewFolder());
         DeviceCommunicationProvider.Instance.DemoModeActive = false;
         DeviceCommunicationProvider.Instance.CliTool = Cli;
+
+        // The engine follows the drives of the one hardware layer of this process; other tests list
+        // drives of their own there, so the engine stops following once it has started.
+        var engine = CanEngineProvider.Instance;
+        DeviceCommunicationProvider.Instance.LtoDrives.CollectionChanged -= Handler(engine, "LtoDrives_CollectionChanged");
+        DeviceCommunicationProvider.Instance.PnPWrappers.CollectionChanged -= Handler(engine, "PnPWrappers_CollectionChanged");
     }
+
+    private static NotifyCollectionChangedEventHandler Handler(object target, string method) =>
+        (NotifyCollectionChangedEventHandler)Delegate.CreateDelegate(typeof(NotifyCollectionChangedEventHandler), target, method);
 
     [Fact]
     public async Task ArchiveCopiesAndVerifiesLogsHashesFiltersAndSkipsDuplicatesOnTheNextRun()
