@@ -1,15 +1,21 @@
 using System;
+using System.Threading.Tasks;
 using System.Windows;
 using CanisterUI.Helpers;
 using CanisterUI.Helpers.CanisterManifest;
+using CanisterUI.Helpers.FirmwareUpdates;
+using FenleNex.Win.Canister.CanisterEngine;
+using FenleNex.Win.Canister.HardwareInterface;
+using FenleNex.Win.Canister.Utilities;
 using FenleNex.Win.SharedDependencies.Utilities.Settings;
 using Sentry;
 
 namespace CanisterUI
 {
     /// <summary>
-    /// Starts Canister: logging, Sentry with the session log attached, the dependency manifest
-    /// that the preflight checks read, then the main window, which starts at the preflight checks.
+    /// Starts Canister: logging, Sentry with the session log attached, demo mode from the
+    /// settings, the engine, the dependency manifest and firmware versions that the preflight
+    /// checks read, then the main window, which starts at the preflight checks.
     /// </summary>
     public partial class App : Application
     {
@@ -30,7 +36,11 @@ namespace CanisterUI
             SentrySdk.ConfigureScope(scope => scope.AddAttachment(
                 new Sentry.SentryAttachment(AttachmentType.Default, new SentryAttachment(), "Session.log", "text/plain")));
 
-            await ManifestProvider.Instance.InitializeManifestAsync();
+            DeviceCommunicationProvider.Instance.DemoModeActive = RegistrySettings.Instance.GetValue<bool>(RegistryKeys.DemoMode);
+            // The engine lists the drives and starts watching for new ones on its first use.
+            _ = CanEngineProvider.Instance;
+
+            await Task.WhenAll(ManifestProvider.Instance.InitializeManifestAsync(), FirmwareUpdatesProvider.Instance.GetUpdatesAsync());
 
             MainWindow = new MainWindow();
             MainWindow.Show();

@@ -1,21 +1,27 @@
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Navigation;
 using CanisterUI.Commands.TSFWindow;
 using CanisterUI.Helpers;
 using CanisterUI.Pages;
+using FenleNex.Win.Canister.Utilities.CanisterSettings;
+using FenleNex.Win.Canister.Utilities.Resources.Types;
 
 namespace CanisterUI
 {
     /// <summary>
-    /// The main window: a custom title bar with the window commands and system menu, the page host
-    /// and the navigation bar, both following NavigationProvider.
+    /// The main window: a custom title bar with the mode control, the window commands and system
+    /// menu, the page host and the navigation bar, both following NavigationProvider.
     /// </summary>
     public partial class MainWindow : Window
     {
         public MainWindow()
         {
             InitializeComponent();
+
+            ModeControl.SelectedIndex = (int)SettingProvider.Instance.CanisterMode;
+            SettingProvider.Instance.PropertyChanged += SettingProvider_PropertyChanged;
 
             DataContext = NavigationProvider.Instance;
             NavigationProvider.Instance.PageChanged += NavigationProvider_PageChanged;
@@ -36,6 +42,23 @@ namespace CanisterUI
             while (PageHost.CanGoBack)
             {
                 PageHost.RemoveBackEntry();
+            }
+        }
+
+        private void ModeControl_SelectionChanged(object sender, Views.Controls.SelectionChangedEventArgs e)
+        {
+            SettingProvider.Instance.CanisterMode = (CanisterMode)e.NewIndex;
+        }
+
+        /// <summary>
+        /// The mode control shows the mode that the setting reads back (Migrate without Pro reads
+        /// as Archive), once its own selection change is over.
+        /// </summary>
+        private void SettingProvider_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(SettingProvider.CanisterMode))
+            {
+                Dispatcher.BeginInvoke(() => ModeControl.SelectedIndex = (int)SettingProvider.Instance.CanisterMode);
             }
         }
 

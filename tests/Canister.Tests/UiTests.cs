@@ -1,4 +1,14 @@
+using System.Reflection;
+using CanisterUI.Helpers;
 using CanisterUI.Helpers.CanisterManifest;
+using CanisterUI.Helpers.FirmwareUpdates;
+using FenleNex.Win.Canister.CanisterEngine;
+using FenleNex.Win.Canister.CanisterEngine.Enums;
+using log4net;
+using log4net.Appender;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Canister.Tests;
@@ -86,5 +96,74 @@ public class ManifestTests
         var requiredVc = new Version(newest.Requires.Visual_Cpp.Version);
         var report = ManifestChecker.CheckEnvironmentWithJson(json, appVersion, true, new Version(rule.Ltfs.Maximum_Version), true, new[] { requiredVc });
         Assert.True(report.IsAllOk);
+    }
+}
+
+public class FirmwareUpdatesTests
+{
+    private const string FirmwareVersions = """
+        {
+          "drive_vendors": [
+            { "vendor_name": "IBM", "drive_variations": [
+              { "drive_generation": 8, "firmware_variations": [
+                { "latest_firmware_version": "HB82", "height": "half" },
+                { "latest_firmware_version": "HB83", "height": "Full" } ] } ] } ],
+          "firmware_exceptions": [ "HB7X" ]
+        }
+        """;
+
+    [Fact]
+    public void UpdateIsOfferedWhenTheFirmwareIsNotTheLatestForTheDrivesVendorGenerationAndHeight()
+    {
+        // GetUpdatesAsync downloads the versions file into this field.
+        var provider = FirmwareUpdatesProvider.Instance;
+        typeof(FirmwareUpdatesProvider).GetField("_firmwareVersions", BindingFlags.NonPublic | BindingFlags.Instance)
+            .SetValue(provider, JsonConvert.DeserializeObject<FirmwareVersions>(FirmwareVersions));
+
+        Assert.True(provider.UpdateAvailable("ibm", 8, DriveHeightType.HALF, "HB81", out var latest));
+        Assert.Equal("HB82", latest);
+        Assert.True(provider.UpdateAvailable("IBM", 8, DriveHeightType.FULL, "HB82", out latest));
+        Assert.Equal("HB83", latest);
+
+        Assert.False(provider.UpdateAvailable("IBM", 8, DriveHeightType.HALF, "hb82", out _));
+        Assert.False(provider.UpdateAvailable("IBM", 8, DriveHeightType.HALF, "HB7X", out _));
+        Assert.False(provider.UpdateAvailable("IBM", 8, DriveHeightType.UKNOWN, "HB81", out _));
+        Assert.False(provider.UpdateAvailable("IBM", 9, DriveHeightType.HALF, "HB81", out _));
+        Assert.False(provider.UpdateAvailable("Quantum", 8, DriveHeightType.HALF, "HB81", out _));
+        Assert.False(provider.UpdateAvailable("IBM", 8, DriveHeightType.HALF, "", out _));
+    }
+}
+
+public class HardwareInfoTests
+{
+    [Fact]
+    public async Task HardwareInfoFilesAreWrittenAndWhatWmiCannotGiveIsLogged()
+    {
+        var folder = Path.Combine(TestAppData.NewFolder(), "Support");
+        var repository = (Hierarchy)LogManager.GetRepository();
+        repository.Configured = true;
+        var root = repository.Root;
+        var appender = new MemoryAppender { Threshold = Level.Error };
+        root.AddAppender(appender);
+        List<string> files;
+        try
+        {
+            files = await CanisterHardwareInfoProvider.CreateHardwareInfoFilesAsync(folder);
+        }
+        finally
+        {
+            root.RemoveAppender(appender);
+        }
+
+        var errors = appender.GetEvents().Select(e => e.RenderedMessage).ToList();
+        Assert.All(files, file => Assert.True(File.Exists(file)));
+        var drives = CanEngineProvider.Instance.TapeDriveInfos.Count;
+        Assert.Contains(drives == 0 ? "No LTO/Tape drives detected" : $"Total drives detected: {drives}",
+            File.ReadAllText(Path.Combine(folder, "LtoDrives.txt")));
+        foreach (var (file, what) in new[] { ("StorageControllers.txt", "storage controllers"), ("USBControllers.txt", "USB controllers"),
+                     ("ThunderboltControllers.txt", "Thunderbolt controllers"), ("NetworkAdapters.txt", "network adapters") })
+        {
+            Assert.True(files.Contains(Path.Combine(folder, file)) || errors.Any(m => m.Contains($"creating {what} file")), file);
+        }
     }
 }

@@ -4,9 +4,15 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows;
 using CanisterUI.Pages;
+using CanisterUI.ViewModels;
+using CanisterUI.Views;
+using DialogComponent;
+using FenleNex.Win.Canister.CanisterEngine.Enums;
+using FenleNex.Win.Canister.CanisterEngine.Services;
 using FenleNex.Win.Canister.Utilities.CanisterSettings;
 using FenleNex.Win.Canister.Utilities.Resources.Types;
 using FenleNex.Win.SharedDependencies.LicenseController.License;
+using Localization.Properties;
 using log4net;
 
 namespace CanisterUI.Helpers
@@ -74,14 +80,14 @@ namespace CanisterUI.Helpers
 
         /// <summary>
         /// The next step of the mode. After the preflight checks the licence decides: without an
-        /// active licence the unlicensed page follows.
+        /// active licence the unlicensed page follows, or the upgrade page when it has expired.
         /// </summary>
         public void NavigateForward()
         {
             var pageType = CurrentPage.PageType;
             if (pageType == ApplicationPage.PREFLIGHTCHECKS && !LicenseController.Instance.LicenseInformation.LicenseActive)
             {
-                Navigate(ApplicationPage.UNLICENSED, Direction.Forward);
+                Navigate(LicenseValidationHelper.IsLicenseExpired() ? ApplicationPage.UPGRADELICENSE : ApplicationPage.UNLICENSED, Direction.Forward);
                 return;
             }
 
@@ -115,6 +121,20 @@ namespace CanisterUI.Helpers
             {
                 NavigateForward();
             }
+        }
+
+        /// <summary>
+        /// Tells that a feature needs Canister Pro and offers the upgrade; with an expired licence
+        /// it tells that instead.
+        /// </summary>
+        public void ShowProFeatureAlert(ProFeature proFeature, bool isExpired)
+        {
+            Logger.Info($"Pro feature {proFeature} asked for, licence expired: {isExpired}");
+            var dialogService = new DialogServiceComponent();
+            var viewModel = new ProFeatureDialogViewModel(Canister.ProFeatureDialogTitle,
+                isExpired ? Canister.ProFeatureDialogExpiredDescription : Canister.ProFeatureDialogDescription,
+                !isExpired, dialogService);
+            dialogService.ShowDialog(new ProFeatureDialog { DataContext = viewModel }, null, Canister.ProFeatureDialogTitle, UIDefines.AppIcon, Application.Current.MainWindow);
         }
 
         private static ApplicationPage[] Steps(CanisterMode canisterMode)

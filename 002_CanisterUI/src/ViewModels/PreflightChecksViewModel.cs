@@ -364,7 +364,7 @@ namespace CanisterUI.ViewModels
         {
             Logger.Info("CPC: Initializing Preflight Checks...");
             // When on this screen we can not write data to the HW. Important that we do not run any backups from TapeMaintenance or Recall Page when on this screen.
-            CanEngineProvider.Instance.EngineStatus = EngineStatus.EngineReady;
+            CanEngineProvider.Instance.EngineStatus = EngineStatus.CPC;
 
             #region ICommands
             InstallVisualCClicked = new RelayCommand(DownloadVisualC);
@@ -607,9 +607,9 @@ namespace CanisterUI.ViewModels
             // Reset manifest report
             _manifestReport = null;
             
-            LtoStatus = CPCStatus.Pending;
-            VisualCStatus = CPCStatus.Pending;
-            LtfsStatus = CPCStatus.Pending;
+            LtoStatus = CPCStatus.INTERMEDIATE;
+            VisualCStatus = CPCStatus.INTERMEDIATE;
+            LtfsStatus = CPCStatus.INTERMEDIATE;
         }
 
         private void UpdateViewModelState()
@@ -617,13 +617,13 @@ namespace CanisterUI.ViewModels
             Logger.Debug("CPC: Starting view model state update");
 
             bool loadingIconVisible = true;
-            CPCStatus ltoStatus = CPCStatus.Pending;
+            CPCStatus ltoStatus = CPCStatus.INTERMEDIATE;
             string ltoStatusText = Localization.Properties.Canister.PreflightChecksLookingForLtoDrives;
-            CPCStatus visualCStatus = CPCStatus.Pending;
+            CPCStatus visualCStatus = CPCStatus.INTERMEDIATE;
             string visualCStatusText = Localization.Properties.Canister.PrefligthChecksLookingForVisualC;
             bool showVcButton = false;
             string vcButtonText = Localization.Properties.Canister.PreflightChecksInstallCapital;
-            CPCStatus ltfsStatus = CPCStatus.Pending;
+            CPCStatus ltfsStatus = CPCStatus.INTERMEDIATE;
             string ltfsStatusText = Localization.Properties.Canister.PreflightChecksLookingForLTFS;
             bool showLtfsButton = false;
             string ltfsButtonText = Localization.Properties.Canister.PreflightChecksInstallCapital;
@@ -651,7 +651,7 @@ namespace CanisterUI.ViewModels
                 firmwareUpdateAvailableText = string.Format(Localization.Properties.Canister.PreflightChecksFirmwareUpdateAvailable, firmwareLatestAvailable);
 
                 ltoStatusText = $"{drive.Vendor} ({drive.GenerationNo}, {drive.Firmware})";
-                ltoStatus = firmwareUpdateAvailable ? CPCStatus.Warning : CPCStatus.Ready;
+                ltoStatus = firmwareUpdateAvailable ? CPCStatus.UPDATEAVAILABLE : CPCStatus.SUCCESS;
 
                 Logger.Debug($"CPC: LTO status set to: {ltoStatus}");
             }
@@ -659,7 +659,7 @@ namespace CanisterUI.ViewModels
             {
                 Logger.Warn("CPC: HP/HPE drive detected - not supported");
                 loadingIconVisible = false;
-                ltoStatus = CPCStatus.Error;
+                ltoStatus = CPCStatus.FAILED;
                 ltoStatusText = Localization.Properties.Canister.PreflightChecksHPDrivesNotSupported;
             }
             else
@@ -683,7 +683,7 @@ namespace CanisterUI.ViewModels
                     case CheckResultType.Missing:
                         Logger.Info("CPC: VC++ is missing");
                         visualCStatusText = Localization.Properties.Canister.PreflightChecksVisualCNotInstalled;
-                        visualCStatus = CPCStatus.Error;
+                        visualCStatus = CPCStatus.FAILED;
                         showVcButton = true;
                         vcButtonText = Localization.Properties.Canister.PreflightChecksInstall;
                         break;
@@ -691,7 +691,7 @@ namespace CanisterUI.ViewModels
                     case CheckResultType.UpgradeRequired:
                         Logger.Info($"CPC: VC++ upgrade required to version {vcppResult.TargetVersion}");
                         visualCStatusText = string.Format(Localization.Properties.Canister.PreflightChecksVisualCVersionRequired, vcppResult.TargetVersion);
-                        visualCStatus = CPCStatus.Error;
+                        visualCStatus = CPCStatus.FAILED;
                         showVcButton = true;
                         vcButtonText = Localization.Properties.Canister.PreflightChecksInstall;
                         break;
@@ -699,7 +699,7 @@ namespace CanisterUI.ViewModels
                     case CheckResultType.UpdateAvailable:
                         Logger.Info($"CPC: VC++ update available to version {vcppResult.TargetVersion}");
                         visualCStatusText = string.Format(Localization.Properties.Canister.PreflightChecksVisualCUpdateAvailable, vcppResult.TargetVersion);
-                        visualCStatus = CPCStatus.Warning;
+                        visualCStatus = CPCStatus.UPDATEAVAILABLE;
                         showVcButton = true;
                         vcButtonText = Localization.Properties.Canister.PreflightChecksUpdate;
                         break;
@@ -707,14 +707,14 @@ namespace CanisterUI.ViewModels
                     case CheckResultType.Ok:
                         Logger.Info($"CPC: VC++ is OK - version {vcppResult.InstalledVersion}");
                         visualCStatusText = Localization.Properties.Canister.PreflightChecksVisualCInstalled;
-                        visualCStatus = CPCStatus.Ready;
+                        visualCStatus = CPCStatus.SUCCESS;
                         showVcButton = false;
                         break;
                         
                     default:
                         Logger.Warn($"CPC: VC++ status is not configured or unknown: {vcppResult.Result}");
                         visualCStatusText = Localization.Properties.Canister.PreflightChecksVisualCUnknow;
-                        visualCStatus = CPCStatus.Pending;
+                        visualCStatus = CPCStatus.INTERMEDIATE;
                         showVcButton = false;
                         break;
                 }
@@ -727,13 +727,13 @@ namespace CanisterUI.ViewModels
                         ltfsStatusText = Localization.Properties.Canister.PreflightChecksIBMLTFSNotInstalled;
                         showLtfsButton = true;
                         ltfsButtonText = Localization.Properties.Canister.PreflightChecksInstall;
-                        ltfsStatus = CPCStatus.Error;
+                        ltfsStatus = CPCStatus.FAILED;
                         break;
                         
                     case CheckResultType.UpgradeRequired:
                         Logger.Info($"CPC: LTFS needs update - {ltfsResult.Result}, target version: {ltfsResult.TargetVersion}");
                         ltfsStatusText = string.Format(Localization.Properties.Canister.PreflightChecksLTFSVersionRequired, ltfsResult.TargetVersion);
-                        ltfsStatus = CPCStatus.Error;
+                        ltfsStatus = CPCStatus.FAILED;
                         showLtfsButton = true;
                         ltfsButtonText = Localization.Properties.Canister.PreflightChecksInstall;
                         break;
@@ -741,7 +741,7 @@ namespace CanisterUI.ViewModels
                     case CheckResultType.DowngradeRequired:
                         Logger.Info($"CPC: LTFS needs downgrade - {ltfsResult.Result}, target version: {ltfsResult.TargetVersion}");
                         ltfsStatusText = Localization.Properties.Canister.PreflightChecksLTFSVersionTooNew;
-                        ltfsStatus = CPCStatus.Error;
+                        ltfsStatus = CPCStatus.FAILED;
                         showLtfsButton = true;
                         ltfsButtonText = Localization.Properties.Canister.PreflightChecksInstall + " " + ltfsResult.TargetVersion;
                         break;
@@ -749,7 +749,7 @@ namespace CanisterUI.ViewModels
                     case CheckResultType.Blacklisted:
                         Logger.Info($"CPC: LTFS is blacklisted - {ltfsResult.Result}, target version: {ltfsResult.TargetVersion}");
                         ltfsStatusText = Localization.Properties.Canister.PreflightChecksLTFSVersionBlacklisted;
-                        ltfsStatus = CPCStatus.Error;
+                        ltfsStatus = CPCStatus.FAILED;
                         showLtfsButton = true;
                         ltfsButtonText = Localization.Properties.Canister.PreflightChecksInstall + " " + ltfsResult.TargetVersion;
                         break;
@@ -757,7 +757,7 @@ namespace CanisterUI.ViewModels
                     case CheckResultType.UpdateAvailable:
                         Logger.Info($"CPC: LTFS update available to version {ltfsResult.TargetVersion}");
                         ltfsStatusText = string.Format(Localization.Properties.Canister.PreflightChecksLTFSUpdateAvailable, ltfsResult.TargetVersion);
-                        ltfsStatus = CPCStatus.Warning;
+                        ltfsStatus = CPCStatus.UPDATEAVAILABLE;
                         showLtfsButton = true;
                         ltfsButtonText = Localization.Properties.Canister.PreflightChecksUpdate;
                         break;
@@ -765,14 +765,14 @@ namespace CanisterUI.ViewModels
                     case CheckResultType.Ok:
                         Logger.Info($"CPC: LTFS is OK - version {ltfsResult.InstalledVersion}");
                         ltfsStatusText = Localization.Properties.Canister.PreflightChecksLTFSInstalled;
-                        ltfsStatus = CPCStatus.Ready;
+                        ltfsStatus = CPCStatus.SUCCESS;
                         showLtfsButton = false;
                         break;
                         
                     default:
                         Logger.Warn($"CPC: LTFS status is not configured or unknown: {ltfsResult.Result}");
                         ltfsStatusText = Localization.Properties.Canister.PreflightChecksLtfsUnknown;
-                        ltfsStatus = CPCStatus.Pending;
+                        ltfsStatus = CPCStatus.INTERMEDIATE;
                         showLtfsButton = false;
                         break;
                 }
@@ -780,14 +780,14 @@ namespace CanisterUI.ViewModels
                 // Apply status hierarchy logic
                 Logger.Debug($"CPC: Before hierarchy - LTO: {ltoStatus}, VC++: {visualCStatus}, LTFS: {ltfsStatus}");
 
-                var vcHierarchyChanged = (ltoStatus != CPCStatus.Ready && ltoStatus != CPCStatus.Warning) ? CPCStatus.Pending : visualCStatus;
+                var vcHierarchyChanged = (ltoStatus != CPCStatus.SUCCESS && ltoStatus != CPCStatus.UPDATEAVAILABLE) ? CPCStatus.INTERMEDIATE : visualCStatus;
                 if (visualCStatus != vcHierarchyChanged)
                 {
                     Logger.Debug($"CPC: VC++ status changed by hierarchy: {visualCStatus} -> {vcHierarchyChanged}");
                 }
                 visualCStatus = vcHierarchyChanged;
 
-                var ltfsStatusHierarchyChanged = (ltoStatus == CPCStatus.Ready || ltoStatus == CPCStatus.Warning) && (visualCStatus == CPCStatus.Ready || visualCStatus == CPCStatus.Warning) ? ltfsStatus : CPCStatus.Pending;
+                var ltfsStatusHierarchyChanged = (ltoStatus == CPCStatus.SUCCESS || ltoStatus == CPCStatus.UPDATEAVAILABLE) && (visualCStatus == CPCStatus.SUCCESS || visualCStatus == CPCStatus.UPDATEAVAILABLE) ? ltfsStatus : CPCStatus.INTERMEDIATE;
                 if (ltfsStatus != ltfsStatusHierarchyChanged)
                 {
                     Logger.Debug($"CPC: LTFS status changed by hierarchy: {ltfsStatus} -> {ltfsStatusHierarchyChanged}");
@@ -800,14 +800,14 @@ namespace CanisterUI.ViewModels
             {
                 // Fallback if ManifestChecker failed - show error state
                 Logger.Error("CPC: ManifestChecker failed - unable to determine dependency status");
-                CPCStatus unknownVcStatus = CPCStatus.Error;
-                CPCStatus unknownLtfsStatus = CPCStatus.Error;
+                CPCStatus unknownVcStatus = CPCStatus.FAILED;
+                CPCStatus unknownLtfsStatus = CPCStatus.FAILED;
                 ltfsStatusText = "Unable to check IBM LTFS dependencies";
                 visualCStatusText = "Unable to check Visual C++ dependencies";
 
                 // Apply same hierarchy logic for consistency
-                var visualCStatusValidateHierarchyChange = (ltoStatus != CPCStatus.Ready && ltoStatus != CPCStatus.Warning) ? CPCStatus.Pending : unknownVcStatus;
-                var ltfsStatusValidateHierarchyChange = (ltoStatus == CPCStatus.Ready || ltoStatus == CPCStatus.Warning) && unknownVcStatus == CPCStatus.Ready ? unknownLtfsStatus : CPCStatus.Pending;
+                var visualCStatusValidateHierarchyChange = (ltoStatus != CPCStatus.SUCCESS && ltoStatus != CPCStatus.UPDATEAVAILABLE) ? CPCStatus.INTERMEDIATE : unknownVcStatus;
+                var ltfsStatusValidateHierarchyChange = (ltoStatus == CPCStatus.SUCCESS || ltoStatus == CPCStatus.UPDATEAVAILABLE) && unknownVcStatus == CPCStatus.SUCCESS ? unknownLtfsStatus : CPCStatus.INTERMEDIATE;
 
                 visualCStatus = visualCStatusValidateHierarchyChange;
                 ltfsStatus = ltfsStatusValidateHierarchyChange;
@@ -833,7 +833,7 @@ namespace CanisterUI.ViewModels
             FirmwareUpdateAvailable = firmwareUpdateAvailable;
             FirmwareUpdateAvailableText = firmwareUpdateAvailableText;
 
-            var softwareUpdateAvailable = visualCStatus == CPCStatus.Warning || ltfsStatus == CPCStatus.Warning;
+            var softwareUpdateAvailable = visualCStatus == CPCStatus.UPDATEAVAILABLE || ltfsStatus == CPCStatus.UPDATEAVAILABLE;
             SoftwareUpdateAvailable = softwareUpdateAvailable;
 
             bool passed = DeviceCommunicationProvider.Instance.DemoModeActive || (CompatibleLtoDriveConnected && ((_manifestReport?.IsAllOk ?? false) || (VisualCInstalled && VisualCUpToDate && IbmLtfsInstalled && IbmLtfsVersionUpToDate)));
@@ -942,6 +942,7 @@ namespace CanisterUI.ViewModels
             if (PreflightChecksPassed)
             {
                 forwardArrowVisible = true;
+                forwardArrowAllowed = true;
 
                 backAllowed = true;
                 backToMainVisible = true;
@@ -949,7 +950,6 @@ namespace CanisterUI.ViewModels
             else
             {
                 forwardArrowVisible = true;
-                forwardArrowAllowed = true;
             }
             
             #endregion

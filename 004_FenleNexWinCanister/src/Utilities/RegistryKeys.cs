@@ -10,5 +10,6 @@ namespace FenleNex.Win.Canister.Utilities
         public const string TapeSettleTimeoutSeconds = "TapeSettleTimeoutSeconds";
         public const string BuildVersion = "BuildVersion";
         public const string CanisterMode = "CanisterMode";
+        public const string DemoMode = "DemoMode";
     }
 }

@@ -157,11 +157,11 @@ namespace CanisterUI.Helpers.FirmwareUpdates
             switch (value)
             {
                 case "half":
-                    return DriveHeightType.Half;
+                    return DriveHeightType.HALF;
                 case "full":
-                    return DriveHeightType.Full;
+                    return DriveHeightType.FULL;
                 default:
-                    return DriveHeightType.Unknown;
+                    return DriveHeightType.UKNOWN;
             }
         }
 
@@ -170,10 +170,10 @@ namespace CanisterUI.Helpers.FirmwareUpdates
             DriveHeightType heightType = (DriveHeightType)value;
             switch (heightType)
             {
-                case DriveHeightType.Half:
+                case DriveHeightType.HALF:
                     writer.WriteValue("half");
                     break;
-                case DriveHeightType.Full:
+                case DriveHeightType.FULL:
                     writer.WriteValue("full");
                     break;
                 default:

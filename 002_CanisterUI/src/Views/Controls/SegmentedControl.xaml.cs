@@ -204,14 +204,14 @@ public partial class SegmentedControl : UserControl
             if (isExpired)
             {
                 // Show alert for expired license
-                NavigationProvider.Instance.ShowProFeatureAlert(ProFeature.Html, isExpired);
+                NavigationProvider.Instance.ShowProFeatureAlert(ProFeature.MIGRATE, isExpired);
                 return true;
             }
 
             if(isPro) return true; // Do not show popup
             
             // Show alert for non-pro users
-            NavigationProvider.Instance.ShowProFeatureAlert(ProFeature.Html, isExpired);
+            NavigationProvider.Instance.ShowProFeatureAlert(ProFeature.MIGRATE, isExpired);
             return false;
         }
         
