@@ -1,4 +1,12 @@
+using System.Diagnostics;
+using System.IO;
+using System.Windows;
 using System.Windows.Controls;
+using CanisterUI.Helpers;
+using CanisterUI.ViewModels;
+using DialogComponent;
+using FenleNex.Win.Canister.CanisterEngine;
+using FenleNex.Win.Canister.CanisterEngine.Interfaces;
 
 namespace CanisterUI.Views
 {
@@ -10,6 +18,39 @@ namespace CanisterUI.Views
         public TransferItem()
         {
             InitializeComponent();
+        }
+
+        private void ButtonCancel_Click(object sender, RoutedEventArgs e)
+        {
+            ((ITransfer)DataContext).Cancel();
+        }
+
+        /// <summary>
+        /// Opens the transfer's log, once the transfer has written one.
+        /// </summary>
+        private void TransferLogButton_Click(object sender, RoutedEventArgs e)
+        {
+            string transferLogFile = ((ITransfer)DataContext).TransferLogFile;
+            if (File.Exists(transferLogFile))
+            {
+                Process.Start(new ProcessStartInfo(transferLogFile) { UseShellExecute = true });
+            }
+        }
+
+        /// <summary>
+        /// Formats the tape that a spanning transfer waits for, in the drive of its previous part.
+        /// </summary>
+        private void FormatButton_Click(object sender, RoutedEventArgs e)
+        {
+            var ltoNode = CanEngineProvider.Instance.GetLtoNodeByDriveInfo(((ITransfer)DataContext).SpanningDriveInfo);
+            if (ltoNode == null)
+            {
+                return;
+            }
+
+            var dialogService = new DialogServiceComponent();
+            var eraseFormat = new EraseFormat { DataContext = new EraseFormatViewModel(ltoNode, dialogService) };
+            dialogService.ShowDialog(eraseFormat, null, "Format tape", UIDefines.AppIcon, Window.GetWindow(this));
         }
     }
 }
