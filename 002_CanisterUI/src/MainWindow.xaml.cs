@@ -5,6 +5,9 @@ using System.Windows.Navigation;
 using CanisterUI.Commands.TSFWindow;
 using CanisterUI.Helpers;
 using CanisterUI.Pages;
+using CanisterUI.ViewModels;
+using CanisterUI.Views;
+using DialogComponent;
 using FenleNex.Win.Canister.Utilities.CanisterSettings;
 using FenleNex.Win.Canister.Utilities.Resources.Types;
 
@@ -70,6 +73,16 @@ namespace CanisterUI
         private void NextButton_Click(object sender, RoutedEventArgs e)
         {
             NavigationProvider.Instance.NavigateForward();
+        }
+
+        /// <summary>
+        /// The settings pane opens in a dialog of its own, at its General tab.
+        /// </summary>
+        private void SettingsButton_Click(object sender, RoutedEventArgs e)
+        {
+            var dialogService = new DialogServiceComponent();
+            dialogService.ShowDialog(new SettingsPane { DataContext = new SettingsPaneViewModel(SettingsTab.General, dialogService) },
+                null, Localization.Properties.Canister.SettingsTitle, UIDefines.AppIcon, this);
         }
 
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -63,7 +63,7 @@ namespace CanisterUI.Helpers
                     case LicenseValidationFailureReason.LicenseExpired:
                         ShowExpiredDialog(owner);
                         break;
-                    case LicenseValidationFailureReason.NoValidLicense:
+                    case LicenseValidationFailureReason.LicenseNotActive:
                         break;
                 }
                 return false;

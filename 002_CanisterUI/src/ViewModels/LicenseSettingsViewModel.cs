@@ -3,7 +3,7 @@ using CanisterUI.Views;
 using CommunityToolkit.Mvvm.Input;
 using DialogComponent;
 using Localization.Properties;
-using FenleNex.Win.Canister.Utilities;
+using CanisterSettings = FenleNex.Win.Canister.Utilities.CanisterSettings;
 using FenleNex.Win.Canister.Utilities.CanisterSettings;
 using FenleNex.Win.SharedDependencies.LicenseController.License;
 using FenleNex.Win.SharedDependencies.LicenseController.License.Types;

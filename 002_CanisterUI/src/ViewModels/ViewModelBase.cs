@@ -1,4 +1,6 @@
 using System.ComponentModel;
+using System.Linq;
+using System.Windows;
 using log4net;
 
 namespace CanisterUI.ViewModels
@@ -15,6 +17,13 @@ namespace CanisterUI.ViewModels
         {
             Logger = LogManager.GetLogger(GetType());
         }
+
+        /// <summary>
+        /// The window that shows the view: the program's active window (a dialog when the view is
+        /// in one), else the main window. Dialogs that the view model opens belong to it.
+        /// </summary>
+        protected Window ContainingWindow =>
+            Application.Current.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive) ?? Application.Current.MainWindow;
 
         public event PropertyChangedEventHandler PropertyChanged;
 

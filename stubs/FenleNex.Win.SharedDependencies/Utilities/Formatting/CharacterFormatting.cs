@@ -8,7 +8,8 @@ public static class CharacterFormatting
 
     /// <summary>
     /// Removes the characters forbidden in Windows file names and control characters; with
-    /// removeWhiteSpace, white space goes too.
+    /// removeWhiteSpace, the white space at either end goes too (the filter splits extensions at
+    /// the spaces between them).
     /// </summary>
     public static string RemoveForbiddenFileCharacters(string text, bool removeWhiteSpace)
     {
@@ -17,7 +18,7 @@ public static class CharacterFormatting
             return text;
         }
 
-        return new string(text.Where(c => !ForbiddenFileCharacters.Contains(c) && !char.IsControl(c) &&
-                                          !(removeWhiteSpace && char.IsWhiteSpace(c))).ToArray());
+        var result = new string(text.Where(c => !ForbiddenFileCharacters.Contains(c) && !char.IsControl(c)).ToArray());
+        return removeWhiteSpace ? result.Trim() : result;
     }
 }

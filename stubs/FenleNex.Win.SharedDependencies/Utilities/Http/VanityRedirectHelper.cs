@@ -10,6 +10,12 @@ public class VanityRedirectHelper
 
     public static VanityRedirectHelper Instance => s_instance.Value;
 
+    public string BuyLicenseUrl(string source) => Build("buy", null, source);
+
+    public string ExtendUrl(string productKey, string source) => Build("extend", productKey, source);
+
+    public string AddActivationsUrl(string productKey, string source) => Build("add-activations", productKey, source);
+
     public string UpgradeToProUrl(string productKey, string source) => Build("upgrade-to-pro", productKey, source);
 
     private static string Build(string target, string productKey, string source)
