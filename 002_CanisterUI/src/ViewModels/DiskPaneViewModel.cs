@@ -27,9 +27,15 @@ namespace CanisterUI.ViewModels
         private bool _isValidSelection;
         private DiskPaneMode _diskPaneMode;
         private bool _isHandlingSelection;
+        private static DiskPaneViewModel s_instance;
         #endregion Fields
 
         #region Properties
+
+        /// <summary>
+        /// The one disk pane of the program, shown by the DISKS and MIGRATE pages: each instance would create the transfers again.
+        /// </summary>
+        public static DiskPaneViewModel Instance => s_instance ??= new DiskPaneViewModel();
 
         public ICommand AddTransferButtonClicked { get; set; }
 
@@ -109,7 +115,7 @@ namespace CanisterUI.ViewModels
         {
             if (e.NewPage.PageType == ApplicationPage.DISKS)
             {
-                DiskPaneMode = DiskPaneMode.Destination;
+                DiskPaneMode = DiskPaneMode.DESTINATION_SELECTION;
 
                 if (e.Direction == Direction.Back)
                 {
@@ -118,7 +124,7 @@ namespace CanisterUI.ViewModels
                         LtoNodeViewModel driveViewModel = GetSourceDrive();
                         if (driveViewModel != null)
                         {
-                            driveViewModel.Node.SetNodeSelectionState(NodeSelectionState.DoNothing);
+                            driveViewModel.Node.SetNodeSelectionState(NodeSelectionState.NONE);
                             driveViewModel.IsSelected = true;
                         }
                     }
@@ -137,10 +143,10 @@ namespace CanisterUI.ViewModels
                         if (driveViewModel != null)
                         {
                             CanEngineProvider.Instance.SetSource(driveViewModel.Node);
-                            driveViewModel.Node.SetNodeSelectionState(NodeSelectionState.Source);
+                            driveViewModel.Node.SetNodeSelectionState(NodeSelectionState.SOURCE);
                             driveViewModel.IsSelected = false;
                         }
-                        DiskPaneMode = DiskPaneMode.Source;
+                        DiskPaneMode = DiskPaneMode.SOURCE_SELECTION;
                         SetNavigationProperties(SettingProvider.Instance.CanisterMode);
                         return;
                     }
@@ -152,13 +158,13 @@ namespace CanisterUI.ViewModels
                 {
                     if (SettingProvider.Instance.CanisterMode == CanisterMode.Migrate)
                     {
-                        GetSourceDrive()?.Node.SetNodeSelectionState(NodeSelectionState.DoNothing);
+                        GetSourceDrive()?.Node.SetNodeSelectionState(NodeSelectionState.NONE);
                         List<LtoNode> destinations = GetSelectedDrives().Select(drive => drive.Node).ToList();
                         CanEngineProvider.Instance.SetDestinationNodes(destinations);
 
                         if (CanisterUI.Helpers.LicenseUIHelper.CheckNotExpiredWithUI())
                         {
-                            CanEngineProvider.Instance.CreateTransfers(TransferType.Migrate);
+                            CanEngineProvider.Instance.CreateTransfers(TransferType.MIGRATE);
                         }
                     }
                 }
@@ -187,7 +193,7 @@ namespace CanisterUI.ViewModels
 
                         if (CanisterUI.Helpers.LicenseUIHelper.CheckNotExpiredWithUI())
                         {
-                            CanEngineProvider.Instance.CreateTransfers(TransferType.Write);
+                            CanEngineProvider.Instance.CreateTransfers(TransferType.ARCHIVE);
                         }
                     }
                 }
@@ -211,7 +217,7 @@ namespace CanisterUI.ViewModels
                 case CanisterMode.Archive:
 
                     description = Canister.DiskPaneArchiveDescription;
-                    isNextButtonEnabled = !IsValidSelection;
+                    isNextButtonEnabled = IsValidSelection;
                     isNextButtonVisible = true;
                     isBackButtonVisible = false;
                     nextButtonText = Canister.Transfer;
@@ -221,22 +227,22 @@ namespace CanisterUI.ViewModels
                 case CanisterMode.Retrieve:
 
                     description = Canister.DiskPaneRetrieveDescription;
-                    isNextButtonEnabled = !IsValidSelection;
+                    isNextButtonEnabled = IsValidSelection;
                     isButtonIconVisible = IsValidSelection;
                     break;
 
                 case CanisterMode.Migrate:
 
-                    if (DiskPaneMode == DiskPaneMode.Destination)
+                    if (DiskPaneMode == DiskPaneMode.DESTINATION_SELECTION)
                     {
                         description = Canister.DiskPaneMigrateSourceDescription;
-                        isNextButtonEnabled = !IsValidSelection;
+                        isNextButtonEnabled = IsValidSelection;
                         isButtonIconVisible = IsValidSelection;
                     }
                     else
                     {
                         description = Canister.DiskPaneMigrateDestinationDescription;
-                        isNextButtonEnabled = !IsValidSelection;
+                        isNextButtonEnabled = IsValidSelection;
                         isNextButtonVisible = true;
                         isBackButtonVisible = false;
                         nextButtonText = Canister.Migrate;
@@ -276,7 +282,7 @@ namespace CanisterUI.ViewModels
 
         private LtoNodeViewModel GetSourceDrive()
         {
-            return Destinations.Where(vm => vm.Node.NodeSelectionState == NodeSelectionState.Source).FirstOrDefault();
+            return Destinations.Where(vm => vm.Node.NodeSelectionState == NodeSelectionState.SOURCE).FirstOrDefault();
         }
 
         /// <summary>
@@ -284,7 +290,7 @@ namespace CanisterUI.ViewModels
         /// </summary>
         private void ResetAllNodes()
         {
-            DiskPaneMode = DiskPaneMode.Destination;
+            DiskPaneMode = DiskPaneMode.DESTINATION_SELECTION;
             foreach (LtoNodeViewModel Node in Destinations)
             {
                 Node.Reset();

@@ -31,6 +31,12 @@ namespace CanisterUI.ViewModels
     {
         private bool _isValidSelection;
         private bool _folderPickerUsedThisSession;
+        private static DropZoneViewModel s_instance;
+
+        /// <summary>
+        /// The one drop zone of the program: each instance would create the transfers again.
+        /// </summary>
+        public static DropZoneViewModel Instance => s_instance ??= new DropZoneViewModel();
 
         /// <summary>
         /// Gets or sets the command to execute the drag enter event.
@@ -139,7 +145,7 @@ namespace CanisterUI.ViewModels
 
                         if (CanisterUI.Helpers.LicenseUIHelper.CheckNotExpiredWithUI())
                         {
-                            CanEngineProvider.Instance.CreateTransfers(TransferType.Revert);
+                            CanEngineProvider.Instance.CreateTransfers(TransferType.RETRIEVE);
                         }
                     }
                 }
@@ -163,14 +169,14 @@ namespace CanisterUI.ViewModels
                 case CanisterMode.Archive:
 
                     description = Canister.DropZoneArchiveDescription;
-                    isNextButtonEnabled = !IsValidSelection;
+                    isNextButtonEnabled = IsValidSelection;
                     isButtonIconVisible = IsValidSelection;
                     break;
 
                 case CanisterMode.Retrieve:
 
                     description = Canister.DropZoneRetrieveDescription;
-                    isNextButtonEnabled = !IsValidSelection;
+                    isNextButtonEnabled = IsValidSelection;
                     isNextButtonVisible = true;
                     isBackButtonVisible = false;
                     nextButtonText = Canister.Transfer;
@@ -269,8 +275,8 @@ namespace CanisterUI.ViewModels
         {
             if (hardClear)
             {
-                DiskNodes.FirstOrDefault()?.Node.CancelIndexing();
-                DiskNodes.FirstOrDefault()?.Node.DisconnectIfMappedNetworkDrive();
+                DiskNodes.FirstOrDefault()?.Node?.CancelIndexing();
+                DiskNodes.FirstOrDefault()?.Node?.DisconnectIfMappedNetworkDrive();
             }
             DiskNodes.Clear();
         }
