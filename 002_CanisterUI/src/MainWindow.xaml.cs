@@ -7,9 +7,13 @@ using CanisterUI.Helpers;
 using CanisterUI.Pages;
 using CanisterUI.ViewModels;
 using CanisterUI.Views;
+using CommandAutomation;
 using DialogComponent;
+using FenleNex.Win.Canister.CanisterEngine.Services;
 using FenleNex.Win.Canister.Utilities.CanisterSettings;
 using FenleNex.Win.Canister.Utilities.Resources.Types;
+using FenleNex.Win.SharedDependencies.LicenseController.License;
+using FenleNex.Win.SharedDependencies.UpdateController;
 
 namespace CanisterUI
 {
@@ -30,6 +34,35 @@ namespace CanisterUI
             NavigationProvider.Instance.PageChanged += NavigationProvider_PageChanged;
             NavigationProvider.Instance.Start();
             PageHost.Navigate(NavigationProvider.Instance.CurrentPage);
+            Loaded += MainWindow_Loaded;
+        }
+
+        /// <summary>
+        /// Joins the canister:// commands to this window, then runs the commands that waited for it.
+        /// </summary>
+        private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            var automation = CommandAutomationProvider.Instance;
+            automation.ActivateWindowDelegate = BringToFront;
+            automation.ActivateLicenseDelegate = LicenseController.Instance.ActivateLicense;
+            automation.ActivateOfflineDelegate = LicenseController.Instance.ActivateOffline;
+            automation.DeactivateLicenseDelegate = () => LicenseController.Instance.DeactivateLicense(false, true);
+            automation.CheckForUpdatesDelegate = () => UpdateController.Instance.CheckForUpdates();
+            automation.AddArchiveDelegate = async (sources, tape, folder, token) =>
+                (await TransferOrchestrationService.Instance.AddArchiveAsync(sources, tape, folder, token)).Success;
+            automation.AddRetrieveDelegate = async (sources, tape, path, token) =>
+                (await TransferOrchestrationService.Instance.AddRetrieveAsync(sources, tape, path, token)).Success;
+            automation.GetTapesDelegate = async (path, token) =>
+                (await TransferOrchestrationService.Instance.GetTapesAsync(path, token)).Success;
+            automation.Owner = this;
+            await automation.ProcessCommands();
+        }
+
+        private void BringToFront()
+        {
+            if (WindowState == WindowState.Minimized)
+                WindowState = WindowState.Normal;
+            Activate();
         }
 
         private void NavigationProvider_PageChanged(object sender, PageChangedEventArgs e)

@@ -29,6 +29,12 @@ public class LicenseController
         return Task.FromResult(false);
     }
 
+    public Task<bool> ActivateOffline(string activationFilePath)
+    {
+        Logger.Info("Offline licence activation refused: no licence server.");
+        return Task.FromResult(false);
+    }
+
     public Task<bool> DeactivateLicense(bool keepSettings, bool notifyServer)
     {
         Logger.Info("Licence deactivation: no licence is active.");
