@@ -27,15 +27,8 @@ public class EngineTests
         DeviceCommunicationProvider.Instance.DemoModeActive = false;
         DeviceCommunicationProvider.Instance.CliTool = Cli;
 
-        // The engine follows the drives of the one hardware layer of this process; other tests list
-        // drives of their own there, so the engine stops following once it has started.
-        var engine = CanEngineProvider.Instance;
-        DeviceCommunicationProvider.Instance.LtoDrives.CollectionChanged -= Handler(engine, "LtoDrives_CollectionChanged");
-        DeviceCommunicationProvider.Instance.PnPWrappers.CollectionChanged -= Handler(engine, "PnPWrappers_CollectionChanged");
+        _ = TestEngine.Instance;
     }
-
-    private static NotifyCollectionChangedEventHandler Handler(object target, string method) =>
-        (NotifyCollectionChangedEventHandler)Delegate.CreateDelegate(typeof(NotifyCollectionChangedEventHandler), target, method);
 
     [Fact]
     public async Task ArchiveCopiesAndVerifiesLogsHashesFiltersAndSkipsDuplicatesOnTheNextRun()

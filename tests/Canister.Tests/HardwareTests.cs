@@ -25,9 +25,8 @@ public class HardwareTests : IDisposable
 
     public HardwareTests()
     {
-        // LTFS counts as installed when LtfsPath is set; LtfsCmdRunner reads it once.
-        if (string.IsNullOrEmpty(RegistrySettings.Instance.GetValue<string>("LtfsPath")))
-            RegistrySettings.Instance.SetValue("LtfsPath", TestAppData.NewFolder());
+        // LTFS counts as installed once the engine has started (TestEngine), and the engine leaves these drives alone.
+        _ = TestEngine.Instance;
         _provider.CliTool = _ltfs;
         _provider.DemoModeActive = false;
     }

@@ -63,8 +63,7 @@ public class UiFlowTests
     public void TapeReadinessIsAnnouncedToThePaneAndResetFreesTheSource()
     {
         // LTFS is a device: here it lists no drives.
-        if (string.IsNullOrEmpty(RegistrySettings.Instance.GetValue<string>("LtfsPath")))
-            RegistrySettings.Instance.SetValue("LtfsPath", TestAppData.NewFolder());
+        _ = TestEngine.Instance;
         var provider = DeviceCommunicationProvider.Instance;
         var cliTool = provider.CliTool;
         provider.CliTool = new NoDrivesCliTool();
@@ -93,12 +92,5 @@ public class UiFlowTests
         tape.Reset();
         Assert.False(tape.IsSelected);
         Assert.Equal(NodeSelectionState.NONE, node.NodeSelectionState);
-    }
-
-    private class NoDrivesCliTool : ICliTool
-    {
-        public string Run(string executable) => string.Empty;
-
-        public string Run(string executable, string args) => string.Empty;
     }
 }

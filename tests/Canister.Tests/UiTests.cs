@@ -139,6 +139,7 @@ public class HardwareInfoTests
     [Fact]
     public async Task HardwareInfoFilesAreWrittenAndWhatWmiCannotGiveIsLogged()
     {
+        _ = TestEngine.Instance;
         var folder = Path.Combine(TestAppData.NewFolder(), "Support");
         var repository = (Hierarchy)LogManager.GetRepository();
         repository.Configured = true;
