@@ -100,14 +100,15 @@ namespace CanisterUI.Helpers
         }
 
         /// <summary>
-        /// The step before; from the first step of a mode and from the licence pages, the
-        /// preflight checks, which then run again.
+        /// The step before; from the transfers, the first step of the mode, where a new source is
+        /// chosen; from the first step of a mode and from the licence pages, the preflight checks,
+        /// which then run again.
         /// </summary>
         public void NavigateBack()
         {
             var steps = Steps(SettingProvider.Instance.CanisterMode);
             var index = Array.IndexOf(steps, CurrentPage.PageType);
-            Navigate(index > 0 ? steps[index - 1] : ApplicationPage.PREFLIGHTCHECKS, Direction.Back);
+            Navigate(index == steps.Length - 1 ? steps[1] : index > 0 ? steps[index - 1] : ApplicationPage.PREFLIGHTCHECKS, Direction.Back);
         }
 
         /// <summary>

@@ -265,7 +265,7 @@ namespace CanisterUI.ViewModels
         /// </summary>
         private void CheckSelections()
         {
-            IsValidSelection = DiskNodes.Count > 0;
+            IsValidSelection = DiskNodes.Count > 0 && DiskNodes.All(diskNode => diskNode.Node != null);
         }
 
         /// <summary>
