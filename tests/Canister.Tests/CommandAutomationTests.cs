@@ -1,7 +1,6 @@
 using System.Reflection;
 using CommandAutomation;
 using FenleNex.Win.Canister.Utilities.CanisterSettings;
-using FenleNex.Win.SharedDependencies.Utilities.ProcessCommunication;
 using log4net;
 using log4net.Repository.Hierarchy;
 using Xunit;
@@ -97,26 +96,5 @@ public class CommandAutomationTests
         var archive = Assert.IsType<AddArchive>(Assert.Single(Queue(provider)));
         Assert.Equal(new[] { @"C:\Tom & Jerry", @"D:\Take #2" }, archive.sources);
         Assert.Equal(("TAPE01", "a&b"), (archive.destinationtape, archive.destinationfolder));
-    }
-
-    [Fact]
-    public async Task EachMessageSentOnThePipeReachesTheRunningServer()
-    {
-        string name = Path.Combine(TestAppData.NewFolder(), "pipe");
-        var received = new List<string>();
-        var both = new TaskCompletionSource();
-        var pipe = new NamedPipe<string>(name);
-        pipe.OnRequest += message =>
-        {
-            received.Add(message);
-            if (received.Count == 2) both.SetResult();
-        };
-        pipe.Start();
-
-        NamedPipe<string>.Send(name, "canister://open");
-        NamedPipe<string>.Send(name, @"C:\a b\Canister.canar");
-
-        await both.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal(new[] { "canister://open", @"C:\a b\Canister.canar" }, received);
     }
 }

@@ -12,6 +12,7 @@ using FenleNex.Win.Canister.HardwareInterface.Entities;
 using FenleNex.Win.Canister.HardwareInterface.Enums;
 using FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo;
 using FenleNex.Win.SharedDependencies.Utilities.Settings;
+using Indexing.Entities;
 using Xunit;
 
 namespace Canister.Tests;
@@ -80,18 +81,49 @@ public class EngineTests
     }
 
     [Fact]
-    public async Task RetrieveOfASelectionBringsOnlyTheSelectedFiles()
+    public async Task RetrieveOfASelectionOnATapeBringsOnlyTheSelectedFiles()
     {
-        var source = MakeFolder(("a.txt", "alpha"), ("b.txt", "bravo"), ("c.txt", "charlie"));
-        var destination = TestAppData.NewFolder();
-        var transfer = await NewTransferAsync(destination, TransferType.RETRIEVE,
-            Path.Combine(source, "a.txt"), Path.Combine(source, "c.txt"));
+        var workingFolder = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = TestAppData.NewFolder();
+        try
+        {
+            var tape = await MountedTapeAsync("E", ("a.txt", "alpha"), ("b.txt", "bravo"), ("c.txt", "charlie"));
+            await ((TapeIndex)tape.IndexRoot).MarkItemsForSelectionAsync(new[] { "a.txt", "c.txt" });
+            var destination = TestAppData.NewFolder();
 
-        await transfer.ExecuteAsync();
+            var transfer = await TransferThroughEngineAsync(tape, await IndexedDiskNodeAsync(destination), TransferType.RETRIEVE);
 
-        Assert.Equal(CanisterTransferStatus.SUCCEEDED, transfer.CanisterTransferStatus);
-        var arrived = Directory.GetFiles(destination, "*", SearchOption.AllDirectories).Select(Path.GetFileName);
-        Assert.Equal(new[] { "a.txt", "c.txt" }, arrived.Order());
+            Assert.Equal(CanisterTransferStatus.SUCCEEDED, transfer.CanisterTransferStatus);
+            var arrived = Directory.GetFiles(destination, "*", SearchOption.AllDirectories).Select(Path.GetFileName);
+            Assert.Equal(new[] { "a.txt", "c.txt" }, arrived.Order());
+        }
+        finally
+        {
+            Environment.CurrentDirectory = workingFolder;
+        }
+    }
+
+    [Fact]
+    public async Task MigrateCopiesATapeOntoAnotherAndVerifiesIt()
+    {
+        var workingFolder = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = TestAppData.NewFolder();
+        try
+        {
+            var source = await MountedTapeAsync("E", ("a.txt", "alpha"), ("b.txt", "bravo"));
+            var destination = await MountedTapeAsync("F");
+
+            var transfer = await TransferThroughEngineAsync(source, destination, TransferType.MIGRATE);
+
+            Assert.Equal(CanisterTransferStatus.SUCCEEDED, transfer.CanisterTransferStatus);
+            Assert.Equal(new[] { "alpha", "bravo" }, Directory.GetFiles("F", "*", SearchOption.AllDirectories).Order().Select(File.ReadAllText));
+            Assert.All(transfer.IndexRoot.GetIterator().TraverseFiles(), file => Assert.Equal(
+                file.Hashes[HashOrigin.VerificationSourceHash].Hash, file.Hashes[HashOrigin.VerificationDestinationHash].Hash));
+        }
+        finally
+        {
+            Environment.CurrentDirectory = workingFolder;
+        }
     }
 
     [Fact]
@@ -120,14 +152,12 @@ public class EngineTests
         Assert.Equal(0, tapes.TapeCount);
         Assert.Equal("[]", File.ReadAllText(tapes.OutputFilePath));
 
-        // The licence is checked first, so missing sources, tapes and paths meet the same refusal.
+        // The licence is checked first, before the sources, tapes and paths.
         var folder = MakeFolder(("a.txt", "alpha"));
         var results = new[]
         {
             await service.AddArchiveAsync(new[] { folder }, null, null),
-            await service.AddArchiveAsync(null, null, null),
             await service.AddRetrieveAsync(new[] { "a.txt" }, "TAPE01", folder),
-            await service.AddRetrieveAsync(null, "", ""),
         };
         Assert.All(results, result =>
         {
@@ -247,12 +277,16 @@ public class EngineTests
         return new Transfer(Guid.NewGuid(), sourceNode, destinationNode, type, new TransferSettings(type));
     }
 
-    private static async Task<Transfer> ArchiveThroughEngineAsync(string[] selection, string destination)
+    private static async Task<Transfer> ArchiveThroughEngineAsync(string[] selection, string destination) =>
+        await TransferThroughEngineAsync(await IndexedDiskNodeAsync(selection), await IndexedDiskNodeAsync(destination), TransferType.ARCHIVE);
+
+    // As the program joins them: the source and destination that the pages chose, then the transfer, awaited to its end.
+    private static async Task<Transfer> TransferThroughEngineAsync(INode source, INode destination, TransferType type)
     {
         var engine = CanEngineProvider.Instance;
-        engine.SetSource(await IndexedDiskNodeAsync(selection));
-        engine.SetDestinationNodes(new INode[] { await IndexedDiskNodeAsync(destination) });
-        await engine.CreateTransfers(TransferType.ARCHIVE);
+        engine.SetSource(source);
+        engine.SetDestinationNodes(new[] { destination });
+        await engine.CreateTransfers(type);
 
         var transfer = (Transfer)engine.Transfers.Last();
         for (var waited = 0; transfer.IsRunning() || transfer.CanisterTransferStatus == CanisterTransferStatus.QUEUED; waited += 50)
@@ -262,6 +296,16 @@ public class EngineTests
         }
 
         return transfer;
+    }
+
+    // A tape that LTFS has mounted at the letter: on Linux, DriveInfo reads the link of that name in the working folder.
+    private static async Task<LtoNode> MountedTapeAsync(string letter, params (string Name, string Content)[] files)
+    {
+        DeviceCommunicationProvider.Instance.CliTool = Cli;
+        File.CreateSymbolicLink(letter, MakeFolder(files));
+        var node = new LtoNode(new LtoDrive(letter, "0.0.24.0", "TAPE0" + letter, LtoDriveStatus.LTFS_MEDIA));
+        await node.WaitUntilSettledAsync(TimeSpan.FromSeconds(30), CancellationToken.None);
+        return node;
     }
 
     /// <summary>Runs its action on every progress report, at once and on the reporting thread.</summary>

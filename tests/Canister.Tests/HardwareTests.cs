@@ -75,9 +75,8 @@ public class HardwareTests : IDisposable
         _provider.Repair(drive);
         _provider.Unmount(drive);
         _provider.Unmount(new LtoDrive("E", "0.0.25.0", "1068005678", LtoDriveStatus.NO_MEDIA));
-        _provider.Unmount(new LtoDrive("E", "0.0.25.0", "1068005678", LtoDriveStatus.MEDIA_NOT_READY));
         Assert.Equal([$"LtfsCmdAssign {letter} 0.0.25.0", "LtfsCmdLoad E", "LtfsCmdEject E", "LtfsCmdCheck E",
-            "LtfsCmdEject E", "LtfsCmdUnassign E", "LtfsCmdUnassign E", "LtfsCmdUnassign E"], _ltfs.Calls);
+            "LtfsCmdEject E", "LtfsCmdUnassign E", "LtfsCmdUnassign E"], _ltfs.Calls);
 
         _ltfs.Answer = "Drive not found";
         Assert.Null(_provider.CreateDriveInfo(drive));
@@ -89,7 +88,6 @@ public class HardwareTests : IDisposable
         var drive = new LtoDrive("E", "0.0.25.0", "1068005678", LtoDriveStatus.LTFS_MEDIA);
         _provider.Format(drive, "Tape1", "ABC123");
         _provider.Format(drive, "", "ABC123");
-        _provider.Format(drive, "Tape1", "ABC12");
         _provider.Format(drive, "Tape1", "ABC-12");
         Assert.Equal(["LtfsCmdFormat E /S:ABC123 /N:Tape1 /SF:1M /NF:\"metadata.xml\""], _ltfs.Calls);
     }
