@@ -85,7 +85,7 @@ public class UiFlowTests
         Assert.True(tape.IsReady);
         node.SetPreparing(true);
         Assert.False(tape.IsReady);
-        Assert.Equal(new[] { nameof(LtoNodeViewModel.IsReady), nameof(LtoNodeViewModel.Capacity), nameof(LtoNodeViewModel.IsReady) }, announced);
+        Assert.Equal(new[] { nameof(LtoNodeViewModel.IsReady), nameof(LtoNodeViewModel.IsReady) }, announced);
 
         tape.IsSelected = true;
         node.SetNodeSelectionState(NodeSelectionState.SOURCE);

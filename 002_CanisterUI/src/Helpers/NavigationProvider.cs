@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using CanisterUI.Pages;
@@ -24,7 +25,7 @@ namespace CanisterUI.Helpers
     /// </summary>
     public class NavigationProvider : INotifyPropertyChanged
     {
-        private static readonly ILog Logger = LogManager.GetLogger(typeof(NavigationProvider));
+        private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
 
         private static NavigationProvider s_instance;
         public static NavigationProvider Instance => s_instance ??= new NavigationProvider();

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
 using DialogComponent;
 using FenleNex.Win.Canister.CanisterEngine.Entities;
+using Localization.Properties;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
@@ -67,7 +68,7 @@ namespace CanisterUI.ViewModels
             IsErasing = false;
             if (!erased)
             {
-                ErrorText = "The tape was not formatted.";
+                ErrorText = Canister.EraseFormatNotFormatted;
                 return;
             }
 

@@ -1,6 +1,5 @@
 using FenleNex.Win.Canister.CanisterEngine.Entities;
 using FenleNex.Win.Canister.CanisterEngine.Enums;
-using FenleNex.Win.SharedDependencies.Utilities.Formatting;
 using System.ComponentModel;
 
 namespace CanisterUI.ViewModels
@@ -51,13 +50,6 @@ namespace CanisterUI.ViewModels
             }
         }
 
-        /// <summary>
-        /// Gets the free and the total space of the tape, when one is loaded.
-        /// </summary>
-        public string Capacity => Node.DriveInfo?.IsReady == true
-            ? $"{Node.DriveInfo.AvailableFreeSpace.FormatAsExplorerFileSize()} free of {Node.DriveInfo.TotalSize.FormatAsExplorerFileSize()}"
-            : string.Empty;
-
         public LtoNodeViewModel(LtoNode node, int index)
         {
             Node = node;
@@ -82,11 +74,6 @@ namespace CanisterUI.ViewModels
                 e.PropertyName == nameof(LtoNode.NodeSelectionState))
             {
                 OnPropertyChanged(nameof(IsReady));
-            }
-
-            if (e.PropertyName == nameof(LtoNode.NodeStatus) || e.PropertyName == nameof(LtoNode.DriveInfo))
-            {
-                OnPropertyChanged(nameof(Capacity));
             }
         }
     }

@@ -7,6 +7,7 @@ using CanisterUI.ViewModels;
 using DialogComponent;
 using FenleNex.Win.Canister.CanisterEngine;
 using FenleNex.Win.Canister.CanisterEngine.Interfaces;
+using Localization.Properties;
 
 namespace CanisterUI.Views
 {
@@ -50,7 +51,7 @@ namespace CanisterUI.Views
 
             var dialogService = new DialogServiceComponent();
             var eraseFormat = new EraseFormat { DataContext = new EraseFormatViewModel(ltoNode, dialogService) };
-            dialogService.ShowDialog(eraseFormat, null, "Format tape", UIDefines.AppIcon, Window.GetWindow(this));
+            dialogService.ShowDialog(eraseFormat, null, Canister.FormatTapeTitle, UIDefines.AppIcon, Window.GetWindow(this));
         }
     }
 }
