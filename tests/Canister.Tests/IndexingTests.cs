@@ -38,6 +38,7 @@ public class IndexingTests
     public async Task IndexDiskCountsItemsAndSizeAndLeavesOutBlacklistedNames()
     {
         var folder = MakeFolder(("a.txt", 3), ("b.bin", 5), (".DS_Store", 7));
+        Directory.CreateDirectory(Path.Combine(folder, "empty"));
         var diskIndex = IndexUtility.CreateDiskIndex(folder, null);
         var counter = 0;
         diskIndex.ItemCounterUpdated += (_, e) => counter = e;
@@ -48,6 +49,8 @@ public class IndexingTests
 
         Assert.Equal((8L, 2, 2), (diskIndex.Size, diskIndex.Items, counter));
         Assert.Equal(new[] { ("a.txt", 3L), ("b.bin", 5L) }, FilesOf(diskIndex));
+        // A subfolder takes the selection of the folder it is found in.
+        Assert.Equal(SelectionState.Checked, Assert.Single(diskIndex.Directories).SelectionState);
     }
 
     [Fact]

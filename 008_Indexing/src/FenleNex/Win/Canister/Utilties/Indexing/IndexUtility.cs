@@ -323,10 +323,7 @@ namespace FenleNex.Win.Canister.Utilities.Indexing
                 return;
             }
 
-            var backupFileWithSameNameAlreadyExists =
-                backupDirForFile.GetFiles().FirstOrDefault(file => file.Name == backupFileName) != null;
-
-            if (backupFileWithSameNameAlreadyExists)
+            while (backupDirForFile.GetFiles().FirstOrDefault(file => file.Name == backupFileName) != null)
                 // rename the file by adding '-x' to the end of the filename
             {
                 var filenameWithoutExt = Path.GetFileNameWithoutExtension(backupFileName);
@@ -483,7 +480,8 @@ namespace FenleNex.Win.Canister.Utilities.Indexing
                 new JsonSerializerSettings
                 {
                     PreserveReferencesHandling = PreserveReferencesHandling.Objects,
-                    TypeNameHandling = TypeNameHandling.Auto
+                    TypeNameHandling = TypeNameHandling.Auto,
+                    SerializationBinder = new SimplifiedTypeBinder()
                 });
             return tapeIndex;
         }

@@ -161,15 +161,15 @@ namespace FenleNex.Win.Canister.Utilities.Indexing.Entities
                             }
                         }
                     }
-                    if (_directories.Count == 0) // no subdirectories (or only blacklisted ones): update info and selection
-                    {
-                        ChildSizeChanged();
-                    }
 
                     if (!string.IsNullOrEmpty(errors1))
                     {
                         Logger.Debug(errors1);
                     }
+                }
+                if (_directories.Count == 0) // no subdirectories (only blacklisted ones, or none listed): update info and selection
+                {
+                    ChildSizeChanged();
                 }
                 #endregion
             }
@@ -182,8 +182,6 @@ namespace FenleNex.Win.Canister.Utilities.Indexing.Entities
         #endregion
 
         #region Selection
-
-        private SharedDependencies.StorageBrowser.Entities.SelectionState _selectionState;
 
         string SharedDependencies.StorageBrowser.Indexing.IIndexItem.GetPath()
         {

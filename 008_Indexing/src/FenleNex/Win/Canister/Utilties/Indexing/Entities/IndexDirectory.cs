@@ -378,14 +378,14 @@ public class IndexDirectory : IndexDirectoryBase, INotifyPropertyChanged
                         if (IndexUtility.PassesBlackListFilter(directory))
                             _directories.Add(new IndexDirectory(directory, this));
                 }
-                if (_directories.Count == 0)
-                    ChildSizeChanged();
 
                 if (!string.IsNullOrEmpty(directoryErrors))
                 {
                     Logger.Debug(directoryErrors);
                 }
             }
+            if (_directories.Count == 0)
+                ChildSizeChanged();
         }
         catch (Exception e)
         {

@@ -30,7 +30,6 @@ public class IndexFile : IndexFileBase, IIndexFile
     private IOperationResult _operationResult;
 
     /// <summary>Represents spanning part of the index</summary>
-    [JsonIgnore]  // Do not save on canister, calculated every time indexer is restarted
     private int _spanningPart;
 
     /// <summary>Represents duplicate</summary>
@@ -40,7 +39,6 @@ public class IndexFile : IndexFileBase, IIndexFile
     private bool _filteredOut;
 
     /// <summary>Represents is spanning point</summary>
-    [JsonIgnore]  // Do not save on canister, calculated every time indexer is restarted
     private bool _isSpanningPoint;
 
     public override IFileInformation FileInformation { get; set; }
@@ -94,6 +92,7 @@ public class IndexFile : IndexFileBase, IIndexFile
         }
     }
 
+    [JsonIgnore]  // Do not save on canister, calculated every time indexer is restarted
     public int SpanningPart
     {
         get => _spanningPart;
@@ -205,6 +204,7 @@ public class IndexFile : IndexFileBase, IIndexFile
         ((IndexDirectory)Parent).FilesHaveChanged = true;
     }
 
+    [JsonIgnore]  // Do not save on canister, calculated every time indexer is restarted
     public bool IsSpanningPoint
     {
         get => _isSpanningPoint;
