@@ -96,10 +96,18 @@ public class EngineTests
             Assert.Equal(CanisterTransferStatus.SUCCEEDED, transfer.CanisterTransferStatus);
             var arrived = Directory.GetFiles(destination, "*", SearchOption.AllDirectories).Select(Path.GetFileName);
             Assert.Equal(new[] { "a.txt", "c.txt" }, arrived.Order());
+
+            // A selection that does not fit on the destination is not retrieved at all.
+            RegistrySettings.Instance.SetValue("ForcedSpanningMaximumTapeSize", "1");
+            var full = TestAppData.NewFolder();
+            var refused = await TransferThroughEngineAsync(tape, await IndexedDiskNodeAsync(full), TransferType.RETRIEVE);
+            Assert.Equal(CanisterTransferStatus.CANCELED, refused.CanisterTransferStatus);
+            Assert.Empty(Directory.GetFiles(full, "*", SearchOption.AllDirectories));
         }
         finally
         {
             Environment.CurrentDirectory = workingFolder;
+            RegistrySettings.Instance.SetValue<string>("ForcedSpanningMaximumTapeSize", null);
         }
     }
 

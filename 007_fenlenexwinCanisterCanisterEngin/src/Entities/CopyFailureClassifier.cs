@@ -73,7 +73,7 @@ internal static class CopyFailureClassifier
                     112  => CopyFileFailureReason.DiskFull,            // ERROR_DISK_FULL
                     1392 => CopyFileFailureReason.FileCorrupt,         // ERROR_FILE_CORRUPT
                     _ when DeviceNotReadyErrorCodes.Contains(win32Code)
-                        => CopyFileFailureReason.DestinationNotFound,
+                        => onSource ? CopyFileFailureReason.SourceNotFound : CopyFileFailureReason.DestinationNotFound,
                     _ => CopyFileFailureReason.IoError,
                 };
             }

@@ -68,7 +68,7 @@ public class DiskNode : Node
 
     private bool IsMappedNetworkDrive()
     {
-        return Paths != null && Paths[0].IsPathUnc();
+        return DriveInfo?.DriveType == DriveType.Network;
     }
 
     /// <summary>
@@ -174,20 +174,26 @@ public class DiskNode : Node
 
         DiskIndex? diskIndex = null;
 
-        await Task.Run(() =>
+        try
         {
-            diskIndex = IndexUtility.CreateDiskIndex(CommonPath, Paths);
-            diskIndex.ItemCounterUpdated += DiskIndex_ItemCounterUpdated;
+            await Task.Run(() =>
+            {
+                diskIndex = IndexUtility.CreateDiskIndex(CommonPath, Paths);
+                diskIndex.ItemCounterUpdated += DiskIndex_ItemCounterUpdated;
 
-            diskIndex.JsonFolderPath = Path.Combine(SettingProvider.Instance.CanisterTempFolder, $"Disk_{Identifier}", Path.GetFileName(diskIndex.Name));
-            diskIndex.PersistToJson(); //We need to persist the folder before we update the item counter
-            IndexUtility.IndexDisk(diskIndex, _ctsIndexBuilding.Token);
-        });
+                diskIndex.JsonFolderPath = Path.Combine(SettingProvider.Instance.CanisterTempFolder, $"Disk_{Identifier}", Path.GetFileName(diskIndex.Name));
+                diskIndex.PersistToJson(); //We need to persist the folder before we update the item counter
+                IndexUtility.IndexDisk(diskIndex, _ctsIndexBuilding.Token);
+            });
+        }
+        finally
+        {
+            IndexingInProgress = false;
+        }
 
         if (!_ctsIndexBuilding.IsCancellationRequested)
         {
             IndexRoot = diskIndex;
-            IndexingInProgress = false;
         }
     }
 }

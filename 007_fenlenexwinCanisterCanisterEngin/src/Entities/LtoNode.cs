@@ -317,7 +317,7 @@ public class LtoNode : Node
         }
         catch (Exception exception)
         {
-            Logger.Debug($"Error during loading of tape in {LtoDrive} at {DriveInfo.Name.Substring(0, 1)}: {exception.Message}");
+            Logger.Debug($"Error during loading of tape in {LtoDrive} at {DriveInfo?.Name.Substring(0, 1)}: {exception.Message}");
         }
         finally
         {
@@ -339,7 +339,7 @@ public class LtoNode : Node
         }
         catch (Exception exception)
         {
-            Logger.Debug($"Error during ejecting of tape in {LtoDrive} at {DriveInfo.Name.Substring(0, 1)}: {exception.Message}");
+            Logger.Debug($"Error during ejecting of tape in {LtoDrive} at {DriveInfo?.Name.Substring(0, 1)}: {exception.Message}");
         }
         finally
         {
@@ -365,7 +365,7 @@ public class LtoNode : Node
         }
         catch (Exception exception)
         {
-            Logger.Debug($"Error during unmounting of {LtoDrive} at {DriveInfo.Name.Substring(0, 1)}: {exception.Message}");
+            Logger.Debug($"Error during unmounting of {LtoDrive} at {DriveInfo?.Name.Substring(0, 1)}: {exception.Message}");
         }
         finally
         {
@@ -385,7 +385,7 @@ public class LtoNode : Node
         }
         catch (Exception exception)
         {
-            Logger.Debug($"Error during repairing of {LtoDrive} at {DriveInfo.Name.Substring(0, 1)}: {exception.Message}");
+            Logger.Debug($"Error during repairing of {LtoDrive} at {DriveInfo?.Name.Substring(0, 1)}: {exception.Message}");
         }
         finally
         {
@@ -539,22 +539,28 @@ public class LtoNode : Node
         _ctsIndexBuilding = new CancellationTokenSource();
         TapeIndex tapeIndex = null;
         SetNodeStatus();
-        await Task.Run
-        (
-            () =>
-            {
-                tapeIndex = IndexUtility.CreateTapeIndex(DriveInfo);
-                IndexUtility.MoveCatalogIfAlreadyExists(VolumeLabel);
-                tapeIndex.ItemCounterUpdated += TapeIndex_ItemCounterUpdated;
-                tapeIndex.JsonFolderPath = Path.Combine(SettingProvider.Instance.CanisterCatalogsFolder, VolumeLabel!, "Current");
-                tapeIndex.PersistToJson();
-                IndexUtility.IndexTape(tapeIndex, _ctsIndexBuilding.Token);
-            }
-        );
+        try
+        {
+            await Task.Run
+            (
+                () =>
+                {
+                    tapeIndex = IndexUtility.CreateTapeIndex(DriveInfo);
+                    IndexUtility.MoveCatalogIfAlreadyExists(VolumeLabel);
+                    tapeIndex.ItemCounterUpdated += TapeIndex_ItemCounterUpdated;
+                    tapeIndex.JsonFolderPath = Path.Combine(SettingProvider.Instance.CanisterCatalogsFolder, VolumeLabel!, "Current");
+                    tapeIndex.PersistToJson();
+                    IndexUtility.IndexTape(tapeIndex, _ctsIndexBuilding.Token);
+                }
+            );
+        }
+        finally
+        {
+            IndexingInProgress = false;
+        }
         if (!_ctsIndexBuilding.IsCancellationRequested)
         {
             IndexRoot = tapeIndex;
-            IndexingInProgress = false;
             GetTapeInfo();
         }
         SetNodeStatus();

@@ -49,12 +49,12 @@ namespace FenleNex.Win.Canister.CanisterEngine.Entities
 
             if (currentDifferenceInElapsedSeconds > 0)
             {
-                Currentspeed = currentSpeed / currentDifferenceInElapsedSeconds * 1000;
+                Currentspeed = currentSpeed * 1000 / currentDifferenceInElapsedSeconds;
             }
 
             if (DataPoints[^1].ElapsedMilliseconds / 1000 > 0)
             {
-                AverageSpeed = DataPoints[^1].BytesProcessed / (DataPoints[^1].ElapsedMilliseconds / 1000);
+                AverageSpeed = DataPoints[^1].BytesProcessed * 1000 / DataPoints[^1].ElapsedMilliseconds;
             }
 
             if (Currentspeed > 0)

@@ -569,14 +569,13 @@ namespace FenleNex.Win.Canister.CanisterEngine.Entities
                                 };
                             }
                             SetSpanningPointAndBytesToProcess(availableDestinationSpace);
+                            await StartTransfer();
                         }
                         else
                         {
                             ErrorDescription = Localization.Properties.Canister.TransferCanceledReasonDoesNotFit;
                             CanisterTransferStatus = CanisterTransferStatus.CANCELED;
                         }
-                        
-                        await StartTransfer();
                     }
                     else
                     {

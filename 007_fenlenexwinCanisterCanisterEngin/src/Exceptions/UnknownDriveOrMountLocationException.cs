@@ -32,7 +32,7 @@ public class UnknownDriveOrMountLocationException : Exception
 
   public override string ToString()
   {
-    if (_mountLocation == null || _ltoId == null)
+    if (_mountLocation == null && _ltoId == null)
     {
       return base.ToString();
     }
