@@ -17,13 +17,20 @@ public class CliTool : ICliTool
 
     public string Run(string executable, string args)
     {
-        var startInfo = new ProcessStartInfo(executable, args)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
-        };
+        return Run(new ProcessStartInfo(executable, args));
+    }
+
+    public string Run(string executable, IEnumerable<string> arguments)
+    {
+        return Run(new ProcessStartInfo(executable, arguments));
+    }
+
+    private static string Run(ProcessStartInfo startInfo)
+    {
+        startInfo.UseShellExecute = false;
+        startInfo.CreateNoWindow = true;
+        startInfo.RedirectStandardOutput = true;
+        startInfo.RedirectStandardError = true;
         try
         {
             using var process = Process.Start(startInfo)!;
@@ -34,7 +41,7 @@ public class CliTool : ICliTool
         }
         catch (Win32Exception e)
         {
-            return $"{executable} could not be started: {e.Message}\n";
+            return $"{startInfo.FileName} could not be started: {e.Message}\n";
         }
     }
 }

@@ -36,8 +36,8 @@ namespace FenleNex.Win.Canister.HardwareInterface
                 return string.Empty;
             }
 
-            string args = $"{ltoDrive.AssignedDriveLetter} /S:{newLtoSerial} /N:{newLtoName}" +
-                          " /SF:1M /NF:\"metadata.xml\"";
+            string[] args = { ltoDrive.AssignedDriveLetter, $"/S:{newLtoSerial}", $"/N:{newLtoName}",
+                              "/SF:1M", "/NF:metadata.xml" };
             return CmdRunner.Format(CliTool, args, DemoModeActive);
         }
 
@@ -121,7 +121,7 @@ namespace FenleNex.Win.Canister.HardwareInterface
 
             var processedDeviceIDs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            var tapeDrives = GetPnPTapeDrives();
+            using var tapeDrives = GetPnPTapeDrives();
             if (tapeDrives != null)
             {
                 foreach (var tapeDrive in tapeDrives)
@@ -142,7 +142,7 @@ namespace FenleNex.Win.Canister.HardwareInterface
 
             if (RegistrySettings.Instance.GetValue<bool>("CheckOtherDevicesClass"))
             {
-                var scsiSequentialDevices = GetScsiSequentialDevices();
+                using var scsiSequentialDevices = GetScsiSequentialDevices();
                 if (scsiSequentialDevices != null)
                 {
                     foreach (var scsiDevice in scsiSequentialDevices)
@@ -174,7 +174,7 @@ namespace FenleNex.Win.Canister.HardwareInterface
         {
             try
             {
-                var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE PNPClass = 'TapeDrive'");
+                using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE PNPClass = 'TapeDrive'");
                 return searcher.Get();
             }
             catch (ManagementException ex)
@@ -193,7 +193,7 @@ namespace FenleNex.Win.Canister.HardwareInterface
         {
             try
             {
-                var searcher = new ManagementObjectSearcher(
+                using var searcher = new ManagementObjectSearcher(
                     "SELECT * FROM Win32_PnPEntity WHERE PNPDeviceID LIKE 'SCSI\\\\SEQUENTIAL&%'");
                 return searcher.Get();
             }
@@ -214,7 +214,7 @@ namespace FenleNex.Win.Canister.HardwareInterface
             try
             {
                 var escapedPnpDeviceID = pnpDeviceID.Replace("\\", "\\\\").Replace("'", "\\'");
-                var searcher = new ManagementObjectSearcher(
+                using var searcher = new ManagementObjectSearcher(
                     $"SELECT * FROM Win32_PnPEntity WHERE PNPDeviceID = '{escapedPnpDeviceID}'");
                 return searcher.Get();
             }
@@ -247,7 +247,7 @@ namespace FenleNex.Win.Canister.HardwareInterface
                         var pnpDeviceIDValue = targetInstance.Properties["PNPDeviceID"].Value;
                         var pnpDeviceID = pnpDeviceIDValue.ToString();
 
-                        var mos = GetPnPDeviceByDeviceId(pnpDeviceID);
+                        using var mos = GetPnPDeviceByDeviceId(pnpDeviceID);
                         if (mos != null)
                         {
                             foreach (var tapeDrive in mos)
@@ -270,6 +270,11 @@ namespace FenleNex.Win.Canister.HardwareInterface
 
                 case "__InstanceDeletionEvent":
                     Logger.Debug("LTO Drive disconnected, updating LTO Drives list");
+                    var removedDeviceID = targetInstance.Properties["PNPDeviceID"].Value?.ToString();
+                    foreach (var pnpWrapper in PnPWrappers.Where(wrapper => string.Equals(wrapper.PNPDeviceID, removedDeviceID, StringComparison.OrdinalIgnoreCase)).ToList())
+                    {
+                        PnPWrappers.Remove(pnpWrapper);
+                    }
                     UpdateDrives();
                     break;
             }

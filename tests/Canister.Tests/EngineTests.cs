@@ -330,6 +330,8 @@ public class EngineTests
 
         public string Run(string executable) => Run(executable, string.Empty);
 
+        public string Run(string executable, IEnumerable<string> arguments) => Run(executable, string.Join(" ", arguments));
+
         public string Run(string executable, string args)
         {
             lock (Calls)

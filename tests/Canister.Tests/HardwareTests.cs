@@ -53,6 +53,11 @@ public class HardwareTests : IDisposable
 
         _ltfs.Answer = string.Join('\n', DriveTable.Split('\n').Where((_, line) => line != 2));
         Assert.Equal<ILtoDrive>([drives[1]], _provider.GetLtoDrives(), ReferenceEquals);
+
+        // A row whose last cell is empty ends with the cell before it.
+        _ltfs.Answer = DriveTable.Replace(" no_media", "");
+        _provider.GetLtoDrives();
+        Assert.Equal(LtoDriveStatus.RESET, drives[1].LtoDriveStatus);
     }
 
     [Theory]
@@ -89,7 +94,11 @@ public class HardwareTests : IDisposable
         _provider.Format(drive, "Tape1", "ABC123");
         _provider.Format(drive, "", "ABC123");
         _provider.Format(drive, "Tape1", "ABC-12");
-        Assert.Equal(["LtfsCmdFormat E /S:ABC123 /N:Tape1 /SF:1M /NF:\"metadata.xml\""], _ltfs.Calls);
+        Assert.Equal(["LtfsCmdFormat E /S:ABC123 /N:Tape1 /SF:1M /NF:metadata.xml"], _ltfs.Calls);
+
+        // A name with a space reaches the tool as one argument.
+        _provider.CliTool = new PrintfLtfs();
+        Assert.Equal("E\n/S:ABC123\n/N:Tape 1\n/SF:1M\n/NF:metadata.xml\n", _provider.Format(drive, "Tape 1", "ABC123"));
     }
 
     [Fact]
@@ -152,10 +161,22 @@ public class HardwareTests : IDisposable
 
         public string Run(string executable) => Run(executable, string.Empty);
 
+        public string Run(string executable, IEnumerable<string> arguments) => Run(executable, string.Join(" ", arguments));
+
         public string Run(string executable, string args)
         {
             Calls.Add($"{Path.GetFileName(executable)} {args}".TrimEnd());
             return Answer;
         }
+    }
+
+    /// <summary>The LTFS tools replaced by printf, which prints each argument that it is given on a line of its own.</summary>
+    private sealed class PrintfLtfs : ICliTool
+    {
+        public string Run(string executable) => Run(executable, string.Empty);
+
+        public string Run(string executable, IEnumerable<string> arguments) => new CliTool().Run("printf", arguments.Prepend(@"%s\n"));
+
+        public string Run(string executable, string args) => new CliTool().Run("printf", @"%s\n " + args);
     }
 }

@@ -77,4 +77,6 @@ internal class NoDrivesCliTool : ICliTool
     public string Run(string executable) => string.Empty;
 
     public string Run(string executable, string args) => string.Empty;
+
+    public string Run(string executable, IEnumerable<string> arguments) => string.Empty;
 }

@@ -152,18 +152,18 @@ public static class LtfsCmdRunner
         return demoModeActive ? DemoModeUtil.Assign(mountLocation, ltoDriveAddress) : Assign(cliTool, mountLocation, ltoDriveAddress);
     }
 
-    public static string Format(ICliTool cliTool, string args)
+    public static string Format(ICliTool cliTool, string[] args)
     {
         var fullPath = Path.Combine(LtfsPath, LtfsCmdFormat);
-        // args is passed through as given; the demo overload reads only its first token, as the
-        // drive letter.
+        // Each of args reaches the tool as one argument, as given; the demo overload reads only the
+        // first, as the drive letter.
         var result = cliTool.Run(fullPath, args);
-        LogLtfsResult(result, fullPath, args);
+        LogLtfsResult(result, fullPath, string.Join(" ", args));
         return result;
     }
 
-    public static string Format(ICliTool cliTool, string args, bool demoModeActive)
+    public static string Format(ICliTool cliTool, string[] args, bool demoModeActive)
     {
-        return demoModeActive ? DemoModeUtil.Format(args) : Format(cliTool, args);
+        return demoModeActive ? DemoModeUtil.Format(string.Join(" ", args)) : Format(cliTool, args);
     }
 }

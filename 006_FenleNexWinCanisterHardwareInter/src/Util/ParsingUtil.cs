@@ -120,9 +120,9 @@ public static class ParsingUtil
     {
         var unassignedData = new List<string>();
         // Each cell spans its width plus one separator; widths 8 and 6 cut cells at 0..8 and
-        // 9..15. Padding by the last width lets a row whose final cell is shorter than its column
-        // still be cut at full length.
-        deviceStringEntry += string.Concat(Enumerable.Repeat(" ", columnWidths[^1]));
+        // 9..15. Padding to the full length lets a row whose final cell is shorter than its column,
+        // or empty, still be cut at full length.
+        deviceStringEntry = deviceStringEntry.PadRight(columnWidths.Sum(width => width + 1));
         var startIndex = 0;
         foreach (var maxEntryLength in columnWidths)
         {
@@ -163,7 +163,7 @@ public static class ParsingUtil
 
     private static int ValidateAndSkipFirstCharacters(int readIndex, string returnValue)
     {
-        if (returnValue.Substring(readIndex, 7) != "Drives:")
+        if (!returnValue.Substring(readIndex).StartsWith("Drives:", StringComparison.Ordinal))
         {
             throw new ParseException("Return value does not start with \"Drives:\"");
         }
