@@ -32,6 +32,10 @@ namespace CommandAutomation
         /// This flag is used in ProcessCommands() to determine whether to record a failed call in CallbackLog.
         /// </summary>
         private bool _currentCallFailed = false;
+        /// <summary>
+        /// Lets one ProcessCommands run at a time, so that no command is taken by two runs while one awaits it.
+        /// </summary>
+        private readonly SemaphoreSlim _processingCommands = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// CancellationToken that is cancelled when the application is shutting down.
@@ -127,7 +131,8 @@ namespace CommandAutomation
             }
             else
             {
-                throw new Exception("Test Crash");
+                // The timer would swallow an exception thrown here; one on a thread of its own ends the process.
+                new Thread(() => throw new Exception("Test Crash")).Start();
             }
         }
 
@@ -326,7 +331,6 @@ namespace CommandAutomation
             try
             {
                 json = parameters.Get(JSON);
-                json = HttpUtility.UrlDecode(json);
 
                 return GetCommandsFromJson(json);
             }
@@ -342,6 +346,7 @@ namespace CommandAutomation
 
         public async Task<bool> ProcessCommands()
         {
+            await _processingCommands.WaitAsync();
             bool loadAppAllowed = true;
             List<Command> commands;
 
@@ -485,6 +490,7 @@ namespace CommandAutomation
                 _commands.RemoveAll(command => command == null || command.Processed);
             }
 
+            _processingCommands.Release();
             return loadAppAllowed;
         }
 

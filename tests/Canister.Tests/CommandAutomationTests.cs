@@ -58,11 +58,11 @@ public class CommandAutomationTests
     {
         var provider = new CommandAutomationProvider();
         provider.AddCommands("canister://open");
-        provider.AddCommands("canister://actions/?json=" + Uri.EscapeDataString("""[{"command": "quit"}, {"command": "gettapes", "path": "C:\\out"}]"""));
+        provider.AddCommands("canister://actions/?json=" + Uri.EscapeDataString("""[{"command": "quit"}, {"command": "gettapes", "path": "C:\\out+1%"}]"""));
 
         Assert.Collection(Queue(provider),
             c => Assert.IsType<Quit>(c),
-            c => Assert.Equal(@"C:\out", Assert.IsType<GetTapes>(c).path),
+            c => Assert.Equal(@"C:\out+1%", Assert.IsType<GetTapes>(c).path),
             c => Assert.IsType<ShowWindow>(c));
     }
 
