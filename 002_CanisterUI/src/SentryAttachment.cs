@@ -19,7 +19,7 @@ internal class SentryAttachment : IAttachmentContent
     /// </summary>
     public Stream GetStream()
     {
-        return new FileStream(FileName, FileMode.Open);
+        return new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
     }
 
     public SentryAttachment()

@@ -45,6 +45,9 @@ public class UiFlowTests
         var received = new List<NodeMenuButton>();
         var subscriber = new object();
         Messenger.Instance.Subscribe<NodeMenuItemClickedMessage>(subscriber, message => received.Add(((NodeMenuItemClickedMessage)message).ClickedButton));
+        // A subscriber that leaves while the message is delivered does not stop the delivery.
+        var once = new object();
+        Messenger.Instance.Subscribe<NodeMenuItemClickedMessage>(once, _ => Messenger.Instance.Unsubscribe<NodeMenuItemClickedMessage>(once));
         try
         {
             var node = new DiskNodeViewModel(new[] { TestAppData.NewFolder() });

@@ -201,7 +201,7 @@ namespace CanisterUI.Helpers
                     using (var searcher = new ManagementObjectSearcher(
                         "SELECT * FROM Win32_DiskDrive"))
                     {
-                        var diskCollection = searcher.Get();
+                        using var diskCollection = searcher.Get();
                         int diskIndex = 1;
                         
                         foreach (ManagementObject obj in diskCollection)
@@ -624,7 +624,7 @@ namespace CanisterUI.Helpers
                     using (var searcher = new ManagementObjectSearcher(
                         "SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = True"))
                     {
-                        var configCollection = searcher.Get();
+                        using var configCollection = searcher.Get();
                         int configIndex = 1;
                         
                         foreach (ManagementObject obj in configCollection)

@@ -25,7 +25,7 @@ namespace CanisterUI.Helpers
            
             _currentState.AddOrUpdate(typeof(TMessage), o => message, (o, old) => message);
      
-            foreach (var subscription in _subscriptions[typeof(TMessage)])
+            foreach (var subscription in _subscriptions[typeof(TMessage)].ToArray())
                 subscription.Action(message);
         }
 

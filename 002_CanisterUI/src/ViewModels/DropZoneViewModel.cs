@@ -255,6 +255,12 @@ namespace CanisterUI.ViewModels
             }
             LogHelper.Info($"{FileList.Length} files and/or folders dropped", GetType());
 
+            if (DiskNodes.Count > 0)
+            {
+                ClearSource(hardClear: true);
+                LogHelper.Info("Selection cleared", GetType());
+            }
+
             DiskNodeViewModel DiskNodeVm = new DiskNodeViewModel(FileList);
             DiskNodes.Add(DiskNodeVm);
             DiskNodeVm.Index();

@@ -387,7 +387,12 @@ namespace CanisterUI.ViewModels
             // Perform checks again when we come back to this page
             if (e.NewPage.PageType == ApplicationPage.PREFLIGHTCHECKS)
             {
+                StartListeningForKeys();
                 UpdateViewModelState();
+            }
+            else if (e.OldPage.PageType == ApplicationPage.PREFLIGHTCHECKS)
+            {
+                StopListeningForKeys();
             }
         }
 

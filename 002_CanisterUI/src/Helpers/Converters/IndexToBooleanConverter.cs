@@ -23,7 +23,7 @@ namespace CanisterUI.Helpers.Converters
         return tabIndex;
       }
 
-      return 0;
+      return Binding.DoNothing;
     }
   }
 }
