@@ -27,10 +27,10 @@ namespace FenleNex.Win.Canister.Utilities.Encoding
         private static string CreateReturnString(string input, EncodeType encoding, bool decode = false)
         {
             if (string.IsNullOrEmpty(input)) return input;
-            string[] d = input.TrimStart('\\').Split('\\');
-            d = Array.ConvertAll(d, dir => ReplaceChars(dir, encoding, decode));
+            string[] directories = input.TrimStart('\\').Split('\\');
+            directories = Array.ConvertAll(directories, dir => ReplaceChars(dir, encoding, decode));
 
-            return String.Join("\\", d);
+            return String.Join("\\", directories);
         }
 
         private static string ReplaceChars(string input, EncodeType encoding, bool decode)
