@@ -224,8 +224,7 @@ namespace FenleNex.Win.Canister.Utilities.CanisterSettings
             {
                 // Resolves to the roaming AppData folder plus "Canister", for example
                 // ...\AppData\Roaming\Canister. The folder is not created here.
-                string folder = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), CANISTER_FOLDERNAME);
-                return folder;
+                return Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), CANISTER_FOLDERNAME);
             }
         }
 
@@ -242,8 +241,7 @@ namespace FenleNex.Win.Canister.Utilities.CanisterSettings
                 // the data folder.
                 if (string.IsNullOrEmpty(alternativeCatalogLocation) || !Directory.Exists(alternativeCatalogLocation))
                 {
-                    string folder = Path.Combine(CanisterApplicationDataFolder, CANISTER_CATALOGSFOLDER);
-                    return folder;
+                    return Path.Combine(CanisterApplicationDataFolder, CANISTER_CATALOGSFOLDER);
                 }
                 else
                 {
@@ -259,8 +257,7 @@ namespace FenleNex.Win.Canister.Utilities.CanisterSettings
         {
             get
             {
-                string folder = Path.Combine(CanisterApplicationDataFolder, CANISTER_TEMPFOLDER);
-                return folder;
+                return Path.Combine(CanisterApplicationDataFolder, CANISTER_TEMPFOLDER);
             }
         }
 
@@ -273,8 +270,7 @@ namespace FenleNex.Win.Canister.Utilities.CanisterSettings
             {
                 // Other log locations (TransferLogsFolder, SessionLogsFolder) are built beneath
                 // this Logs folder.
-                string folder = Path.Combine(this.CanisterApplicationDataFolder, CANISTER_LOGSFOLDER);
-                return folder;
+                return Path.Combine(this.CanisterApplicationDataFolder, CANISTER_LOGSFOLDER);
             }
         }
 
@@ -290,8 +286,7 @@ namespace FenleNex.Win.Canister.Utilities.CanisterSettings
                 // Logs\Transfer Logs under the data folder.
                 if (string.IsNullOrEmpty(alternativeTransferLogsLocation) || !Directory.Exists(alternativeTransferLogsLocation))
                 {
-                    string folder = Path.Combine(CanisterLogsFolder, TRANSFER_LOGS_FOLDERNAME);
-                    return folder;
+                    return Path.Combine(CanisterLogsFolder, TRANSFER_LOGS_FOLDERNAME);
                 }
                 else
                 {
