@@ -7,6 +7,7 @@
  * fetched once and cached. Changing the operating mode writes it to the registry and raises
  * PropertyChanged so bound views refresh.
  */
+using FenleNex.Win.Canister.Utilities;
 using FenleNex.Win.Canister.Utilities.Resources.Types;
 using FenleNex.Win.SharedDependencies.UpdateController.Types;
 using FenleNex.Win.SharedDependencies.Utilities.Formatting;
@@ -207,7 +208,7 @@ namespace FenleNex.Win.Canister.Utilties.CanisterSettings
             {
                 // The registry is read on every access, so a relocation takes effect without a
                 // restart.
-                var alternativeFolderLocation = RegistrySettings.Instance.GetValue<string>("AlternativeCatalogLocation");
+                var alternativeFolderLocation = RegistrySettings.Instance.GetValue<string>(RegistryKeys.AlternativeCatalogLocation);
 
                 // The override is used only when it is non-empty and the directory currently
                 // exists. For example, a stored "D:\Cat" whose drive is missing falls back to the
@@ -234,7 +235,7 @@ namespace FenleNex.Win.Canister.Utilties.CanisterSettings
             {
                 // Follows the same override rule as the catalog folder. The default sits inside
                 // the Logs folder, whereas SessionLogsFolder below has no registry override.
-                var alternativeFolderLocation = RegistrySettings.Instance.GetValue<string>("AlternativeTransferLogsLocation");
+                var alternativeFolderLocation = RegistrySettings.Instance.GetValue<string>(RegistryKeys.AlternativeTransferLogsLocation);
 
                 if (string.IsNullOrEmpty(alternativeFolderLocation) || !Directory.Exists(alternativeFolderLocation))
                 {
@@ -286,7 +287,7 @@ namespace FenleNex.Win.Canister.Utilties.CanisterSettings
 
                     // Storing the build string is a side effect of the getter, so the registry
                     // value exists only after something has read ApplicationVersion.
-                    RegistrySettings.Instance.SetValue<string>("BuildVersion", buildVersion);
+                    RegistrySettings.Instance.SetValue<string>(RegistryKeys.BuildVersion, buildVersion);
                 }
 
                 return m_ApplicationVersion;
