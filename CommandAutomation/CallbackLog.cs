@@ -48,7 +48,7 @@ namespace CommandAutomation
         {
             string logFile = Path.Combine(
                 SettingProvider.Instance.CanisterApplicationDataFolder,
-                "CanisterCallback.log");
+                SettingProvider.CALLBACKLOG);
             string dir = Path.GetDirectoryName(logFile);
             if (!string.IsNullOrEmpty(dir))
                 Directory.CreateDirectory(dir);

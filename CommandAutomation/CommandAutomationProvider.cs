@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Web;
 using System.Windows;
+using FenleNex.Win.Canister.Utilities.CanisterSettings;
 using FenleNex.Win.SharedDependencies.Utilities.ProcessCommunication;
 using log4net;
 using Newtonsoft.Json;
@@ -142,7 +143,7 @@ namespace CommandAutomation
             {
                 if (!string.IsNullOrWhiteSpace(arguments))
                 {
-                    string canisterArgument = "canister://";
+                    string canisterArgument = SettingProvider.URL_PROTOCOL;
 
                     // Start tracking this command call for CallbackLog
                     CallbackLog.BeginRequest(arguments);
