@@ -16,13 +16,12 @@ using FenleNex.Win.SharedDependencies.Utilities.Collection;
 using FenleNex.Win.SharedDependencies.Utilities.ExtendedClasses;
 using FenleNex.Win.SharedDependencies.Utilities.Settings;
 using CmdRunner = FenleNex.Win.Canister.HardwareInterface.Util.LtfsCmdRunner;
-using ManagementEventWatcherClass = System.Management.ManagementEventWatcher;
 
 namespace FenleNex.Win.Canister.HardwareInterface
 {
     public class DeviceCommunicationProvider : IDeviceCommunicationProvider
     {
-        private ManagementEventWatcherClass _ltoDriveWatcher;
+        private ManagementEventWatcher _ltoDriveWatcher;
 
         public string Format(ILtoDrive ltoDrive, string newLtoName, string newLtoSerial)
         {
