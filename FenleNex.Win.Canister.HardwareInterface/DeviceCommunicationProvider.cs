@@ -419,11 +419,11 @@ namespace FenleNex.Win.Canister.HardwareInterface
             var totalSpaceBytes = driveInfo.TotalSize;
             var freeSpaceBytes = driveInfo.TotalFreeSpace;
 
-            string lastFolder = string.Empty;
+            string serial = string.Empty;
 
-            string versionTag = string.Empty;
+            string volumeLabel = string.Empty;
 
-            ltoDrive.Lto = new Lto(lastFolder, versionTag, driveInfo);
+            ltoDrive.Lto = new Lto(serial, volumeLabel, driveInfo);
             fileIndex = CreateLtoIndex(driveInfo, ltoDrive);
             return fileIndex;
         }
