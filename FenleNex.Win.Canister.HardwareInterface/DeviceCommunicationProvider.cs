@@ -246,10 +246,10 @@ namespace FenleNex.Win.Canister.HardwareInterface
                         var pnpDeviceIDValue = targetInstance.Properties["PNPDeviceID"].Value;
                         var pnpDeviceID = pnpDeviceIDValue.ToString();
 
-                        using var mos = GetPnPDeviceByDeviceId(pnpDeviceID);
-                        if (mos != null)
+                        using var devices = GetPnPDeviceByDeviceId(pnpDeviceID);
+                        if (devices != null)
                         {
-                            foreach (var tapeDrive in mos)
+                            foreach (var tapeDrive in devices)
                             {
                                 var pnpWrapper = ProcessManagementObject(tapeDrive);
                                 PnPWrappers.Add(pnpWrapper);
