@@ -53,9 +53,9 @@ namespace FenleNex.Win.Canister.HardwareInterface
             !string.IsNullOrEmpty(RegistrySettings.Instance.GetValue<string>("LtfsPath"));
 
         public static DeviceCommunicationProvider Instance =>
-            s_deviceCommunicationHandler ?? (s_deviceCommunicationHandler = new DeviceCommunicationProvider());
+            s_instance ?? (s_instance = new DeviceCommunicationProvider());
 
-        private static DeviceCommunicationProvider s_deviceCommunicationHandler;
+        private static DeviceCommunicationProvider s_instance;
 
         private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
         private const string DriveLetterOrderPreference = "ZYXWVUTSRQPONMLKJIHGFEDBAC";
