@@ -243,8 +243,7 @@ namespace FenleNex.Win.Canister.HardwareInterface
                     {
                         Logger.Debug("LTO Drive connected, updating LTO Drives list");
 
-                        var pnpDeviceIDValue = targetInstance.Properties["PNPDeviceID"].Value;
-                        var pnpDeviceID = pnpDeviceIDValue.ToString();
+                        var pnpDeviceID = targetInstance.Properties["PNPDeviceID"].Value.ToString();
 
                         using var devices = GetPnPDeviceByDeviceId(pnpDeviceID);
                         if (devices != null)
@@ -287,9 +286,7 @@ namespace FenleNex.Win.Canister.HardwareInterface
                 {
                     if (prop.Value is Array array)
                     {
-                        var arrayAsString = $"    {prop.Name} = [{string.Join(", ", array.Cast<object>())}]";
-
-                        Logger.Debug(arrayAsString);
+                        Logger.Debug($"    {prop.Name} = [{string.Join(", ", array.Cast<object>())}]");
                     }
                     else
                     {
