@@ -75,8 +75,7 @@ public static class LtfsCmdRunner
         {
             LogLtfsResult(ltfsResult, fullPath);
         }
-        var ltoDrives = ParsingUtil.ParseIBMDrivesResult(ltfsResult);
-        return ltoDrives;
+        return ParsingUtil.ParseIBMDrivesResult(ltfsResult);
     }
 
     public static List<ILtoDrive> Drives(ICliTool cliTool, bool suppressLogging, bool demoModeActive)
