@@ -139,9 +139,9 @@ public static class LtfsCmdRunner
     {
         var fullPath = Path.Combine(LtfsPath, LtfsCmdAssign);
         // Both values go in one argument string with the mount location first, e.g. 'E A1'.
-        var addresses = mountLocation + " " + ltoDriveAddress;
-        var ltfsResult = cliTool.Run(fullPath, addresses);
-        LogLtfsResult(ltfsResult, fullPath, addresses);
+        var args = mountLocation + " " + ltoDriveAddress;
+        var ltfsResult = cliTool.Run(fullPath, args);
+        LogLtfsResult(ltfsResult, fullPath, args);
         return ltfsResult;
     }
 
