@@ -57,9 +57,9 @@ public static class ParsingUtil
 
     private static List<int> SetColumnWidths(string dashedLine)
     {
-        var dashium = dashedLine.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+        var dashRuns = dashedLine.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
         var columnWidths = new List<int>();
-        foreach (var entry in dashium)
+        foreach (var entry in dashRuns)
         {
             // A run holding any character other than '-' throws; e.g. '-------- ------' gives
             // widths 8 and 6.
