@@ -26,21 +26,21 @@ public static class ParsingUtil
         var unparsedDrives = parseString.Split('\n', System.StringSplitOptions.RemoveEmptyEntries);
         List<string>? headers = null;
         List<int>? columnWidths = null;
-        for (var addedDrivesCounter = 0; addedDrivesCounter < unparsedDrives.Length; addedDrivesCounter++)
+        for (var lineIndex = 0; lineIndex < unparsedDrives.Length; lineIndex++)
         {
-            switch (addedDrivesCounter)
+            switch (lineIndex)
             {
                 case 0:
-                    headers = GetHeaders(unparsedDrives[addedDrivesCounter]);
+                    headers = GetHeaders(unparsedDrives[lineIndex]);
                     continue;
                 case 1:
-                    columnWidths = SetColumnWidths(unparsedDrives[addedDrivesCounter]);
+                    columnWidths = SetColumnWidths(unparsedDrives[lineIndex]);
                     continue;
                 default:
                 {
                     // Rows only come after both the header and width lines, so the null-forgiving
                     // operators here always see set values.
-                    var drive = CreateDrive(unparsedDrives[addedDrivesCounter], headers!, columnWidths!);
+                    var drive = CreateDrive(unparsedDrives[lineIndex], headers!, columnWidths!);
                     drives.Add(drive);
                     break;
                 }
