@@ -34,7 +34,7 @@ public static class ParsingUtil
                     headers = GetHeaders(unparsedDrives[lineIndex]);
                     continue;
                 case 1:
-                    columnWidths = SetColumnWidths(unparsedDrives[lineIndex]);
+                    columnWidths = GetColumnWidths(unparsedDrives[lineIndex]);
                     continue;
                 default:
                 {
@@ -55,7 +55,7 @@ public static class ParsingUtil
         return new List<string>(headerLine.Split(' ', System.StringSplitOptions.RemoveEmptyEntries));
     }
 
-    private static List<int> SetColumnWidths(string dashedLine)
+    private static List<int> GetColumnWidths(string dashedLine)
     {
         var dashRuns = dashedLine.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
         var columnWidths = new List<int>();
@@ -84,17 +84,17 @@ public static class ParsingUtil
         // Lookups use exact, case-sensitive header names. A missing Assigned, Address or Serial
         // column gives null, a missing Status column throws, and an unrecognised status text falls
         // back to RESET.
-        var assigned = SetContent(headers, unassignedContent, "Assigned");
-        var address = SetContent(headers, unassignedContent, "Address");
-        var serial = SetContent(headers, unassignedContent, "Serial");
+        var assigned = GetContent(headers, unassignedContent, "Assigned");
+        var address = GetContent(headers, unassignedContent, "Address");
+        var serial = GetContent(headers, unassignedContent, "Serial");
         var ltoStatusEnumIsSet = Enum.TryParse<LtoDriveStatus>(
-                                     SetContent(headers, unassignedContent, "Status") ??
+                                     GetContent(headers, unassignedContent, "Status") ??
                                      throw new LtfsReturnValueValidationException("Could not parse LTO device status"),
                                      true, out var status);
         return new LtoDrive(assigned, address, serial, ltoStatusEnumIsSet ? status : LtoDriveStatus.RESET);
     }
 
-    private static string? SetContent(List<string> headers, List<string> content, string keyword)
+    private static string? GetContent(List<string> headers, List<string> content, string keyword)
     {
         string? value = null;
         var indexOfAssignedContent = headers.FindIndex(i => i == keyword);
