@@ -97,10 +97,10 @@ public static class ParsingUtil
     private static string? GetContent(List<string> headers, List<string> content, string keyword)
     {
         string? value = null;
-        var indexOfAssignedContent = headers.FindIndex(i => i == keyword);
-        if (indexOfAssignedContent >= 0)
+        var columnIndex = headers.FindIndex(i => i == keyword);
+        if (columnIndex >= 0)
         {
-            value = content[indexOfAssignedContent];
+            value = content[columnIndex];
         }
         return value;
     }
