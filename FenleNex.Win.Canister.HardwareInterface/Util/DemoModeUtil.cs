@@ -276,8 +276,7 @@ public static class DemoModeUtil
     public static System.IO.DirectoryInfo GetFakeLtoDriveContainer()
     {
         var rootDir = CFW.GetOrCreateCanisterAppDataDir();
-        var fakeDrivesRootDir = CFW.AddSubDirectoryIfNotYetPresent(rootDir, DemoLtoDirStr);
-        return fakeDrivesRootDir;
+        return CFW.AddSubDirectoryIfNotYetPresent(rootDir, DemoLtoDirStr);
     }
 
     public static IPnPWrapper GetFakePnPWrapper()
