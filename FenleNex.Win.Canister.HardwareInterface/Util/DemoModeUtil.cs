@@ -210,10 +210,10 @@ public static class DemoModeUtil
 
     private static bool DirectoryMatchesOnIndex(System.IO.DirectoryInfo directory, string value, int index)
     {
-        var headerSegments = directory.Name.Split(Separator);
-        return headerSegments.Length >= index + 1 &&
-               headerSegments[0].ToUpperInvariant().Equals("LTO") &&
-               headerSegments[index].ToUpperInvariant().Equals(value.ToUpperInvariant());
+        var dirNameSplit = directory.Name.Split(Separator);
+        return dirNameSplit.Length >= index + 1 &&
+               dirNameSplit[0].ToUpperInvariant().Equals("LTO") &&
+               dirNameSplit[index].ToUpperInvariant().Equals(value.ToUpperInvariant());
     }
 
     /// <summary>
