@@ -90,10 +90,10 @@ namespace FenleNex.Win.Canister.Utilities.Indexing.Entities
                 }
 
                 _directories = directory.Directories;
-                foreach (DiskIndexDirectory directoy in _directories)
+                foreach (DiskIndexDirectory subDirectory in _directories)
                 {
-                    directoy.Parent = this;
-                    directoy.ParentSelectionChanged(SelectionState);
+                    subDirectory.Parent = this;
+                    subDirectory.ParentSelectionChanged(SelectionState);
                 }
             }
         }
