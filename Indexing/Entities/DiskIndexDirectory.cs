@@ -147,7 +147,7 @@ namespace FenleNex.Win.Canister.Utilities.Indexing.Entities
 
                 if (FileFolderHelper.GetDirectoriesFromDirectory(FullPath,
                     out string[] outDirectories, out _,
-                    out string errors1, false, ""))
+                    out string directoryErrors, false, ""))
                 {
                     if (outDirectories.Length > 0)
                     {
@@ -162,9 +162,9 @@ namespace FenleNex.Win.Canister.Utilities.Indexing.Entities
                         }
                     }
 
-                    if (!string.IsNullOrEmpty(errors1))
+                    if (!string.IsNullOrEmpty(directoryErrors))
                     {
-                        Logger.Debug(errors1);
+                        Logger.Debug(directoryErrors);
                     }
                 }
                 if (_directories.Count == 0) // no subdirectories (only blacklisted ones, or none listed): update info and selection
