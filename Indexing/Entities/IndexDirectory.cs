@@ -85,15 +85,15 @@ public class IndexDirectory : IndexDirectoryBase, INotifyPropertyChanged
     public IndexDirectory(string directory, IndexDirectory parent = null)
         : base(directory, parent)
     {
-        var directoryInfo = new FileInfo(directory);
-        var directoryInfo2 = new DirectoryInfo(directory);
-        Name = Percent.Decode(directoryInfo.Name, Percent.EncodeType.LTFS).TrimStart('\\');
+        var fileInfo = new FileInfo(directory);
+        var directoryInfo = new DirectoryInfo(directory);
+        Name = Percent.Decode(fileInfo.Name, Percent.EncodeType.LTFS).TrimStart('\\');
         Parent = parent;
         Size = -1;
         DirectorySecurity accessControl = null;
         try
         {
-            accessControl = directoryInfo2.GetAccessControl();
+            accessControl = directoryInfo.GetAccessControl();
         }
         catch
         {
@@ -101,7 +101,7 @@ public class IndexDirectory : IndexDirectoryBase, INotifyPropertyChanged
         }
 
         DirectoryInformation =
-            new FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo.DirectoryInformation(directoryInfo,
+            new FenleNex.Win.SharedDependencies.StorageBrowser.FileSystemInfo.DirectoryInformation(fileInfo,
                 accessControl);
         if (parent != null) _selectionState = parent.SelectionState;
         _counter = 0;
