@@ -114,7 +114,7 @@ public class IndexFile : IndexFileBase, IIndexFile
     public bool ShouldSerializeDuplicateType()
     {
         // do not serialize if it is zero.
-        return _duplicateType != 0;
+        return _duplicateType != DuplicateType.NONE;
     }
 
     public DuplicateType DuplicateType
