@@ -476,14 +476,13 @@ namespace FenleNex.Win.Canister.Utilities.Indexing
         
         public static TapeIndex? DeserializeFileIndexJson(string json)
         {
-            var tapeIndex = JsonConvert.DeserializeObject<TapeIndex>(json,
+            return JsonConvert.DeserializeObject<TapeIndex>(json,
                 new JsonSerializerSettings
                 {
                     PreserveReferencesHandling = PreserveReferencesHandling.Objects,
                     TypeNameHandling = TypeNameHandling.Auto,
                     SerializationBinder = new SimplifiedTypeBinder()
                 });
-            return tapeIndex;
         }
 
         #endregion
