@@ -2,6 +2,7 @@ using System.Security.AccessControl;
 using Indexing.Entities;
 using FenleNex.Win.Canister.Utilities.Encoding;
 using FenleNex.Win.SharedDependencies.Utilities.FileSystem;
+using FenleNex.Win.Canister.Utilities.CanisterSettings;
 
 namespace FenleNex.Win.Canister.Utilities.Indexing.Entities
 {
@@ -123,7 +124,7 @@ namespace FenleNex.Win.Canister.Utilities.Indexing.Entities
                             #region Counting
 
                             _counter++;
-                            if (_counter % 1000 == 0)
+                            if (_counter % SettingProvider.UI_ENUMERATION_STEP == 0)
                             {
                                 NotifyParentOfIndexThreshold(_counter);
                                 _counter = 0;

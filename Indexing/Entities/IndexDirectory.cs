@@ -357,7 +357,7 @@ public class IndexDirectory : IndexDirectoryBase, INotifyPropertyChanged
                     if (!IndexUtility.PassesBlackListFilterForFiles(file)) continue;
                     _files.Add(new IndexFile(file, this));
                     _counter++;
-                    if (_counter % 1000 != 0) continue;
+                    if (_counter % SettingProvider.UI_ENUMERATION_STEP != 0) continue;
                     NotifyParentOfIndexThreshold(_counter);
                     _counter = 0;
                 }
