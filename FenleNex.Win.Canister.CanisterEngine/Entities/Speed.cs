@@ -44,12 +44,12 @@ namespace FenleNex.Win.Canister.CanisterEngine.Entities
 
             var indexOfRollingInterval = _indexOfRollingInterval;
 
-            var currentDifferenceInElapsedSeconds = DataPoints[^1].ElapsedMilliseconds - DataPoints[indexOfRollingInterval].ElapsedMilliseconds;
-            var currentSpeed = DataPoints[^1].BytesProcessed - DataPoints[indexOfRollingInterval].BytesProcessed;
+            var currentDifferenceInElapsedMilliseconds = DataPoints[^1].ElapsedMilliseconds - DataPoints[indexOfRollingInterval].ElapsedMilliseconds;
+            var currentDifferenceInBytesProcessed = DataPoints[^1].BytesProcessed - DataPoints[indexOfRollingInterval].BytesProcessed;
 
-            if (currentDifferenceInElapsedSeconds > 0)
+            if (currentDifferenceInElapsedMilliseconds > 0)
             {
-                Currentspeed = currentSpeed * 1000 / currentDifferenceInElapsedSeconds;
+                Currentspeed = currentDifferenceInBytesProcessed * 1000 / currentDifferenceInElapsedMilliseconds;
             }
 
             if (DataPoints[^1].ElapsedMilliseconds / 1000 > 0)
