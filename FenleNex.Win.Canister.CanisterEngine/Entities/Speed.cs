@@ -11,7 +11,7 @@ namespace FenleNex.Win.Canister.CanisterEngine.Entities
         private readonly long _totalBytesToProcess;
         private List<ByteProgress> DataPoints { get; }
         private int _indexOfRollingInterval;
-        public long Currentspeed { get; private set; }
+        public long CurrentSpeed { get; private set; }
         public long AverageSpeed { get; private set; }
         public TimeSpan ExpectedTimeRemaining { get; private set; }
 
@@ -49,7 +49,7 @@ namespace FenleNex.Win.Canister.CanisterEngine.Entities
 
             if (currentDifferenceInElapsedMilliseconds > 0)
             {
-                Currentspeed = currentDifferenceInBytesProcessed * 1000 / currentDifferenceInElapsedMilliseconds;
+                CurrentSpeed = currentDifferenceInBytesProcessed * 1000 / currentDifferenceInElapsedMilliseconds;
             }
 
             if (DataPoints[^1].ElapsedMilliseconds / 1000 > 0)
@@ -57,12 +57,12 @@ namespace FenleNex.Win.Canister.CanisterEngine.Entities
                 AverageSpeed = DataPoints[^1].BytesProcessed * 1000 / DataPoints[^1].ElapsedMilliseconds;
             }
 
-            if (Currentspeed > 0)
+            if (CurrentSpeed > 0)
             {
                 var difference = _totalBytesToProcess - DataPoints[^1].BytesProcessed;
                 if (difference > 0)
                 {
-                    ExpectedTimeRemaining = TimeSpan.FromSeconds(difference / Currentspeed);
+                    ExpectedTimeRemaining = TimeSpan.FromSeconds(difference / CurrentSpeed);
                 }
                 else
                 {

@@ -229,8 +229,8 @@ namespace FenleNex.Win.Canister.CanisterEngine.Entities
         public IProgress<ByteProgress> VerifyProgress { get; set; }
         public ISpeed WriteSpeed { get; set; }
         public ISpeed VerificationSpeed { get; set; }
-        public long CurrentWriteSpeed => WriteSpeed?.Currentspeed ?? 0;
-        public long CurrentVerificationSpeed => VerificationSpeed?.Currentspeed ?? 0;
+        public long CurrentWriteSpeed => WriteSpeed?.CurrentSpeed ?? 0;
+        public long CurrentVerificationSpeed => VerificationSpeed?.CurrentSpeed ?? 0;
 
         public TimeSpan ExpectedTimeRemaining
         {

@@ -5,7 +5,7 @@ namespace FenleNex.Win.Canister.CanisterEngine.Interfaces
 {
   public interface ISpeed
   {
-    long Currentspeed { get; }
+    long CurrentSpeed { get; }
     long AverageSpeed { get; }
     TimeSpan ExpectedTimeRemaining { get; }
     void UpdateSpeed(ByteProgress byteProgress);

@@ -225,7 +225,7 @@ public class EngineTests
         speed.UpdateSpeed(new ByteProgress("a", 1_000, 1_000));
         speed.UpdateSpeed(new ByteProgress("a", 100_000, 10_000));
 
-        Assert.Equal(11_000, speed.Currentspeed);
+        Assert.Equal(11_000, speed.CurrentSpeed);
         Assert.Equal(10_000, speed.AverageSpeed);
         Assert.Equal(TimeSpan.FromSeconds(9), speed.ExpectedTimeRemaining);
     }
