@@ -58,17 +58,17 @@ public abstract class LogBuilderBase
     public static string EnsureValidFileName(string directoryPath, string desiredFileName)
     {
         var path = Path.Combine(directoryPath, desiredFileName);
-        var num = 1;
+        var fileNumber = 1;
         while (File.Exists(path))
         {
-            ++num;
+            ++fileNumber;
             Logger.Info("Filename: '" + desiredFileName + "' already exits, applying increment logic");
             var extension = Path.GetExtension(desiredFileName);
-            var str = string.IsNullOrEmpty(extension)
-                ? desiredFileName + $" ({num})"
-                : desiredFileName.Replace(extension, string.Format($" ({num})"));
-            str += extension;
-            path = Path.Combine(directoryPath, str);
+            var numberedFileName = string.IsNullOrEmpty(extension)
+                ? desiredFileName + $" ({fileNumber})"
+                : desiredFileName.Replace(extension, string.Format($" ({fileNumber})"));
+            numberedFileName += extension;
+            path = Path.Combine(directoryPath, numberedFileName);
         }
 
         return path;
@@ -89,10 +89,10 @@ public abstract class LogBuilderBase
             stringBuilder.Append(
                 $" {SettingProvider.Instance.AppReleaseType.ToString()}");
         stringBuilder.Append($" ({applicationVersion.Revision})");
-        var str = LtfsHelper.GetDisplayName() ?? string.Empty;
+        var ltfsDisplayName = LtfsHelper.GetDisplayName() ?? string.Empty;
         VersionInfo = stringBuilder.ToString();
         OS = $"{OSVersionInfo.GetOSVersion().GetEnumDescription()}.{OSVersionInfo.GetOSVersionBuild()}";
         User = licenseInformation.FirstName + " " + licenseInformation.LastName;
-        Ltfs = str ?? "";
+        Ltfs = ltfsDisplayName ?? "";
     }
 }
