@@ -66,7 +66,7 @@ public abstract class LogBuilderBase
             var extension = Path.GetExtension(desiredFileName);
             var numberedFileName = string.IsNullOrEmpty(extension)
                 ? desiredFileName + $" ({fileNumber})"
-                : desiredFileName.Replace(extension, string.Format($" ({fileNumber})"));
+                : desiredFileName.Replace(extension, $" ({fileNumber})");
             numberedFileName += extension;
             path = Path.Combine(directoryPath, numberedFileName);
         }

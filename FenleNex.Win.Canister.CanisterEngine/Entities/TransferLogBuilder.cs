@@ -220,8 +220,7 @@ internal class TransferLogBuilder(FenleNex.Win.SharedDependencies.LicenseControl
 
     private string FormatString(string textLeft, string textRight, int width = LEFTCOLUMNWIDTH)
     {
-        string formattedString = textLeft.PadRight(width) + textRight;
-        return formattedString;
+        return textLeft.PadRight(width) + textRight;
     }
 
     private void BuildHeader(StreamWriter fileStreamWriter, bool containsFailedItems)
