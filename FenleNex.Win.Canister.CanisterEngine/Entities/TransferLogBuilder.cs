@@ -27,7 +27,7 @@ internal class TransferLogBuilder(FenleNex.Win.SharedDependencies.LicenseControl
     protected SourceNode _source = source;
     protected DestinationNode _destination = destination;
     // strip drive letter, as the final destination of a migrate uses the drive letter of the source, while later arvhies (spanning parts) use the destination's drive letter
-    protected string _finaldestinationroot = transfer.TransferType == TransferType.MIGRATE
+    protected string _finalDestinationRoot = transfer.TransferType == TransferType.MIGRATE
         ? transfer.FinalDestinationRoot.Substring(2)
         : transfer.FinalDestinationRoot;
     private const int LEFTCOLUMNWIDTH = 25;
@@ -92,7 +92,7 @@ internal class TransferLogBuilder(FenleNex.Win.SharedDependencies.LicenseControl
 
             var relativePath = file.RelativePath;
             string? path = relativePath.Contains('\\') ?
-                Path.Combine(_finaldestinationroot, relativePath.Substring(0, relativePath.LastIndexOf('\\'))) : _finaldestinationroot;
+                Path.Combine(_finalDestinationRoot, relativePath.Substring(0, relativePath.LastIndexOf('\\'))) : _finalDestinationRoot;
             fileStreamWriter.WriteLine(FormatString("Path:", path));
             fileStreamWriter.WriteLine(FormatString("Copied:", $"{ByteFormatting.FormatAsExplorerFileSize(failureResult.BytesProcessed)} / {ByteFormatting.FormatAsExplorerFileSize(failureResult.FileSize)}"));
 
@@ -128,7 +128,7 @@ internal class TransferLogBuilder(FenleNex.Win.SharedDependencies.LicenseControl
             fileStreamWriter.WriteLine(FormatString($"#{archiveIndex++}:", file.Name));
 
             var relativePath = file.RelativePath;
-            string? path = relativePath.Contains('\\') ? Path.Combine(_finaldestinationroot, relativePath.Substring(0, relativePath.LastIndexOf('\\'))) : _finaldestinationroot;
+            string? path = relativePath.Contains('\\') ? Path.Combine(_finalDestinationRoot, relativePath.Substring(0, relativePath.LastIndexOf('\\'))) : _finalDestinationRoot;
             fileStreamWriter.WriteLine(FormatString("Path:", path));
             fileStreamWriter.WriteLine(FormatString("Size:", $"{ByteFormatting.FormatAsExplorerFileSize(file.FileInformation.Size)} ({file.FileInformation.Size} Bytes)"));
 
@@ -171,8 +171,8 @@ internal class TransferLogBuilder(FenleNex.Win.SharedDependencies.LicenseControl
 
             var relativePath = file.RelativePath;
             string? path = relativePath.Contains('\\')
-                ? Path.Combine(_finaldestinationroot, relativePath.Substring(0, relativePath.LastIndexOf('\\')))
-                : _finaldestinationroot;
+                ? Path.Combine(_finalDestinationRoot, relativePath.Substring(0, relativePath.LastIndexOf('\\')))
+                : _finalDestinationRoot;
 
             fileStreamWriter.WriteLine(FormatString("Path:", path));
             fileStreamWriter.WriteLine(FormatString("Size:",
@@ -320,8 +320,8 @@ internal class TransferLogBuilder(FenleNex.Win.SharedDependencies.LicenseControl
         fileStreamWriter.WriteLine(FormatString("Items Remaining:", $"{_indexRoot.Items - _transfer.CopyCounter - _transfer.FilteredCounter - _transfer.DuplicateCounter}"));
         fileStreamWriter.WriteLine();
 
-        long sizeSkipped = _indexRoot!.Size - duplicateFilesSize;
-        fileStreamWriter.WriteLine(FormatString("Total Size:", $"{ByteFormatting.FormatAsExplorerFileSize(sizeSkipped)} ({sizeSkipped} Bytes)"));
+        long sizeWithoutDuplicates = _indexRoot!.Size - duplicateFilesSize;
+        fileStreamWriter.WriteLine(FormatString("Total Size:", $"{ByteFormatting.FormatAsExplorerFileSize(sizeWithoutDuplicates)} ({sizeWithoutDuplicates} Bytes)"));
         fileStreamWriter.WriteLine(FormatString("Verification:", $"{RegistrySettings.Instance.GetValue<string>("Verification") ?? ""}"));
 
         fileStreamWriter.WriteLine();
