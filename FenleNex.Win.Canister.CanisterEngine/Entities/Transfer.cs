@@ -916,7 +916,7 @@ namespace FenleNex.Win.Canister.CanisterEngine.Entities
                     filteredCount++;
                 }
 
-                if (handledItems > 0 && handledItems % 10000 == 0)
+                if (handledItems > 0 && handledItems % SettingProvider.LOG_ENUMERATION_STEP == 0)
                 {
                     Logger.Info($"Duplicate Detect - Processed {handledItems} items");
                 }

@@ -8,6 +8,7 @@ using Indexing.Entities;
 using FenleNex.Win.Canister.CanisterEngine.Entities;
 using FenleNex.Win.Canister.CanisterEngine.Enums;
 using FenleNex.Win.Canister.CanisterEngine.Interfaces;
+using FenleNex.Win.Canister.Utilities.CanisterSettings;
 using FenleNex.Win.SharedDependencies.StorageBrowser.Entities;
 using FenleNex.Win.SharedDependencies.Utilities.Formatting;
 using FenleNex.Win.SharedDependencies.Utilities.Settings;
@@ -106,7 +107,7 @@ internal class TransferLogBuilder(FenleNex.Win.SharedDependencies.LicenseControl
             }
             fileStreamWriter.WriteLine();
 
-            if (_writeCounter % 10000 == 0)
+            if (_writeCounter % SettingProvider.LOG_ENUMERATION_STEP == 0)
             {
                 Logger.Info($"Transfer Log - Processed {_writeCounter} files");
             }
@@ -141,7 +142,7 @@ internal class TransferLogBuilder(FenleNex.Win.SharedDependencies.LicenseControl
 
             fileStreamWriter.WriteLine();  // write a whitespace between items
 
-            if (_writeCounter % 10000 == 0)
+            if (_writeCounter % SettingProvider.LOG_ENUMERATION_STEP == 0)
             {
                 Logger.Info($"Transfer Log - Processed {_writeCounter} files");
             }
@@ -186,7 +187,7 @@ internal class TransferLogBuilder(FenleNex.Win.SharedDependencies.LicenseControl
 
             fileStreamWriter.WriteLine();  // write a whitespace between items
 
-            if (_writeCounter % 10000 == 0)
+            if (_writeCounter % SettingProvider.LOG_ENUMERATION_STEP == 0)
             {
                 Logger.Info($"Transfer Log - Processed {_writeCounter} files");
             }
@@ -211,7 +212,7 @@ internal class TransferLogBuilder(FenleNex.Win.SharedDependencies.LicenseControl
 
             fileStreamWriter.WriteLine();  // write a whitespace between items
 
-            if (_writeCounter % 10000 == 0)
+            if (_writeCounter % SettingProvider.LOG_ENUMERATION_STEP == 0)
             {
                 Logger.Info($"Transfer Log - Processed {_writeCounter} files");
             }
