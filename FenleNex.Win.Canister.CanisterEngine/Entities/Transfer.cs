@@ -522,8 +522,8 @@ namespace FenleNex.Win.Canister.CanisterEngine.Entities
                         if (!string.IsNullOrEmpty(forcedMaximumTapeSize) &&
                             long.Parse(forcedMaximumTapeSize) < Destination.DriveInfo.TotalSize)
                         {
-                            var unusedSpace = Destination.DriveInfo.TotalSize - availableDestinationSpace;
-                            availableDestinationSpace = Math.Max(long.Parse(forcedMaximumTapeSize) - unusedSpace, 0);
+                            var usedSpace = Destination.DriveInfo.TotalSize - availableDestinationSpace;
+                            availableDestinationSpace = Math.Max(long.Parse(forcedMaximumTapeSize) - usedSpace, 0);
                         }
                     }
                     Logger.Debug("Free space on destination: " + ByteFormatting.FormatAsExplorerFileSize(availableDestinationSpace));
