@@ -131,7 +131,6 @@ namespace FenleNex.Win.Canister.CanisterEngine.Entities
             CopyProgress = 0;
             VerificationProgress = 0;
             CopyCounter = 0;
-            CopyCounter = 0;
             FilteredCounter = 0;
             DuplicateCounter = 0;
             CanisterTransferStatus = CanisterTransferStatus.QUEUED;
