@@ -561,7 +561,7 @@ public class LtoNode : Node
         if (!_ctsIndexBuilding.IsCancellationRequested)
         {
             IndexRoot = tapeIndex;
-            GetTapeInfo();
+            LogTapeInfo();
         }
         SetNodeStatus();
     }
@@ -585,7 +585,7 @@ public class LtoNode : Node
         UnselectIndexRoot();
     }
     
-    private void GetTapeInfo()
+    private void LogTapeInfo()
     {
         try
         {

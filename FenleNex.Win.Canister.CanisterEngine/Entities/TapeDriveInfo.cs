@@ -93,16 +93,16 @@ public class TapeDriveInfo
 
             // HH maps to half height, and FH and TD both map to full height. If no marker is
             // found, DriveHeight keeps its default value.
-            var heightRegex = Regex.Match(Generation, @"(HH|FH|TD)");
-            if (heightRegex.Success)
+            var heightMatch = Regex.Match(Generation, @"(HH|FH|TD)");
+            if (heightMatch.Success)
             {
-                DriveHeight = heightRegex.Value == "HH" ? DriveHeightType.HALF : DriveHeightType.FULL;
+                DriveHeight = heightMatch.Value == "HH" ? DriveHeightType.HALF : DriveHeightType.FULL;
             }
 
             // With a height marker, the digits directly after it are used. Otherwise the first run
             // of hex characters anywhere in the generation text is used, and that run may be
             // letters.
-            var generationNoRegex = heightRegex.Success ? @"(?:HH|FH|TD)([0-9A-Fa-f]+)" : @"([0-9A-Fa-f]+)";
+            var generationNoRegex = heightMatch.Success ? @"(?:HH|FH|TD)([0-9A-Fa-f]+)" : @"([0-9A-Fa-f]+)";
 
             var generationMatch = Regex.Match(Generation, generationNoRegex);
             if (generationMatch.Success && generationMatch.Groups.Count > 1)
