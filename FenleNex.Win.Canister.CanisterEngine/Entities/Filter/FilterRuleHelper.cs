@@ -40,7 +40,7 @@ namespace FenleNex.Win.Canister.CanisterEngine.Entities.Filter
                 var result = filterRule.Passes(fileSystemInformation);
                 if (result != null)
                 {
-                    passes = (bool)result;
+                    passes = result;
                     if (passes.Value)
                         break;
                 }
