@@ -178,7 +178,7 @@ public class TransferOrchestrationService : ITransferOrchestrationService
             }
          }
 
-         CanEngineProvider.Instance.SetDestinationNodes(destinationNodes.Cast<INode>());
+         CanEngineProvider.Instance.SetDestinationNodes(destinationNodes);
 
          // Create archive transfer(s)
          Logger.Info($"Creating archive transfer(s) to {destinationNodes.Count} destination(s)");
