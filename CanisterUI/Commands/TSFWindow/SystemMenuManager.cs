@@ -51,20 +51,20 @@ namespace CanisterUI.Commands.TSFWindow
 
         // With TPM_RETURNCMD the call waits until the menu closes and returns the chosen command
         // ID instead of sending it itself.
-        var menuIndex = NativeMethods.TrackPopupMenuEx(systemMenu,
+        var commandId = NativeMethods.TrackPopupMenuEx(systemMenu,
                                                        Uint_TPM_RETURNCMD | Uint_TPM_LEFTALIGN,
                                                        xOffset,
                                                        yOffset,
                                                        hWnd,
                                                        IntPtr.Zero);
         // Zero means the menu was dismissed without a choice, so nothing is sent.
-        if (menuIndex == 0)
+        if (commandId == 0)
             {
                 return;
             }
             // The chosen ID goes in wParam; posting queues the message, so the command runs after
             // this method has returned.
-            NativeMethods.PostMessage(hWnd, Uint_WM_SYSCOMMAND, new IntPtr(menuIndex), IntPtr.Zero);
+            NativeMethods.PostMessage(hWnd, Uint_WM_SYSCOMMAND, new IntPtr(commandId), IntPtr.Zero);
         }
     }
 }
