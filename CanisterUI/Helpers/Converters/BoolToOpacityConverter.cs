@@ -21,8 +21,8 @@ namespace CanisterUI.Helpers.Converters
         {
             if (value is bool)
             {
-                bool isMaximized = (bool)value;
-                return isMaximized ? TrueOpacity : FalseOpacity;
+                bool condition = (bool)value;
+                return condition ? TrueOpacity : FalseOpacity;
             }
             else
                 return FalseOpacity;
