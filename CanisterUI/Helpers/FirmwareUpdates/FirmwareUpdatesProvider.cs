@@ -87,9 +87,9 @@ namespace CanisterUI.Helpers.FirmwareUpdates
                 return false;
             }
 
-            var drive = _firmwareVersions?.DriveVendors?.Find(v => v.VendorName.Equals(vendor, StringComparison.OrdinalIgnoreCase));
-            var driveVersion = drive?.DriveVariations?.Find(d => d.DriveGeneration == generationNo);
-            var variation = driveVersion?.FirmwareVariations?.FirstOrDefault(fv => fv.Height == height);
+            var driveVendor = _firmwareVersions?.DriveVendors?.Find(v => v.VendorName.Equals(vendor, StringComparison.OrdinalIgnoreCase));
+            var driveVariation = driveVendor?.DriveVariations?.Find(d => d.DriveGeneration == generationNo);
+            var variation = driveVariation?.FirmwareVariations?.FirstOrDefault(fv => fv.Height == height);
 
             if (variation?.LatestFirmwareVersion != null && !string.Equals(variation.LatestFirmwareVersion, currentFirmwareVersion, StringComparison.InvariantCultureIgnoreCase))
             {
