@@ -53,10 +53,8 @@ namespace CanisterUI.Helpers
 
         public static void SetupLoggers()
         {
-            var level = Level.All;
-
             var repository = (Hierarchy)LogManager.GetRepository();
-            repository.Root.Level = level;
+            repository.Root.Level = Level.All;
             
             // Disable log4net's internal debugging (LogLog messages)
             LogLog.InternalDebugging = false;

@@ -111,8 +111,7 @@ namespace CanisterUI.Helpers.Converters
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
     {
-      object[] vals = new string[1] { value.ToString() };
-      return vals;
+      return new string[1] { value.ToString() };
     }
   }
 }
