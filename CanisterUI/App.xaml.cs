@@ -42,7 +42,7 @@ namespace CanisterUI
                 options.Release = ApplicationInfo.ApplicationVersion.ToString();
             });
             SentrySdk.ConfigureScope(scope => scope.AddAttachment(
-                new Sentry.SentryAttachment(AttachmentType.Default, new SentryAttachment(), "Session.log", "text/plain")));
+                new Sentry.SentryAttachment(AttachmentType.Default, new SentryAttachment(), SettingProvider.SESSIONLOG, "text/plain")));
 
             var argument = e.Args.FirstOrDefault() ?? string.Empty;
             _singleInstance = new Mutex(true, SettingProvider.APPLICATION_NAME, out var firstInstance);

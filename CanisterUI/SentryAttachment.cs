@@ -26,7 +26,7 @@ internal class SentryAttachment : IAttachmentContent
     {
         try
         {
-            FileName = Path.Combine(SettingProvider.Instance.SessionLogsFolder, "Session.log");
+            FileName = Path.Combine(SettingProvider.Instance.SessionLogsFolder, SettingProvider.SESSIONLOG);
         }
         catch
         {

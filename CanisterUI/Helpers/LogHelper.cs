@@ -88,7 +88,7 @@ namespace CanisterUI.Helpers
             {
                 Name = "EventLogFileAppender",
                 Encoding = System.Text.Encoding.UTF8,
-                File = Path.Combine(SettingProvider.Instance.CanisterLogsFolder, "Canister.log"),
+                File = Path.Combine(SettingProvider.Instance.CanisterLogsFolder, SettingProvider.CANISTERLOG),
                 Layout = nt_layout,
                 Threshold = Level.Info,
                 MaxSizeRollBackups = 1,
@@ -107,7 +107,7 @@ namespace CanisterUI.Helpers
             {
                 Name = "SessionLogFileAppender",
                 Encoding = System.Text.Encoding.UTF8,
-                File = Path.Combine(SettingProvider.Instance.SessionLogsFolder, "Session.log"),
+                File = Path.Combine(SettingProvider.Instance.SessionLogsFolder, SettingProvider.SESSIONLOG),
                 Layout = debugLayout,
                 Threshold = Level.All,
                 RollingStyle = RollingFileAppender.RollingMode.Once,
