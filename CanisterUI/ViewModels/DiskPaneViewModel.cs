@@ -175,10 +175,10 @@ namespace CanisterUI.ViewModels
                 {
                     if (SettingProvider.Instance.CanisterMode == CanisterMode.Retrieve)
                     {
-                        LtoNode destination = GetSelectedDrives().Select(drive => drive.Node).FirstOrDefault();
-                        if (destination != null)
+                        LtoNode source = GetSelectedDrives().Select(drive => drive.Node).FirstOrDefault();
+                        if (source != null)
                         {
-                            CanEngineProvider.Instance.SetSource(destination);
+                            CanEngineProvider.Instance.SetSource(source);
                         }
                     }
                 }
