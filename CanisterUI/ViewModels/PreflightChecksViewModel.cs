@@ -838,8 +838,7 @@ namespace CanisterUI.ViewModels
             FirmwareUpdateAvailable = firmwareUpdateAvailable;
             FirmwareUpdateAvailableText = firmwareUpdateAvailableText;
 
-            var softwareUpdateAvailable = visualCStatus == CPCStatus.UPDATEAVAILABLE || ltfsStatus == CPCStatus.UPDATEAVAILABLE;
-            SoftwareUpdateAvailable = softwareUpdateAvailable;
+            SoftwareUpdateAvailable = visualCStatus == CPCStatus.UPDATEAVAILABLE || ltfsStatus == CPCStatus.UPDATEAVAILABLE;
 
             bool passed = DeviceCommunicationProvider.Instance.DemoModeActive || (CompatibleLtoDriveConnected && ((_manifestReport?.IsAllOk ?? false) || (VisualCInstalled && VisualCUpToDate && IbmLtfsInstalled && IbmLtfsVersionUpToDate)));
             PreflightChecksPassed = passed;
