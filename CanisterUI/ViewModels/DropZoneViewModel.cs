@@ -217,8 +217,7 @@ namespace CanisterUI.ViewModels
             FolderPicker folderPicker = new FolderPicker();
             if (!_folderPickerUsedThisSession)
             {
-                string InitialFolder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-                folderPicker.InputPath = InitialFolder;
+                folderPicker.InputPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
                 _folderPickerUsedThisSession = true;
             }
 
